@@ -974,8 +974,8 @@ public sealed class BoardController
             if (ShapeMeasure.CrossCount(f.Points, ea, eb) < 2) continue;
             if (ShapeMeasure.Split(f.Points, a, b, wCm, hCm) is not { } s) continue;
             Measured(board, new MeasureLabel[] {
-                new(ShapeMeasure.Share(s.s1, s.h1), s.m1),
-                new(ShapeMeasure.Share(s.s2, s.h2), s.m2) });
+                new(ShapeMeasure.Share(s.p, s.pa), s.pc),
+                new(ShapeMeasure.Share(s.q, s.qa), s.qc) });
             return;
         }
     }

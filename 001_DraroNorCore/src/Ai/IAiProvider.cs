@@ -9,5 +9,5 @@ public interface IAiProvider
     /// png is the rendered board. The returned text must be inspected, because it can be either a
     /// chat reply or a JSON list of actions.
     /// </summary>
-    Task<string> AskAsync(string system, string prompt, byte[] png, CancellationToken ct = default);
+    Task<string> AskAsync(string system, string prompt, byte[]? png = null, CancellationToken ct = default);
 }

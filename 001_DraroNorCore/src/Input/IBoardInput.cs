@@ -5,6 +5,9 @@ namespace DraroNor.Core.Input;
 public interface IBoardInput : IDisposable
 {
     string Name { get; }
+    /// <summary>
+    /// Stroke and button events are only raised between Start and Stop.
+    /// </summary>
     event Action<InkEvent> Event;
     void Start();
     void Stop();

@@ -1,7 +1,5 @@
 namespace DraroNor.Core.Input;
 
-public enum InkKind : byte { Down, Move, Up, Button }
-
 /// 入力源が出す1イベント。
 /// X/Y は正規化座標 0..1。Contact は接触深さ、Cw/Ch は接触ブロブの幅/高さ。
 public readonly record struct InkEvent(

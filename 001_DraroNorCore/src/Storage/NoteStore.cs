@@ -168,7 +168,7 @@ public static class NoteStore
             Id = Guid.TryParse((string?)root.Attribute("id"), out var id) ? id : Guid.NewGuid(),
             Name = (string?)root.Attribute("name") ?? Path.GetFileNameWithoutExtension(path),
             ClassName = (string?)root.Attribute("class") ?? "",
-            Background = Enum.TryParse<BackgroundKind>((string?)root.Attribute("background"), out var bg) ? bg : BackgroundKind.SolvClassic,
+            Background = Enum.TryParse<BackgroundKind>((string?)root.Attribute("background"), out var bg) ? bg : BackgroundKind.Greenboard,
             PureColor = (string?)root.Attribute("pure") ?? "#FF1E3A5F",
             Board1 = new(), Board2 = new(),
         };

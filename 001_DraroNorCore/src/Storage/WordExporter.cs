@@ -96,7 +96,7 @@ public static class WordExporter
         // For 900x1600, cy would be 10240000, so cx becomes 7700000*900/1600 = 4331250.
         if (cy > 7700000L) { cy = 7700000L; cx = (long)((double)cy * w / h); }
 
-        var drawing = new DW.Drawing(
+        var drawing = new Drawing(
             new DW.Inline(
                 new DW.Extent { Cx = cx, Cy = cy },
                 new DW.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },

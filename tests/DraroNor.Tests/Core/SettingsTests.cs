@@ -1,0 +1,30 @@
+using DraroNor.Core;
+
+namespace DraroNor.Tests.Core;
+
+public class SettingsTests
+{
+    [Fact]
+    public void AiKeySurvivesSaveAndLoadButNotInPlainText()
+    {
+        using var data = new TempData();
+        var s = new AppSettings { AiProvider = "openai", AiEndpoint = "https://api.example.org/v1/chat/completions" };
+        s.AiKey = "sk-secret-123";
+        s.Save();
+
+        Assert.DoesNotContain("sk-secret-123", File.ReadAllText(Paths.SettingsFile));
+        Assert.Equal("sk-secret-123", AppSettings.Load().AiKey);
+    }
+
+    [Fact]
+    public void DamagedOrForeignProtectedKeysReadAsEmpty()
+    {
+        using var data = new TempData();
+        var s = new AppSettings { ServerApiKeyProtected = "not base64 at all" };
+        Assert.Equal("", s.ServerApiKey);
+        s.ServerApiKeyProtected = Convert.ToBase64String(new byte[40]);
+        Assert.Equal("", s.ServerApiKey);
+        s.ServerApiKey = "";
+        Assert.Equal("", s.ServerApiKey);
+    }
+}

@@ -10,6 +10,7 @@ using DraroNor.App.Rendering;
 using DraroNor.Core;
 using DraroNor.Core.Ai;
 using DraroNor.Core.Model;
+using Page = DraroNor.Core.Model.Page;
 
 namespace DraroNor.App.Dialogs;
 

@@ -14,6 +14,7 @@ using DraroNor.App.Server;
 using DraroNor.Core;
 using DraroNor.Core.Ai;
 using DraroNor.Core.Model;
+using Page = DraroNor.Core.Model.Page;
 using DraroNor.Core.TextTools;
 
 namespace DraroNor.App.Tools;

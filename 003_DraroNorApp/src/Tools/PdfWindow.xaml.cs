@@ -8,6 +8,7 @@ using DraroNor.App.Dialogs;
 using DraroNor.App.Rendering;
 using DraroNor.Core;
 using DraroNor.Core.Model;
+using Page = DraroNor.Core.Model.Page;
 
 namespace DraroNor.App.Tools;
 

@@ -89,16 +89,16 @@ public sealed partial class MainWindow : Window
                 AddImage(PeriodicTable.RenderPng(), "png");
                 return Loc.T("periodic") + " ✓";
             case "new_page":
-                _c.Execute(BoardAction.AddPage);
+                _c.Execute(BoardAction.NewPage);
                 return Loc.T("newpage") + " ✓ " + _c.PageLabel(_c.ActiveBoard);
             case "next_page":
                 _c.Execute(BoardAction.NextPage);
                 return Loc.T("next") + " ✓ " + _c.PageLabel(_c.ActiveBoard);
             case "prev_page":
-                _c.Execute(BoardAction.PreviousPage);
+                _c.Execute(BoardAction.PrevPage);
                 return Loc.T("prev") + " ✓ " + _c.PageLabel(_c.ActiveBoard);
             case "pen":
-                _c.Execute(BoardAction.Pen);
+                _c.Execute(BoardAction.Slot1);
                 return Loc.T("pen1") + " ✓";
             case "eraser":
                 _c.Execute(BoardAction.Eraser);

@@ -478,7 +478,7 @@ public sealed partial class MainWindow : Window
         _tRedo = new TileButton("\uE7A6", Loc.T("redo"), 78, 88) { Click = () => _c.Execute(BoardAction.Redo) };
         toolbar.Children.Add(_tRedo);
         toolbar.Children.Add(Sep());
-        toolbar.Children.Add(new TileButton("\uE710", Loc.T("newpage"), 78, 88) { Click = () => _c.Execute(BoardAction.AddPage) });
+        toolbar.Children.Add(new TileButton("\uE710", Loc.T("newpage"), 78, 88) { Click = () => _c.Execute(BoardAction.NewPage) });
         toolbar.Children.Add(new TileButton("\uE712", Loc.T("tools"), 78, 88) { Click = () => ShowOnly(_more, BuildMore) });
         _toolbar = Card(toolbar);
         _toolbar.HorizontalAlignment = HorizontalAlignment.Center;
@@ -590,7 +590,7 @@ public sealed partial class MainWindow : Window
         head.Children.Add(close);
         if (withAdd)
         {
-            var add = new TileButton("\uE710", "", 56) { Click = () => _c.Execute(BoardAction.AddPage) };
+            var add = new TileButton("\uE710", "", 56) { Click = () => _c.Execute(BoardAction.NewPage) };
             DockPanel.SetDock(add, Dock.Right);
             head.Children.Add(add);
         }

@@ -168,11 +168,11 @@ partial class MainWindow
     {
         switch (a)
         {
-            case BoardAction.Sorter: ShowOnly(_sorter, BuildSorter); break;
+            case BoardAction.Preview: ShowOnly(_sorter, BuildSorter); break;
             case BoardAction.Desktop: ToDesktop(); break;
             case BoardAction.Menu: ToggleMenu(); break;
-            case BoardAction.Ballot: DoVote(); break;
-            case BoardAction.Sharing: DoShare(); break;
+            case BoardAction.Vote: DoVote(); break;
+            case BoardAction.Qr: DoShare(); break;
             case BoardAction.Save: DoSave(false); break;
             case BoardAction.Export: Exporter.Show(this, _c); break;
         }

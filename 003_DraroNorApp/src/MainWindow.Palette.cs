@@ -250,7 +250,7 @@ partial class MainWindow
         tools.Children.Add(Big("\uE91B", T("background"), () => { CloseAll(); BackgroundDialog.Show(this, _c); }));
 
         var page = Section(T("page"));
-        page.Children.Add(Big("\uE72B", T("prev"), () => _c.Execute(BoardAction.PreviousPage)));
+        page.Children.Add(Big("\uE72B", T("prev"), () => _c.Execute(BoardAction.PrevPage)));
         page.Children.Add(Big("\uE72A", T("next"), () => _c.Execute(BoardAction.NextPage)));
         page.Children.Add(Big("\uE74D", T("clean"), () => { _c.Execute(BoardAction.Clear); Toast(T("clean"), T("undo"), () => _c.Execute(BoardAction.Undo)); }));
         page.Children.Add(Big("\uE74E", T("save"), () => { CloseAll(); DoSave(false); }));
@@ -262,8 +262,8 @@ partial class MainWindow
     private void AddExtraTools()
     {
         var add = Section(T(""));
-        add.Children.Add(Big("\uE8D2", T("text"), () => { CloseAll(); _c.Execute(BoardAction.Text); Toast(T("text") + " — tap the board"); }));
-        add.Children.Add(Big("\uE70B", T("sticky"), () => { CloseAll(); _c.Execute(BoardAction.Sticky); Toast(T("sticky") + " — tap the board"); }));
+        add.Children.Add(Big("\uE8D2", T("text"), () => { CloseAll(); _c.Execute(BoardAction.TextTool); Toast(T("text") + " — tap the board"); }));
+        add.Children.Add(Big("\uE70B", T("sticky"), () => { CloseAll(); _c.Execute(BoardAction.StickyTool); Toast(T("sticky") + " — tap the board"); }));
         add.Children.Add(Big("\uE722", T("screenshot"), () => { CloseAll(); DoScreenshot(); }));
         add.Children.Add(Big("\uE8A5", T("importdoc"), () => { CloseAll(); DoImportDocument(); }));
         add.Children.Add(Big("\uE80A", T("periodic"), () => { CloseAll(); AddImage(PeriodicTable.RenderPng(), "png"); }));

@@ -190,7 +190,7 @@ partial class MainWindow
         }
         else if (ctrl && e.Key == Key.D) _c.DuplicateSelection();
         else if (ctrl && e.Key == Key.A) _c.SelectAll();
-        else if (e.Key == Key.PageUp) _c.Execute(BoardAction.PreviousPage);
+        else if (e.Key == Key.PageUp) _c.Execute(BoardAction.PrevPage);
         else if (e.Key == Key.PageDown) _c.Execute(BoardAction.NextPage);
         else return;
         e.Handled = true;

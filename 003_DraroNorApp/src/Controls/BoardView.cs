@@ -293,7 +293,7 @@ public sealed class BoardView : FrameworkElement
     private void OnLaser(int board, InkEvent e)
     {
         if (board != Board) return;
-        _laser = e.Kind == InkKind.Cancel ? null : new Point(e.X * ActualWidth, e.Y * ActualHeight);
+        _laser = e.Kind == InkKind.Up ? null : new Point(e.X * ActualWidth, e.Y * ActualHeight);
         RedrawLive();
     }
 

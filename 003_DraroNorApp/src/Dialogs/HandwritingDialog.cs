@@ -276,7 +276,7 @@ public static class HandwritingDialog
             var png = PageRenderer.ToPng(PageRenderer.Render(c.Note, page, w, h, 96));
             Core.Storage.WordExporter.Save(dlg.FileName, c.Note.Name,
                 new[] { new Core.Storage.WordPage(Loc.T("page"), text, png, w, h) },
-                embedInk: true, embedText: true);
+                includeImages: true, includeText: true);
             Dlg.Info(owner, Loc.T("exported") + " " + dlg.FileName);
         }
         catch (Exception ex) { Svc.Log("word: " + ex); Dlg.Info(owner, ex.Message); }

@@ -19,10 +19,10 @@ public static class PageRenderer
     }
     public static Color BackgroundColor(Note n) => n.Background switch
     {
-        BackgroundKind.Chalkboard => Color.FromRgb(42, 42, 42),
+        BackgroundKind.Blackboard => Color.FromRgb(42, 42, 42),
         BackgroundKind.Greenboard => Color.FromRgb(13, 51, 17),
-        BackgroundKind.Color      => Theme.Parse(n.PureColor),
-        BackgroundKind.White      => Color.FromRgb(250, 250, 247),
+        BackgroundKind.Pure       => Theme.Parse(n.PureColor),
+        BackgroundKind.Whiteboard => Color.FromRgb(250, 250, 247),
         _                         => Color.FromRgb(32, 32, 32)
     };
 

@@ -240,7 +240,7 @@ public sealed class LiveAnnotate
             // The deck's coordinates are of a 1080-high page; these are pixels of the surface.
             _main.AddAnnotatedPage(png, inks.Select(k => new StrokeObj
             {
-                Color = Theme.ToArgb(k.Colour), Tool = k.Marker ? ToolKind.Marker : ToolKind.Pen,
+                Color = Theme.ToArgb(k.Colour), Tool = k.Marker ? ToolKind.Highlighter : ToolKind.Pen,
                 Width = k.Width / h * 1080,
                 Points = k.Points.Select(p => new Pt(p.X / w, p.Y / h)).ToArray(),
             }).ToList());

@@ -204,7 +204,7 @@ public static class PdfInkFile
         {
             var pts = s.Points.Select(Map).ToList();
             var c = Theme.Parse(s.Color);
-            bool hl = s.Tool == ToolKind.Highlight;
+            bool hl = s.Tool == ToolKind.Highlighter;
             sb.Append("q\n");
             // The highlighter always uses alpha 112, which gives /CA 112/255, about 0.44. A pen
             // only needs a graphics state when its colour is not opaque.
@@ -259,7 +259,7 @@ public static class PdfInkFile
         // carried in the payload.
         var ink = new PdfPageInk { Objects = { //one stroke per Draw path, so the manual check still separates the cases
             new StrokeObj { Color = "#FFE53935", Width = 6, Points = [new(.1, .1), new(.5, .3), new(.9, .1)] },
-            new StrokeObj { Color = "#FFFACC15", Width = 30, Tool = ToolKind.Highlight, Points = [new(.1, .5), new(.9, .5)] },
+            new StrokeObj { Color = "#FFFACC15", Width = 30, Tool = ToolKind.Highlighter, Points = [new(.1, .5), new(.9, .5)] },
             new TextObj { Text = "Digital Panel", X = .2, Y = .7, W = .5, H = .1, Color = "#FF2882FF", FontSize = 40 } } };
         ink.Overlay = overlay?.Invoke(ink);
         Write(clean, dest, new() { [0] = ink });

@@ -305,10 +305,10 @@ public sealed class PdfWindow : Window
             {
                 var list = new List<LiveInk>();
                 if (_kept.TryGetValue(i, out var k))
-                    foreach (var o in k.Objects.OfType<StrokeObj>().Where(o => o.Tool != ToolKind.Erase && o.Points.Length > 0))
+                    foreach (var o in k.Objects.OfType<StrokeObj>().Where(o => o.Tool != ToolKind.Eraser && o.Points.Length > 0))
                     {
                         var ls = new LiveInk(o.Points.Select(q => new Point((q.X - k.Box[0]) / k.Box[2] * w, (q.Y - k.Box[1]) / k.Box[3] * SheetH)).ToArray(),
-                            Opaque(Theme.Parse(o.Color), o.Tool == ToolKind.Marker), o.Width / (k.Box[3] * 1080) * SheetH, o.Tool == ToolKind.Marker);
+                            Opaque(Theme.Parse(o.Color), o.Tool == ToolKind.Highlighter), o.Width / (k.Box[3] * 1080) * SheetH, o.Tool == ToolKind.Highlighter);
                         _orig[ls] = o;
                         list.Add(ls);
                     }
@@ -358,7 +358,7 @@ public sealed class PdfWindow : Window
             {
                 if (!_orig.TryGetValue(s, out var o)) o = new StrokeObj
                 {
-                    Color = Theme.ToArgb(s.Colour), Tool = s.Marker ? ToolKind.Marker : ToolKind.Pen,
+                    Color = Theme.ToArgb(s.Colour), Tool = s.Marker ? ToolKind.Highlighter : ToolKind.Pen,
                     Width = s.Width / SheetH * 1080 * box[3],
                     Points = s.Points.Select(q => new Pt(box[0] + q.X / w * box[2], box[1] + q.Y / SheetH * box[3])).ToArray(),
                 };

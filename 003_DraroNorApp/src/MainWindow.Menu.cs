@@ -41,7 +41,7 @@ partial class MainWindow
         var next = _c.NextBoard();
         Item("\uE790", T(next == BackgroundKind.Blackboard ? "blackboard" : next == BackgroundKind.Whiteboard ? "whiteboard" : "greenboard"),
             () => { _c.SetBackground(_c.NextBoard()); Refresh(); });
-        Item("\uE91B", T("background"), () => BackgroundDialog.Show(this, _c));
+        Item("\uE91B", T("bgdlg"), () => BackgroundDialog.Show(this, _c));
         Item("\uE81C", T("history"), DoHistory);
         Item("\uE8B5", T("importold"), DoImportLegacy);
         Section(T("seclook"));

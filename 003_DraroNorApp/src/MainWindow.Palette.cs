@@ -247,7 +247,7 @@ partial class MainWindow
         tools.Children.Add(Big("\uE7E6", T("highlighter"), () => { CloseAll(); _c.Execute(BoardAction.Highlighter); }));
         tools.Children.Add(Big("\uE81D", T("laser"), () => { CloseAll(); _c.Execute(BoardAction.Laser); }));
         tools.Children.Add(Big("\uEB9F", T("insert").TrimEnd('…'), () => { CloseAll(); InsertImage(); }));
-        tools.Children.Add(Big("\uE91B", T("background"), () => { CloseAll(); BackgroundDialog.Show(this, _c); }));
+        tools.Children.Add(Big("\uE91B", T("bgdlg"), () => { CloseAll(); BackgroundDialog.Show(this, _c); }));
 
         var page = Section(T("page"));
         page.Children.Add(Big("\uE72B", T("prev"), () => _c.Execute(BoardAction.PrevPage)));
@@ -261,7 +261,7 @@ partial class MainWindow
 
     private void AddExtraTools()
     {
-        var add = Section(T(""));
+        var add = Section(T("insertgrp"));
         add.Children.Add(Big("\uE8D2", T("text"), () => { CloseAll(); _c.Execute(BoardAction.TextTool); Toast(T("text") + " — tap the board"); }));
         add.Children.Add(Big("\uE70B", T("sticky"), () => { CloseAll(); _c.Execute(BoardAction.StickyTool); Toast(T("sticky") + " — tap the board"); }));
         add.Children.Add(Big("\uE722", T("screenshot"), () => { CloseAll(); DoScreenshot(); }));
@@ -276,7 +276,7 @@ partial class MainWindow
         instr("\uE7BA", T("setsquare"), InstrumentKind.SetSquare);
         instr("\uE81E", T("compass"), InstrumentKind.Compass);
 
-        var classroom = Section(T("classrm"));
+        var classroom = Section(T("classgrp"));
         classroom.Children.Add(Big("\uE716", T("attendance"), () => { CloseAll(); DoAttendance(); }));
         classroom.Children.Add(Big("\uE916", T("timer"), () =>
         {

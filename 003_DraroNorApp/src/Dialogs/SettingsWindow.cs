@@ -446,7 +446,7 @@ public static class SettingsWindow
             System.Diagnostics.Process.Start("explorer.exe", dir);
         }, 240));
         ai.Children.Add(Dlg.Btn(Loc.T("installarbtn"), () => DraroNor.App.Recognition.HandwritingPacks.Install(win, new[] { "ar" }), 330));
-        ai.Children.Add(Dlg.Btn(Loc.T(""), () => DraroNor.App.Recognition.HandwritingPacks.Install(win, new[] { "fr" }), 330));
+        ai.Children.Add(Dlg.Btn(Loc.T("installfrbtn"), () => DraroNor.App.Recognition.HandwritingPacks.Install(win, new[] { "fr" }), 330));
         ai.Children.Add(Dlg.Btn(Loc.T("recheck"), () =>
         {
             DraroNor.App.Recognition.HandwritingService.Reset();

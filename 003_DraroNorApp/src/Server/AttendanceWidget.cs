@@ -265,7 +265,7 @@ public sealed class AttendanceWidget : Border
         var list = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         string seen = "";
         var eyeHost = new ContentControl { HorizontalAlignment = HorizontalAlignment.Right };
-        var add = Dlg.Primary(T("add"), () => { }, 120);
+        var add = Dlg.Primary(T("attaddbtn"), () => { }, 120);
         add.Margin = new Thickness(10, 0, 0, 0);
         add.VerticalAlignment = VerticalAlignment.Top;
         add.Click += async (_, _) =>

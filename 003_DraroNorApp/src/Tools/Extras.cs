@@ -157,7 +157,7 @@ public sealed class RegionSelector : Window
         root.Children.Add(hint);
         var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 60) };
-        bar.Children.Add(Dlg.Btn(Loc.T(""), () =>
+        bar.Children.Add(Dlg.Btn(Loc.T("fullscreen"), () =>
         {
             Result = ScreenCapture.Png(_img); Close();
         }, 180));

@@ -385,7 +385,7 @@ public sealed class PdfWindow : Window
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Svc.Log("pdf save same: " + ex.Message);
-                var sd = new Microsoft.Win32.SaveFileDialog { Filter = "PDF|*.pdf", FileName = Path.GetFileNameWithoutExtension(_path) + " " + Loc.T("") + ".pdf", InitialDirectory = Path.GetDirectoryName(_path)! };
+                var sd = new Microsoft.Win32.SaveFileDialog { Filter = "PDF|*.pdf", FileName = Path.GetFileNameWithoutExtension(_path) + " " + Loc.T("pdfwritten") + ".pdf", InitialDirectory = Path.GetDirectoryName(_path)! };
                 Dlg.Info(this, Loc.T("pdfsamefailed"));
                 if (sd.ShowDialog(this) != true) return false;
                 File.Copy(tmp, sd.FileName, true);

@@ -23,16 +23,16 @@ public sealed class TileButton : Border
     bool _active, _barOn;
     public Action? Click;
 
-    public TileButton(string glyph, string label, double size = 72, double? height = null)
+    public TileButton(string glyph, string label = "", double width = 72, double? height = null)
     {
-        double h = height ?? size;
+        double h = height ?? width;
         // Shrink the icon when the tile is short, and reserve fixed space for
         // the caption so the two never collide.
-        double glyphSize = Math.Clamp(Math.Min(size, h) * 0.34, 20, 32);
+        double glyphSize = Math.Clamp(Math.Min(width, h) * 0.34, 20, 32);
         // The icon row is 4 units taller than the glyph, rounded up to a whole unit, e.g. 24.48
         // gives 29.
         double iconBoxH = Math.Ceiling(glyphSize + 4);
-        Width = size; Height = h; Margin = new Thickness(3);
+        Width = width; Height = h; Margin = new Thickness(3);
         ClipToBounds = true;
         CornerRadius = new CornerRadius(14); Background = Brushes.Transparent;
         Cursor = Cursors.Hand; Focusable = false;
@@ -49,7 +49,7 @@ public sealed class TileButton : Border
         _g.Foreground = Theme.Text; _g.FlowDirection = FlowDirection.LeftToRight;
         // Icon and caption widths leave 6 on each side of the tile, with 20 as the floor for very
         // small tiles.
-        _iconBox.Width = Math.Max(20, size - 12);
+        _iconBox.Width = Math.Max(20, width - 12);
         _iconBox.Height = iconBoxH;
         _iconBox.HorizontalAlignment = HorizontalAlignment.Center;
         _iconBox.VerticalAlignment = VerticalAlignment.Center;
@@ -57,7 +57,7 @@ public sealed class TileButton : Border
         _t.FontFamily = Theme.Ui; _t.FontSize = 13;
         _t.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
         _t.LineHeight = 17; _t.Height = 17;
-        _t.Width = Math.Max(20, size - 12);
+        _t.Width = Math.Max(20, width - 12);
         _t.TextAlignment = TextAlignment.Center; _t.TextTrimming = TextTrimming.CharacterEllipsis;
         _t.TextWrapping = TextWrapping.NoWrap;
         _t.HorizontalAlignment = HorizontalAlignment.Center;

@@ -427,7 +427,7 @@ public static class SettingsWindow
             if (Svc.Settings.UploadConsent < 1)
             {
                 var a = Dlg.Ask(win, Loc.T("uploadconsent"), Loc.T("uploadagree"), Loc.T("no"));
-                if (a != AskChoice.Yes) return;
+                if (a != AskResult.Yes) return;
                 Svc.Settings.UploadConsent = 1; Svc.Settings.Save();
             }
             if (DraroNor.App.Recognition.SamplesUpload.PendingCount() == 0) { Dlg.Info(win, Loc.T("uploadnone")); return; }

@@ -750,7 +750,7 @@ public sealed class AssistantBubble : Canvas
             var pick = Dlg.Ask(_main, Loc.T("toolong"), Loc.T("newpage"), Loc.T("smaller"), other: true);
             if (pick == AskResult.Cancel) return false;
             // A new page is empty, so the block keeps its top-left place there.
-            if (pick == AskResult.Ok) { _c.Execute(BoardAction.NewPage); placed = block; }
+            if (pick == AskResult.Yes) { _c.Execute(BoardAction.NewPage); placed = block; }
             else
             {
                 var size = 30.0;

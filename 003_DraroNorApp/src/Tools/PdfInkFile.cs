@@ -262,7 +262,7 @@ public static class PdfInkFile
             new StrokeObj { Color = "#FFFACC15", Width = 30, Tool = ToolKind.Highlighter, Points = [new(.1, .5), new(.9, .5)] },
             new TextObj { Text = "Digital Panel", X = .2, Y = .7, W = .5, H = .1, Color = "#FF2882FF", FontSize = 40 } } };
         ink.Overlay = overlay?.Invoke(ink);
-        Write(clean, dest, new() { [0] = ink });
+        Write(clean, dest, new Dictionary<int, PdfPageInk> { [0] = ink });
         var back = Unwrap(dest, clean);
         // The overlay is rebuilt from the ink that was read back, because Unwrap does not restore
         // it.

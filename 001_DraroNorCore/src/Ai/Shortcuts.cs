@@ -168,7 +168,7 @@ public static class Shortcuts
         return d[a.Length, b.Length];
     }
 
-    private static string Norm(string s)
+    internal static string Norm(string s)
         => Regex.Replace(
             (s ?? "").Trim().ToLowerInvariant().Replace("أ", "ا").Replace("إ", "ا").Replace("ة", "ه"),
             @"\s+", " ");

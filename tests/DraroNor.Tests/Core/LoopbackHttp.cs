@@ -1,0 +1,45 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+
+namespace DraroNor.Tests.Core;
+
+/// <summary>A small HTTP server on 127.0.0.1 for tests: answers each path from <see cref="Files"/>
+/// (404 otherwise) and keeps the request bodies it received.</summary>
+internal sealed class LoopbackHttp : IDisposable
+{
+    private readonly HttpListener _l = new();
+    public ConcurrentDictionary<string, byte[]> Files { get; } = new();
+    public ConcurrentQueue<string> Bodies { get; } = new();
+    public string Url { get; }
+
+    public LoopbackHttp()
+    {
+        var t = new TcpListener(IPAddress.Loopback, 0);
+        t.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)t.LocalEndpoint).Port}/";
+        t.Stop();
+        _l.Prefixes.Add(Url);
+        _l.Start();
+        _ = Task.Run(Loop);
+    }
+
+    private async Task Loop()
+    {
+        while (_l.IsListening)
+        {
+            HttpListenerContext c;
+            try { c = await _l.GetContextAsync(); } catch { return; }
+            using (var r = new StreamReader(c.Request.InputStream)) Bodies.Enqueue(await r.ReadToEndAsync());
+            if (Files.TryGetValue(c.Request.Url!.AbsolutePath, out var body))
+            {
+                c.Response.ContentLength64 = body.Length;
+                await c.Response.OutputStream.WriteAsync(body);
+            }
+            else c.Response.StatusCode = 404;
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose() => _l.Close();
+}

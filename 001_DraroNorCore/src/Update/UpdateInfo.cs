@@ -33,10 +33,11 @@ public sealed class UpdateInfo
         var root = JsonNode.Parse(json) as JsonObject ?? throw new FormatException("not an object");
         UpdateFile file(JsonNode? f)
         {
-            var url = new Uri(feed, (string?)f?["url"] ?? throw new FormatException("a file without address"));
-            return new UpdateFile((string?)f["name"] ?? Path.GetFileName(url.LocalPath), url.AbsoluteUri,
-                (long?)f["size"] ?? throw new FormatException("a file without size"),
-                (string?)f["sha256"] ?? throw new FormatException("a file without hash"));
+            var o = f as JsonObject ?? throw new FormatException("a file entry is missing");
+            var url = new Uri(feed, (string?)o["url"] ?? throw new FormatException("a file without address"));
+            return new UpdateFile((string?)o["name"] ?? Path.GetFileName(url.LocalPath), url.AbsoluteUri,
+                (long?)o["size"] ?? throw new FormatException("a file without size"),
+                (string?)o["sha256"] ?? throw new FormatException("a file without hash"));
         }
         return new UpdateInfo
         {

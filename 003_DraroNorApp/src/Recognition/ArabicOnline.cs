@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.ML.OnnxRuntime;
@@ -207,5 +208,3 @@ public static class ArabicOnline
         return new ArabicReading(final[0].t, conf, final.Skip(1).Select(x => x.t).Where(x => x.Length > 0).Take(3).ToList());
     }
 }
-
-public sealed record ArabicReading(string Text, double Confidence, IReadOnlyList<string> Alternates);

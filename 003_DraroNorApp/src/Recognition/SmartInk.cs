@@ -144,8 +144,8 @@ public sealed class SmartInk
             // Arrows are detected offline; everything else goes to the recognizer.  
             string? sym = (maths || syms) ? SymbolDetector.Arrow(strokes.Select(s => s.Points).ToList(), aspect) : null;  
             RecognitionResult r = sym != null ? new RecognitionResult(sym, "Arrow detector (offline)")  
-                : await HandwritingService.RecognizeAsync(b.Page, set, recLang, maths || syms ? Engine.Auto : Engine.Offline,  
-                    aspect, syms: syms, maxWait: TimeSpan.FromSeconds(recLang == "ar" ? 15 : 8));
+                : await HandwritingService.RecognizeAsync(b.Page, set, recLang, Engine.Auto,  
+                    aspect, symbols: syms, deadline: TimeSpan.FromSeconds(recLang == "ar" ? 15 : 8));
   
             // Line breaks become single spaces so the result fits on one text line.
             string text = string.Join(" ", (r.Text ?? "").Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim())).Trim();  

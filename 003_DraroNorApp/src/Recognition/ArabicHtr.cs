@@ -29,32 +29,33 @@ public static class ArabicHtr
         => (await ReadAsync(strokes, aspect, ct, singleLine)).Text;
 
     // Dots and small marks (no taller than 0.02, no wider than 0.03 after aspect, as the smart pen
-    // counts them) do not set lines; they join the line nearest to them.
+    // counts them) do not set lines.
     static bool IsMark(StrokeObj s, double aspect) => s.Bounds.H <= 0.02 && s.Bounds.W * aspect <= 0.03;
 
     static double Mid(StrokeObj s) => s.Bounds.Y + s.Bounds.H / 2;
 
     /// <summary>
-    /// Groups the strokes into lines the way the Windows reader's words are grouped: by centre, a
-    /// stroke joining the first line whose average centre lies within 0.7 line heights (the median
-    /// body height, at least 0.02). Each line keeps the writing order, which the model reads.
+    /// Groups the strokes into lines, top to bottom, as the Windows reader's words are grouped, but
+    /// by height range rather than centre: a stroke's centre moves with its letter (an alef against
+    /// a flat ba), so a stroke joins the first line whose range it shares by at least half the
+    /// smaller height. Each line keeps the writing order, which the model reads.
     /// </summary>
     static List<List<StrokeObj>> Lines(IReadOnlyList<StrokeObj> strokes, double aspect)
     {
         var bodies = strokes.Where(s => !IsMark(s, aspect)).ToList();
         if (bodies.Count == 0) return strokes.Count == 0 ? new() : new() { strokes.ToList() };
-        double lineH = Math.Max(0.02, bodies.Select(s => s.Bounds.H).OrderBy(h => h).ElementAt(bodies.Count / 2));
-        var lines = new List<List<StrokeObj>>();
+        var lines = new List<(Box Band, List<StrokeObj> Strokes)>();
         foreach (var s in bodies.OrderBy(Mid))
         {
-            var line = lines.FirstOrDefault(l => Math.Abs(l.Average(Mid) - Mid(s)) < lineH * 0.7);
-            if (line is null) lines.Add(line = new List<StrokeObj>());
-            line.Add(s);
+            Box b = s.Bounds;
+            int i = lines.FindIndex(l => Math.Min(l.Band.Bottom, b.Bottom) - Math.Max(l.Band.Y, b.Y) >= 0.5 * Math.Min(l.Band.H, b.H));
+            if (i < 0) lines.Add((b, new List<StrokeObj> { s }));
+            else { lines[i].Strokes.Add(s); lines[i] = (lines[i].Band.Union(b), lines[i].Strokes); }
         }
-        var centres = lines.Select(l => l.Average(Mid)).ToList();
+        // A mark joins the line whose range is nearest to its centre.
         foreach (var m in strokes.Where(s => IsMark(s, aspect)))
-            lines[Enumerable.Range(0, lines.Count).MinBy(i => Math.Abs(centres[i] - Mid(m)))].Add(m);
-        return lines.Select(l => strokes.Where(l.Contains).ToList()).ToList();
+            lines.MinBy(l => Math.Max(0, Math.Max(l.Band.Y - Mid(m), Mid(m) - l.Band.Bottom))).Strokes.Add(m);
+        return lines.Select(l => strokes.Where(l.Strokes.Contains).ToList()).ToList();
     }
 
     /// <summary>One line telling what the reader sees: strokes, lines, and the marks

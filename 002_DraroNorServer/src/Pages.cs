@@ -83,12 +83,12 @@ load();
 const id='__ID__';let V=null,R=null,voted=false,msg='',sel=new Set(),es=null,nm='';
 try{nm=localStorage.getItem('sb_name')||''}catch(e){}
 async function load(){const r=await fetch('/api/vote/'+id);if(!r.ok){V=null;document.getElementById('app').innerHTML='<div class="card err">'+t('expired')+'</div>';return}
-V=await r.json();voted=V.mine;if(voted||V.ended){await results();live()}render()}
+V=await r.json();voted=V.voted;if(voted||V.ended){await results();live()}render()}
 async function results(){const r=await fetch('/api/vote/'+id+'/result');if(r.ok)R=await r.json()}
 function live(){if(es)return;es=new EventSource('/api/vote/'+id+'/events');es.onmessage=e=>{R=JSON.parse(e.data);V.ended=R.ended;render()}}
 function render(){if(!V)return;const a=document.getElementById('app');
 let h='<h1>'+esc(V.question)+'</h1>';
-if(V.board)h+='<div class="pg"><img alt="" src="/v/'+id+'/board.png"></div>';
+if(V.boardSaved)h+='<div class="pg"><img alt="" src="/v/'+id+'/board.png"></div>';
 if(voted||V.ended){
  h+='<div class="sub">'+(V.ended?t('ended'):'')+(voted&&msg?' <span class="ok">'+msg+'</span>':'')+'</div><div class="card"><b>'+t('results')+'</b>';
  if(R){const tot=Math.max(1,R.voters);R.options.forEach((o,i)=>{const p=Math.round(100*R.counts[i]/tot);h+='<div class="bar"><i style="width:'+p+'%"></i><span><em style="font-style:normal">'+esc(o)+'</em><em style="font-style:normal">'+R.counts[i]+' · '+p+'%</em></span></div>'});h+='<div class="sub">'+t('total')+': '+R.voters+'</div>'}

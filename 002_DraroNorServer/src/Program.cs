@@ -73,14 +73,14 @@ public sealed class ServerConfig
         System.IO.File.Move(tmp, File_, true);
         // 클라이언트용 설정 파일(client.json). TLS가 켜져 있으면 CA 지문도 함께 넣는다.
         var ca = "";
-        // Any failure while getting the CA thumbprint leaves httpsPin empty, so saving the main
+        // Any failure while getting the CA thumbprint leaves caThumbprint empty, so saving the main
         // config still completes.
         try { if (Tls != "off") ca = Tls_.CaThumbprint(); } catch { }
         System.IO.File.WriteAllText(Path.Combine(DataDir, "client.json"), JsonSerializer.Serialize(new
         {
-            baseUrl  = $"http://localhost:{Port}",
+            url      = $"http://localhost:{Port}",
             apiKey   = ApiKey,
-            httpsPin = ca,
+            caThumbprint = ca,
         }, Opt));
     }
 

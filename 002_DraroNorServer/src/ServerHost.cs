@@ -94,7 +94,7 @@ public static class ServerHost
         {
             port = cfg.Port,
             baseUrl = cfg.BaseUrl(),
-            addresses = ServerConfig.LanAddresses(),
+            lan = ServerConfig.LanAddresses(),
             publicUrl = cfg.UsablePublicUrl() != null,
         }));
 
@@ -405,10 +405,10 @@ public static class ServerHost
             if (!ApiOk(ctx.Request)) return Results.StatusCode(401);
             using var j = await JsonDocument.ParseAsync(ctx.Request.Body);
             var title = (j.RootElement.TryGetProperty("title", out var t) ? t.GetString() ?? "" : "").Trim();
-            // Digits only; an empty code leaves the sheet open.
+            // Digits only; an empty code means the rotating code is in force.
             var code = new string((j.RootElement.TryGetProperty("code", out var c) ? c.GetString() ?? "" : "")
                 .Where(char.IsAsciiDigit).ToArray());
-            // After non-digits are removed, the code must be empty (an open sheet) or 4 to 8
+            // After non-digits are removed, the code must be empty (the rotating code) or 4 to 8
             // digits long. Example: "12-3" becomes "123" and is refused.
             if (code.Length is > 0 and < 4 || code.Length > 8) return Results.BadRequest("code");
             // The step is in seconds and clamped to 5..300. A missing or non-integer value gives
@@ -700,7 +700,7 @@ public static class ServerHost
         var open = a.Code.Length == 0;
         // A removed row wins over its times. An Out of zero means still checked in.
         var mode = me == null ? "none" : me.Value.removed ? "removed" : me.Value.row.Out == 0 ? "in" : "out";
-        return new { title, ended, open, mode, name = me?.row.Name ?? "", inTime = me?.row.In ?? 0L, outTime = me?.row.Out ?? 0L };
+        return new { title, ended, open, state = mode, name = me?.row.Name ?? "", @in = me?.row.In ?? 0L, @out = me?.row.Out ?? 0L };
     }
 
     static string Safe(string s)

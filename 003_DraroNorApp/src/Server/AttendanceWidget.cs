@@ -272,7 +272,7 @@ public sealed class AttendanceWidget : Border
         {
             var xs = names.Text.Split(['\n', ',', '،'], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
             if (xs.Length == 0) return;
-            try { await ServerClient.AttendanceDoAsync(id, "add", xs); names.Text = ""; await Refresh(); }
+            try { await ServerClient.AttendanceDoAsync(id, "add", new { names = xs }); names.Text = ""; await Refresh(); }
             catch (Exception ex) { Dlg.Info(win, ex.Message); }
         };
         row.Children.Add(add);
@@ -316,7 +316,7 @@ public sealed class AttendanceWidget : Border
                 remove.Click += async (_, _) =>
                 {
                     if (!Confirm(win, p.Name + (p.Manual ? "" : "\n" + T("phoneaddr") + " " + Addresses.Of(p.Ip)) + "\n\n" + T("attremovehint"), "Digital Panel")) return;
-                    try { await ServerClient.AttendanceDoAsync(id, "remove", [p.Key]); await Refresh(); }
+                    try { await ServerClient.AttendanceDoAsync(id, "remove", new { key = p.Key }); await Refresh(); }
                     catch (Exception ex) { Dlg.Info(win, ex.Message); }
                 };
                 DockPanel.SetDock(remove, Dock.Right);
@@ -324,7 +324,7 @@ public sealed class AttendanceWidget : Border
                 if (p.Out == 0)
                 {
                     var outBtn = Btn(T("attout"), () => { }, 100);
-                    outBtn.Click += async (_, _) => { try { await ServerClient.AttendanceDoAsync(id, "out", [p.Key]); await Refresh(); } catch (Exception ex) { Dlg.Info(win, ex.Message); } };
+                    outBtn.Click += async (_, _) => { try { await ServerClient.AttendanceDoAsync(id, "out", new { key = p.Key }); await Refresh(); } catch (Exception ex) { Dlg.Info(win, ex.Message); } };
                     DockPanel.SetDock(outBtn, Dock.Right);
                     row.Children.Add(outBtn);
                 }

@@ -305,10 +305,10 @@ public static class ServerClient
             if (!r.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             var e = doc.RootElement;
-            return new AttLive(e.GetProperty("code").GetString()!, e.GetProperty("left").GetInt32(), e.GetProperty("rotating").GetBoolean(),
+            return new AttLive(e.GetProperty("code").GetString()!, e.GetProperty("secondsLeft").GetInt32(), e.GetProperty("open").GetBoolean(),
                 e.GetProperty("ended").GetBoolean(), e.GetProperty("title").GetString()!,
                 e.GetProperty("people").EnumerateArray().Select(p => new Attendee(p.GetProperty("key").GetString()!, p.GetProperty("name").GetString()!, p.GetProperty("ip").GetString()!,
-                    p.GetProperty("in").GetInt64(), p.GetProperty("out").GetInt64(), p.GetProperty("manual").GetBoolean())).ToList());
+                    p.GetProperty("inTime").GetInt64(), p.GetProperty("outTime").GetInt64(), p.GetProperty("manual").GetBoolean())).ToList());
         }
         catch { return null; }
     }

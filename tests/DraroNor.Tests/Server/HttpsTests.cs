@@ -1,0 +1,36 @@
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+
+namespace DraroNor.Tests.Server;
+
+public class HttpsTests
+{
+    [Fact]
+    public async Task TheDownloadedLocalCaTrustsTheHttpsPort()
+    {
+        using var s = new TestServer(tls: "localca");
+        using var plain = s.Client();
+        var ca = X509CertificateLoader.LoadCertificate(await plain.GetByteArrayAsync("/ca.crt"));
+        Assert.True(ca.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
+        Assert.StartsWith("-----BEGIN CERTIFICATE-----", await plain.GetStringAsync("/ca.pem"));
+
+        var url = $"https://127.0.0.1:{s.Cfg.HttpsPort}/api/ping";
+        using (var untrusting = new HttpClient())
+            await Assert.ThrowsAsync<HttpRequestException>(() => untrusting.GetStringAsync(url));
+
+        var handler = new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (_, cert, _, errors) =>
+            {
+                if ((errors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None || cert == null) return false;
+                using var chain = new X509Chain();
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(ca);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return chain.Build(cert);
+            },
+        };
+        using var trusting = new HttpClient(handler);
+        Assert.Contains("DraroNor", await trusting.GetStringAsync(url));
+    }
+}

@@ -41,6 +41,8 @@ namespace QuestPDF.Infrastructure
         public TextStyle Style { get; } = style;
         public XGraphics Measure { get; } = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
         public XGraphics G { get; set; } = null!;
+        /// <summary>True while nothing is placed yet on the sheet being filled.</summary>
+        public bool Fresh { get; set; }
         readonly Dictionary<string, XFont> _fonts = [];
 
         public XFont Font(TextStyle s)
@@ -206,11 +208,19 @@ namespace QuestPDF.Infrastructure
         }
     }
 
-    internal sealed class Picture(byte[] bytes) : Element
+    /// <summary>Full width; a picture taller than a whole sheet is scaled down to fit the sheet.</summary>
+    internal sealed class Picture(XImage img, double max = double.MaxValue) : Element
     {
-        readonly XImage _img = XImage.FromStream(new MemoryStream(bytes));
-        public override double Measure(Ctx c, double w) => w * _img.PixelHeight / Math.Max(1, _img.PixelWidth);
-        public override void Draw(Ctx c, double x, double y, double w, double h) => c.G.DrawImage(_img, x, y, w, Measure(c, w));
+        readonly XImage _img = img;
+        public override double Measure(Ctx c, double w) => Math.Min(max, w * _img.PixelHeight / Math.Max(1, _img.PixelWidth));
+        public override (Element? head, Element? tail) Split(Ctx c, double w, double room) =>
+            Measure(c, w) <= room + 0.01 ? (this, null) : c.Fresh ? (new Picture(_img, room), null) : (null, this);
+        public override void Draw(Ctx c, double x, double y, double w, double h)
+        {
+            var ph = Measure(c, w);
+            var pw = ph * _img.PixelWidth / Math.Max(1, _img.PixelHeight);
+            c.G.DrawImage(_img, x + (w - pw) / 2, y, pw, ph);
+        }
     }
 
     internal sealed class Stack(List<Container> items, double spacing) : Element
@@ -235,7 +245,7 @@ namespace QuestPDF.Infrastructure
             {
                 var gap = n > 0 ? Spacing : 0;
                 var ih = Items[n].Measure(c, w);
-                if (used + gap + ih <= room + 0.01) { used += gap + ih; continue; }
+                if (used + gap + ih <= room + 0.01) { used += gap + ih; c.Fresh = false; continue; }
                 // This item does not fit whole: the part of it that fits stays, the rest moves on.
                 var (head, tail) = Items[n].Split(c, w, room - used - gap);
                 var first = Items.Take(n).ToList();
@@ -312,7 +322,7 @@ namespace QuestPDF.Infrastructure
             var ws = Widths(w);
             var rows = Rows().ToList();
             double used = 0; int fit = 0;
-            while (fit < rows.Count && used + RowHeight(c, ws, rows[fit]) <= room + 0.01) used += RowHeight(c, ws, rows[fit++]);
+            while (fit < rows.Count && used + RowHeight(c, ws, rows[fit]) <= room + 0.01) { used += RowHeight(c, ws, rows[fit++]); c.Fresh = false; }
             if (fit == rows.Count) return (this, null);
             if (fit == 0) return (null, this);
             return (new Grid { Columns = Columns, Cells = rows.Take(fit).SelectMany(r => r).ToList() },
@@ -389,6 +399,7 @@ namespace QuestPDF.Fluent
                 Element? rest = p.ContentSlot;
                 do
                 {
+                    c.Fresh = true;
                     var (head, tail) = rest.Split(c, w, room);
                     // Something taller than an empty page is drawn whole and cut at the page edge.
                     if (head == null) (head, tail) = (rest, null);
@@ -501,7 +512,7 @@ namespace QuestPDF.Fluent
         }
 
         public static TextBlockDescriptor Text(this IContainer c, string text) => new(Slot(c).Set(new TextBlock(text)));
-        public static ImageDescriptor Image(this IContainer c, byte[] bytes) { Slot(c).Set(new Picture(bytes)); return new(); }
+        public static ImageDescriptor Image(this IContainer c, byte[] bytes) { Slot(c).Set(new Picture(XImage.FromStream(new MemoryStream(bytes)))); return new(); }
 
         public static IContainer Padding(this IContainer c, float v) => Slot(c).Set(new Padding(v, v, v, v));
         public static IContainer PaddingVertical(this IContainer c, float v) => Slot(c).Set(new Padding(0, v, 0, v));

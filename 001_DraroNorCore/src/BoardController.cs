@@ -142,8 +142,8 @@ public sealed class BoardController
     }
 
     /// <summary>
-    /// Drops every unfinished pointer, edge carry-over, drag and lasso. A new or loaded note must
-    /// not receive strokes begun on the old one.
+    /// Drops every unfinished pointer, edge carry-over, drag, lasso and deleted page. A new or loaded
+    /// note must not receive strokes begun on the old one, nor its pages.
     /// </summary>
     private void CancelGestures()
     {
@@ -152,6 +152,7 @@ public sealed class BoardController
         _mode = DragMode.None;
         _lasso = null;
         Selection.Clear();
+        _deleted.Clear();
     }
 
     public void NewNote()
@@ -1679,7 +1680,8 @@ public sealed class BoardController
         var removed = list[index];
         // Recorded before removal so the reader stays on the same page if it survives.
         var current = list[Cur[board]];
-        _deleted.Push((board, index, removed));      // kept whole, for undo
+        // An index of -1 marks the only page, whose place a blank takes.
+        _deleted.Push((board, list.Count == 1 ? -1 : index, removed));      // kept whole, for undo
         if (list.Count == 1) list[0] = new Page();   // a board cannot hold zero pages
         else list.RemoveAt(index);
         int reindexed = list.IndexOf(current);
@@ -1702,7 +1704,7 @@ public sealed class BoardController
         var list = Note.PagesOf(board);
         // When the only page was deleted, the blank put in its place is replaced rather than kept
         // beside it.
-        if (list.Count == 1 && list[0].IsEmpty && index == 0) list[0] = page;   // replaces the blank left by deleting the only page
+        if (list.Count == 1 && list[0].IsEmpty && index < 0) list[0] = page;   // replaces the blank left by deleting the only page
         else list.Insert(Math.Clamp(index, 0, list.Count), page);
         Cur[board] = Math.Clamp(index, 0, list.Count - 1);
         ActiveBoard = board;

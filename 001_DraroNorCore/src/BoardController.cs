@@ -510,7 +510,8 @@ public sealed class BoardController
             return;
         }
 
-        // Pen ink goes into the lesson journal while a lesson is recorded.
+        // Pen ink and laser moves go into the lesson journal, with their tool, while a lesson is
+        // recorded.
         if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Eraser && Tool != ToolKind.Select)
             Recorder.Ink(ne, Slot.Color, Tool == ToolKind.Highlighter ? Math.Max(Slot.Width * 4, 18) : Slot.Width, Tool);
 

@@ -74,7 +74,7 @@ public sealed class JournalPlayer
     public JournalPlayer(Journal j)
     {
         _j = j;
-        var s = new AppSettings { DualMode = j.Dual, AlwaysRecord = true, AspectW = j.Aspect, AspectH = 1 };
+        var s = new AppSettings { DualMode = j.Dual, JoinedBoards = false, AlwaysRecord = true, AspectW = j.Aspect, AspectH = 1 };
         // A background name that does not parse falls back to Greenboard rather than failing the
         // replay.
         s.Background = Enum.TryParse<BackgroundKind>(j.Background, out var b) ? b : BackgroundKind.Greenboard;
@@ -129,10 +129,11 @@ public sealed class JournalPlayer
         var kind = (InkKind)e.I;
         if (kind == InkKind.Down)
         {
-            // A recorded eraser stroke must replay as the eraser, else it would paint in whatever
-            // colour/tool was active when drawn.
+            // A recorded eraser or laser stroke must replay as that tool, else it would paint in
+            // whatever colour/tool was active when drawn.
             var tk = (ToolKind)e.Tool;
             if (tk == ToolKind.Eraser) Ctl.Execute(BoardAction.Eraser);
+            else if (tk == ToolKind.Laser) Ctl.Execute(BoardAction.Laser);
             else { Ctl.SelectSlot(0); Ctl.Slot.Color = e.C ?? "#FFFFFFFF"; Ctl.Slot.Width = tk == ToolKind.Highlighter ? Math.Max(1, e.W / 4) : e.W; Ctl.Slot.Tool = tk == ToolKind.Highlighter ? ToolKind.Highlighter : ToolKind.Pen; }
         }
         Ctl.Handle(new InkEvent(kind, e.B, e.X, e.Y, 0, e.A, 0, 0, 0));

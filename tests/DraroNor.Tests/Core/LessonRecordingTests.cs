@@ -1,0 +1,84 @@
+using DraroNor.Core;
+using DraroNor.Core.Input;
+using DraroNor.Core.Model;
+using static DraroNor.Tests.Core.DrawingTests;
+
+namespace DraroNor.Tests.Core;
+
+public class LessonRecordingTests
+{
+    static JournalPlayer Replay(Journal j)
+    {
+        var p = new JournalPlayer(j);
+        p.PlayAsync(() => 1000, () => { }, CancellationToken.None).GetAwaiter().GetResult();
+        return p;
+    }
+
+    [Fact]
+    public void RecordedLessonReplaysPagesPenAndHighlighter()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.StartLessonRecording();
+        Draw(c, 0, Line(0.1, 0.1, 0.5, 0.1));
+        c.Execute(BoardAction.NewPage);
+        c.Execute(BoardAction.Highlighter);
+        Draw(c, 0, Line(0.1, 0.5, 0.5, 0.5));
+        c.StopLessonRecording();
+        Assert.False(c.IsRecordingLesson);
+
+        var p = Replay(c.Note.Journal!);
+        var pages = p.Ctl.Note.Board1;
+        Assert.Equal(2, pages.Count);
+        Assert.Equal(c.Note.Board1[0].Strokes.Single().Points, pages[0].Strokes.Single().Points);
+        var hl = pages[1].Strokes.Single();
+        Assert.Equal((ToolKind.Highlighter, 18.0), (hl.Tool, hl.Width));
+        Assert.Equal(c.Note.Journal!.DurationMs, p.PositionMs);
+    }
+
+    [Fact]
+    public void LaserMovesReplayAsTheLaserAndLeaveNothingOnThePage()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.StartLessonRecording();
+        c.Execute(BoardAction.Laser);
+        Draw(c, 0, Line(0.1, 0.1, 0.5, 0.1));
+        c.StopLessonRecording();
+        Assert.Empty(c.ActivePage.Objects);
+
+        var p = new JournalPlayer(c.Note.Journal!);
+        int dots = 0;
+        p.Ctl.Laser += (_, _) => dots++;
+        p.PlayAsync(() => 1000, () => { }, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Empty(p.Ctl.ActivePage.Objects);
+        Assert.True(dots > 0);
+    }
+
+    [Fact]
+    public void TwoSeparateBoardsReplayOnTheirOwnBoards()
+    {
+        using var d = new TempData();
+        var c = Board(s => { s.DualMode = true; s.JoinedBoards = false; });
+        c.StartLessonRecording();
+        foreach (var (k, x) in new[] { (InkKind.Down, 0.1), (InkKind.Move, 0.3), (InkKind.Up, 0.5) })
+            c.Handle(new InkEvent(k, 2, x, 0.4));
+        c.StopLessonRecording();
+        Assert.Single(c.Note.Board2[0].Strokes);
+
+        var p = Replay(c.Note.Journal!);
+        Assert.Empty(p.Ctl.Note.Board1[0].Objects);
+        Assert.Single(p.Ctl.Note.Board2[0].Strokes);
+    }
+
+    [Fact]
+    public void AnEmptyRecordingAttachesNoJournalAndANewOneReplacesTheOld()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.Note.Journal = new Journal { Events = { new JEvent(0, "a", 0, 0, 0, 0, null, 0, 0, (int)BoardAction.NewPage) } };
+        c.StartLessonRecording();
+        c.StopLessonRecording();
+        Assert.Null(c.Note.Journal);
+    }
+}

@@ -203,14 +203,11 @@ public sealed class AppSettings
                 }
                 // Before version 4, dual boards are forced joined. ModeVersion moves to 4 only
                 // from 3; older files go through the step below, which sets them to 3.
-                if (s.ModeVersion < 4 && s.DualMode && !s.JoinedBoards)
+                if (s.ModeVersion < 4 && s.DualMode && !s.JoinedBoards) s.JoinedBoards = true;
+                if (s.ModeVersion == 3)
                 {
-                    s.JoinedBoards = true;
-                    if (s.ModeVersion >= 3)
-                    {
-                        s.ModeVersion = 4;
-                        Persist(s);
-                    }
+                    s.ModeVersion = 4;
+                    Persist(s);
                 }
                 if (s.EraserVersion < 1)
                 {

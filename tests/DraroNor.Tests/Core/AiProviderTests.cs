@@ -9,47 +9,44 @@ namespace DraroNor.Tests.Core;
 
 public class AiProviderTests
 {
-    /// <summary>A one-route HTTP service on 127.0.0.1 that answers every request with a fixed reply.</summary>
+    /// <summary>An HTTP service on 127.0.0.1 that gives every request the same answer.</summary>
     sealed class Service : IDisposable
     {
         readonly HttpListener _l = new();
-        public readonly List<(string Method, string Path, WebHeaderCollection Headers, string Body)> Seen = new();
+        public readonly List<(string Method, string Path, WebHeaderCollection Headers, JsonNode? Body)> Seen = new();
         public string Url { get; }
 
         public Service(int status, string reply)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
             probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
             _l.Prefixes.Add(Url + "/");
             _l.Start();
             _ = Task.Run(async () =>
             {
-                while (_l.IsListening)
+                while (true)
                 {
-                    HttpListenerContext ctx;
-                    try { ctx = await _l.GetContextAsync(); } catch { return; }
-                    using (var r = new StreamReader(ctx.Request.InputStream))
-                        lock (Seen) Seen.Add((ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath, (WebHeaderCollection)ctx.Request.Headers, r.ReadToEnd()));
-                    var b = Encoding.UTF8.GetBytes(reply);
-                    ctx.Response.StatusCode = status;
-                    ctx.Response.ContentType = "application/json";
-                    ctx.Response.OutputStream.Write(b);
-                    ctx.Response.Close();
+                    HttpListenerContext x;
+                    try { x = await _l.GetContextAsync(); } catch { return; }
+                    var body = new StreamReader(x.Request.InputStream).ReadToEnd();
+                    Seen.Add((x.Request.HttpMethod, x.Request.Url!.AbsolutePath, (WebHeaderCollection)x.Request.Headers, body.Length > 0 ? JsonNode.Parse(body) : null));
+                    x.Response.StatusCode = status;
+                    x.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
+                    x.Response.Close();
                 }
             });
         }
 
-        public void Dispose() => _l.Close();
-    }
+        public IAiProvider Provider(string protocol, string path, string key = "sk-local-key")
+        {
+            var s = new AppSettings { AiProvider = protocol, AiEndpoint = Url + path, AiModel = "m1" };
+            s.AiKey = key;
+            return AiFactory.Create(s)!;
+        }
 
-    static AppSettings Settings(string provider, string endpoint, string key)
-    {
-        var s = new AppSettings { AiProvider = provider, AiEndpoint = endpoint, AiModel = "m1" };
-        s.AiKey = key;
-        return s;
+        public void Dispose() => _l.Close();
     }
 
     [Fact]
@@ -57,14 +54,13 @@ public class AiProviderTests
     {
         using var d = new TempData();
         using var svc = new Service(200, """{ "choices": [ { "message": { "content": "x = 2" } } ] }""");
-        var ai = AiFactory.Create(Settings("openai", svc.Url + "/v1/chat/completions", "sk-local-key"))!;
-        Assert.Equal("x = 2", await ai.AskAsync("sys", "solve", new byte[] { 1, 2 }));
+        Assert.Equal("x = 2", await svc.Provider("openai", "/v1/chat/completions").AskAsync("sys", "solve", new byte[] { 1, 2 }));
 
-        var (method, path, headers, body) = Assert.Single(svc.Seen);
+        var (method, path, headers, j) = Assert.Single(svc.Seen);
         Assert.Equal(("POST", "/v1/chat/completions", "Bearer sk-local-key"), (method, path, headers["Authorization"]));
-        var j = JsonNode.Parse(body)!;
-        Assert.Equal(("m1", "sys", "solve"), ((string)j["model"]!, (string)j["messages"]![0]!["content"]!, (string)j["messages"]![1]!["content"]![0]!["text"]!));
-        Assert.Equal("data:image/png;base64,AQI=", (string)j["messages"]![1]!["content"]![1]!["image_url"]!["url"]!);
+        var user = j!["messages"]![1]!["content"]!;
+        Assert.Equal(("m1", "sys", "solve", "data:image/png;base64,AQI="),
+            ((string)j["model"]!, (string)j["messages"]![0]!["content"]!, (string)user[0]!["text"]!, (string)user[1]!["image_url"]!["url"]!));
     }
 
     [Fact]
@@ -72,14 +68,12 @@ public class AiProviderTests
     {
         using var d = new TempData();
         using var svc = new Service(200, """{ "content": [ { "type": "text", "text": " Hello " }, { "type": "tool_use" }, { "type": "text", "text": "there " } ] }""");
-        var ai = AiFactory.Create(Settings("anthropic", svc.Url + "/v1/messages", "k-anthropic"))!;
-        Assert.Equal("Hello there", await ai.AskAsync("sys", "hi", new byte[] { 1 }));
+        Assert.Equal("Hello there", await svc.Provider("anthropic", "/v1/messages", "k-anthropic").AskAsync("sys", "hi", new byte[] { 1 }));
 
-        var (_, _, headers, body) = Assert.Single(svc.Seen);
+        var (_, _, headers, j) = Assert.Single(svc.Seen);
         Assert.Equal(("k-anthropic", "2023-06-01"), (headers["x-api-key"], headers["anthropic-version"]));
-        var j = JsonNode.Parse(body)!;
-        Assert.Equal(("sys", 2048, "image", "text"), ((string)j["system"]!, (int)j["max_tokens"]!,
-            (string)j["messages"]![0]!["content"]![0]!["type"]!, (string)j["messages"]![0]!["content"]![1]!["type"]!));
+        var parts = j!["messages"]![0]!["content"]!.AsArray().Select(p => (string)p!["type"]!);
+        Assert.Equal(("sys", 2048, "image,text"), ((string)j["system"]!, (int)j["max_tokens"]!, string.Join(",", parts)));
     }
 
     [Fact]
@@ -89,8 +83,7 @@ public class AiProviderTests
         using var svc = new Service(401, "{\"error\":\"bad key sk-local-key\"}\n");
         foreach (var p in new[] { "openai", "anthropic" })
         {
-            var ai = AiFactory.Create(Settings(p, svc.Url + "/v1/chat/completions", "sk-local-key"))!;
-            var e = await Assert.ThrowsAsync<AiException>(() => ai.AskAsync("s", "p", null));
+            var e = await Assert.ThrowsAsync<AiException>(() => svc.Provider(p, "/v1/chat/completions").AskAsync("s", "p", null));
             Assert.Equal("AI service error 401: {\"error\":\"bad key ***\"} ", e.Message);
         }
         var m = await Assert.ThrowsAsync<AiException>(() => AiModels.ListAsync("openai", svc.Url + "/v1/chat/completions", "sk-local-key"));

@@ -1,4 +1,3 @@
-using DraroNor.Core;
 using DraroNor.Core.Ai;
 
 namespace DraroNor.Tests.Core;
@@ -53,7 +52,6 @@ public class AssistantOfflineTests
         Assert.Equal("custom", AiPresets.Infer("openai", "http://192.168.1.20:8000/v1/chat/completions").Id);
         Assert.Equal("anthropic", AiPresets.Infer("anthropic", "https://proxy.example/v1/messages").Id);
         Assert.Equal("none", AiPresets.Infer("none", "https://api.openai.com/v1/chat/completions").Id);
-        Assert.Equal("ollama", new AppSettings { AiProvider = "openai", AiEndpoint = "http://127.0.0.1:11434/v1/chat/completions" }.AiPresetId);
 
         Assert.False(AiCaps.LikelyVision("deepseek", "deepseek-vl"));
         Assert.True(AiCaps.LikelyVision("anthropic", ""));

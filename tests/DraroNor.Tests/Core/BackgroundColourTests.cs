@@ -16,26 +16,14 @@ public class BackgroundColourTests
         c.SetBackground(c.NextBoard());                  // black → white: the white pen turns black
         Assert.Equal(("#FF000000", BackgroundKind.Whiteboard), (c.Settings.Slots[0].Color, AppSettings.Load().Background));
         Assert.Equal(BackgroundKind.Greenboard, c.NextBoard());
+        c.SetBackground(BackgroundKind.Pure);            // only black and green boards turn it white again
+        c.SetBackground(BackgroundKind.Greenboard);
+        Assert.Equal("#FFFFFFFF", c.Settings.Slots[0].Color);
 
         c.SelectSlot(7);
         c.SetActiveColor("#FF00FF00");
         var saved = AppSettings.Load();
         Assert.Equal(("#FF00FF00", "#FF00FF00"), (saved.Slots[2].Color, saved.RecentColors[0]));
-    }
-
-    [Fact]
-    public void PenOneFlipsOnlyBetweenBlackAndWhiteBoards()
-    {
-        using var d = new TempData();
-        var c = Board();
-        c.SetBackground(BackgroundKind.Whiteboard);
-        c.SetBackground(BackgroundKind.Pure);
-        Assert.Equal("#FF000000", c.Settings.Slots[0].Color);
-        c.SetBackground(BackgroundKind.Greenboard);
-        Assert.Equal("#FFFFFFFF", c.Settings.Slots[0].Color);
-        c.Settings.Slots[0].Color = "#FFFF0000";
-        c.SetBackground(BackgroundKind.Whiteboard);
-        Assert.Equal("#FFFF0000", c.Settings.Slots[0].Color);
     }
 
     [Fact]

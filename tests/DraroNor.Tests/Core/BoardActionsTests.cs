@@ -44,12 +44,9 @@ public class BoardActionsTests
     {
         using var d = new TempData();
         var c = Board();
-        c.Slot.Width = 40;
-        c.Execute(BoardAction.WidthUp);
-        Assert.Equal(40, c.Slot.Width);
-        c.Slot.Width = 1;
-        c.Execute(BoardAction.WidthDown);
-        Assert.Equal(1, c.Slot.Width);
+        c.Slot.Width = 40; c.Execute(BoardAction.WidthUp);
+        c.Settings.Slots[1].Width = 1; c.SelectSlot(1); c.Execute(BoardAction.WidthDown);
+        Assert.Equal((40.0, 1.0), (c.Settings.Slots[0].Width, c.Slot.Width));
     }
 
     [Fact]

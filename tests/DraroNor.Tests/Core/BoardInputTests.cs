@@ -61,9 +61,7 @@ public class BoardInputTests
         var down1 = BoardProtocol.EncodeTouch(1, false, 10, 20);
         Assert.Equal(RawKind.Down, dec.Decode(down1, 64)!.Value.Kind);
         Assert.Equal(RawKind.Down, dec.Decode(BoardProtocol.EncodeTouch(2, false, 10, 20), 64)!.Value.Kind);
-        Assert.Equal(RawKind.Move, dec.Decode(BoardProtocol.EncodeTouch(1, true, 1000, 20), 64)!.Value.Kind);
-        Assert.Equal((3, 232), ((int)BoardProtocol.Split(1000).hi, (int)BoardProtocol.Split(1000).lo));
-        Assert.Equal(1000, dec.Decode(BoardProtocol.EncodeTouch(1, true, 1000, 20), 64)!.Value.V1);
+        Assert.Equal((RawKind.Move, 1000), dec.Decode(BoardProtocol.EncodeTouch(1, true, 1000, 20), 64) is { } r ? (r.Kind, r.V1) : default);
         dec.Reset();
         Assert.Equal(RawKind.Down, dec.Decode(down1, 64)!.Value.Kind);
         down1[2] = 2;

@@ -23,18 +23,20 @@ public class DrawingTests
     internal static (double, double)[] Line(double x0, double y0, double x1, double y1, int n = 10) =>
         Enumerable.Range(0, n + 1).Select(i => (x0 + (x1 - x0) * i / n, y0 + (y1 - y0) * i / n)).ToArray();
 
+    static (double, double) Span(StrokeObj s) => (Math.Round(s.Points.Min(p => p.X), 2), Math.Round(s.Points.Max(p => p.X), 2));
+
     [Fact]
     public void PenHighlighterEraserAndShapeToolThroughHandle()
     {
         using var d = new TempData();
         var c = Board();
-        var committed = new List<StrokeObj>();
-        c.StrokeCommitted += (_, s) => committed.Add(s);
+        StrokeObj? committed = null;
+        c.StrokeCommitted += (_, s) => committed = s;
 
         Draw(c, 0, Line(0.1, 0.2, 0.9, 0.2));
         var pen = Assert.IsType<StrokeObj>(Assert.Single(c.ActivePage.Objects));
         Assert.Equal((ToolKind.Pen, "#FFFFFFFF", 4.0), (pen.Tool, pen.Color, pen.Width));
-        Assert.Same(pen, Assert.Single(committed));
+        Assert.Same(pen, committed);
 
         c.Execute(BoardAction.Highlighter);
         Draw(c, 0, Line(0.1, 0.6, 0.9, 0.6));
@@ -45,14 +47,14 @@ public class DrawingTests
         c.Execute(BoardAction.Eraser);
         Draw(c, 0, Line(0.5, 0.1, 0.5, 0.3));
         Assert.Equal(3, c.ActivePage.Objects.Count);
-        Assert.All(c.ActivePage.Strokes.Where(s => s.Tool == ToolKind.Pen), s => Assert.DoesNotContain(s.Points, p => Math.Abs(p.X - 0.5) < 0.02));
+        Assert.DoesNotContain(c.ActivePage.Strokes.SelectMany(s => s.Points), p => Math.Abs(p.X - 0.5) < 0.02 && p.Y < 0.3);
         c.Execute(BoardAction.Undo);
         Assert.Equal(2, c.ActivePage.Objects.Count);
 
         // A hand (contact size on Down) erases whatever the pen tool is.
         c.Execute(BoardAction.Slot1);
-        c.Handle(new InkEvent(InkKind.Down, 1, 0.3, 0.6, Pointer: 0, Contact: 0.05));
-        c.Handle(new InkEvent(InkKind.Up, 1, 0.3, 0.6, Pointer: 0));
+        c.Handle(new InkEvent(InkKind.Down, 1, 0.3, 0.6, Contact: 0.05));
+        c.Handle(new InkEvent(InkKind.Up, 1, 0.3, 0.6));
         Assert.Equal(3, c.ActivePage.Objects.Count);
 
         c.ShapeTool = "rect";
@@ -71,9 +73,7 @@ public class DrawingTests
         c.SideInk += sides.Add;
         Draw(c, 11, Line(0.2, 0.5, 0.8, 0.5));
         Draw(c, 12, Line(0.2, 0.3, 0.8, 0.3));
-        var s = c.ActivePage.Strokes.ToList();
-        Assert.Equal((0.1, 0.4), (s[0].Points.Min(p => p.X), s[0].Points.Max(p => p.X)), new Near());
-        Assert.Equal((0.6, 0.9), (s[1].Points.Min(p => p.X), s[1].Points.Max(p => p.X)), new Near());
+        Assert.Equal(new[] { (0.1, 0.4), (0.6, 0.9) }, c.ActivePage.Strokes.Select(Span));
         Assert.Equal(new[] { true, false }, sides);
     }
 
@@ -84,8 +84,7 @@ public class DrawingTests
         var c = Board(s => { s.DualMode = true; s.JoinedBoards = true; s.BoardsSwapped = false; });
         Draw(c, 11, Line(0.6, 0.5, 0.99, 0.5));
         Draw(c, 12, Line(0.01, 0.51, 0.4, 0.51));
-        var s = Assert.Single(c.ActivePage.Strokes);
-        Assert.Equal((0.3, 0.7), (s.Points.Min(p => p.X), s.Points.Max(p => p.X)), new Near());
+        Assert.Equal((0.3, 0.7), Span(Assert.Single(c.ActivePage.Strokes)));
         c.Execute(BoardAction.Undo);
         Assert.Empty(c.ActivePage.Objects);
     }
@@ -126,11 +125,5 @@ public class DrawingTests
         foreach (var (x, y) in pts) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
         c.Handle(new InkEvent(InkKind.Up, 1, 0.8, 0.8));
         Assert.True(Assert.Single(c.ActivePage.Strokes).Points.Max(p => p.X) < 0.2);
-    }
-
-    internal sealed class Near : IEqualityComparer<(double, double)>
-    {
-        public bool Equals((double, double) a, (double, double) b) => Math.Abs(a.Item1 - b.Item1) < 0.011 && Math.Abs(a.Item2 - b.Item2) < 0.011;
-        public int GetHashCode((double, double) o) => 0;
     }
 }

@@ -7,15 +7,16 @@ namespace DraroNor.Tests.Core;
 
 public class LessonRecordingTests
 {
-    static JournalPlayer Replay(Journal j)
+    static async Task<JournalPlayer> Replay(Journal j, Action<JournalPlayer>? before = null)
     {
         var p = new JournalPlayer(j);
-        p.PlayAsync(() => 1000, () => { }, CancellationToken.None).GetAwaiter().GetResult();
+        before?.Invoke(p);
+        await p.PlayAsync(() => 1000, () => { }, CancellationToken.None);
         return p;
     }
 
     [Fact]
-    public void RecordedLessonReplaysPagesPenAndHighlighter()
+    public async Task RecordedLessonReplaysPagesPenAndHighlighter()
     {
         using var d = new TempData();
         var c = Board();
@@ -27,7 +28,7 @@ public class LessonRecordingTests
         c.StopLessonRecording();
         Assert.False(c.IsRecordingLesson);
 
-        var p = Replay(c.Note.Journal!);
+        var p = await Replay(c.Note.Journal!);
         var pages = p.Ctl.Note.Board1;
         Assert.Equal(2, pages.Count);
         Assert.Equal(c.Note.Board1[0].Strokes.Single().Points, pages[0].Strokes.Single().Points);
@@ -37,7 +38,7 @@ public class LessonRecordingTests
     }
 
     [Fact]
-    public void LaserMovesReplayAsTheLaserAndLeaveNothingOnThePage()
+    public async Task LaserMovesReplayAsTheLaserAndLeaveNothingOnThePage()
     {
         using var d = new TempData();
         var c = Board();
@@ -47,16 +48,14 @@ public class LessonRecordingTests
         c.StopLessonRecording();
         Assert.Empty(c.ActivePage.Objects);
 
-        var p = new JournalPlayer(c.Note.Journal!);
         int dots = 0;
-        p.Ctl.Laser += (_, _) => dots++;
-        p.PlayAsync(() => 1000, () => { }, CancellationToken.None).GetAwaiter().GetResult();
+        var p = await Replay(c.Note.Journal!, p => p.Ctl.Laser += (_, _) => dots++);
         Assert.Empty(p.Ctl.ActivePage.Objects);
         Assert.True(dots > 0);
     }
 
     [Fact]
-    public void TwoSeparateBoardsReplayOnTheirOwnBoards()
+    public async Task TwoSeparateBoardsReplayOnTheirOwnBoards()
     {
         using var d = new TempData();
         var c = Board(s => { s.DualMode = true; s.JoinedBoards = false; });
@@ -66,7 +65,7 @@ public class LessonRecordingTests
         c.StopLessonRecording();
         Assert.Single(c.Note.Board2[0].Strokes);
 
-        var p = Replay(c.Note.Journal!);
+        var p = await Replay(c.Note.Journal!);
         Assert.Empty(p.Ctl.Note.Board1[0].Objects);
         Assert.Single(p.Ctl.Note.Board2[0].Strokes);
     }

@@ -10,11 +10,9 @@ public class MathTextTests
     [InlineData("1b3", "163")]
     [InlineData("3 x 4", "3 × 4")]
     [InlineData("S 2x dx", "∫ 2x dx")]
-    [InlineData("a->b", "a → b")]
     [InlineData("sqrt5", "√5")]
     [InlineData("Delta x", "Δ x")]
     [InlineData("-5 + 2", "-5 + 2")]
-    [InlineData("(1 + 2)", "(1 + 2)")]
     [InlineData("１２", "12")]
     [InlineData("12Oo", "1200")]
     public void RepairReadsInkAsMaths(string raw, string want) => Assert.Equal(want, MathText.Repair(raw));

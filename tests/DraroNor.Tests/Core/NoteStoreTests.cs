@@ -10,9 +10,6 @@ public class NoteStoreTests
 {
     static Note Open(string p) => NoteStore.IsLegacy(p) ? NoteStore.ImportLegacy(p) : NoteStore.Load(p);   // as the app's Open
 
-    static IEnumerable<string> Ink(Note n) => n.Board1[0].Strokes.Select(s =>
-        $"{s.Id} {s.Shape} {s.Tool} {s.Width} {s.Color} " + string.Join(";", s.Points.Select(p => $"{p.X:0.####},{p.Y:0.####}")));
-
     static string Zip(string dir, string name, params (string entry, string text)[] entries)
     {
         var p = Path.Combine(dir, name);
@@ -44,8 +41,9 @@ public class NoteStoreTests
 
         var m = Open(path);
         Assert.Equal((n.Id, "Lesson", "7B", BackgroundKind.Whiteboard, "grid"), (m.Id, m.Name, m.ClassName, m.Background, m.Board2[0].Template));
-        Assert.Equal(n.Board1[0].Objects.Where(o => o is not StrokeObj), m.Board1[0].Objects.Where(o => o is not StrokeObj));
-        Assert.Equal(Ink(n), Ink(m));
+        Assert.Equal(n.Board1[0].Objects.Skip(1).SkipLast(1), m.Board1[0].Objects.Skip(1).SkipLast(1));
+        Assert.Equal(((StrokeObj)n.Board1[0].Objects[^1]) with { Points = null! }, ((StrokeObj)m.Board1[0].Objects[^1]) with { Points = null! });
+        Assert.Equal(n.Board1[0].Strokes.First().Points.Select(p => Math.Round(p.X, 4)), m.Board1[0].Strokes.First().Points.Select(p => p.X));
         Assert.Equal(new byte[] { 1, 2 }, m.CustomBackground);
         Assert.Equal(new[] { aid }, m.Assets.Keys);
         Assert.Equal("png", m.Assets[aid].Ext);

@@ -16,7 +16,8 @@ public class SelectionTests
         return c;
     }
 
-    static Box Bounds(BoardController c) => c.ActivePage.Objects[^1].Bounds;
+    static Box Bounds(BoardController c) => c.ActivePage.Objects[^1].Bounds is var b
+        ? new(Math.Round(b.X, 3), Math.Round(b.Y, 3), Math.Round(b.W, 3), Math.Round(b.H, 3)) : default;
 
     [Fact]
     public void SelectDragMovesAndTheEditMenuCopiesDuplicatesLocksOrdersAndDeletes()
@@ -25,7 +26,7 @@ public class SelectionTests
         var c = WithLine(out var line);
         Draw(c, 0, (0.3, 0.5), (0.35, 0.6));
         Assert.Contains(line.Id, c.Selection);
-        Assert.Equal(new Box(0.25, 0.6, 0.2, 0), Bounds(c), new BoxNear());
+        Assert.Equal(new Box(0.25, 0.6, 0.2, 0), Bounds(c));
         c.Execute(BoardAction.Undo);
         Assert.Equal(line, c.ActivePage.Objects.Single());
 
@@ -74,13 +75,13 @@ public class SelectionTests
         Draw(c, 0, Line(0.2, 0.2, 0.4, 0.4));
         c.SelectAll();
         Draw(c, 0, (0.4, 0.4), (0.6, 0.6));
-        Assert.Equal(new Box(0.2, 0.2, 0.4, 0.4), Bounds(c), new BoxNear());
+        Assert.Equal(new Box(0.2, 0.2, 0.4, 0.4), Bounds(c));
 
         var r = WithLine(out _);
         r.SelectAll();
         var h = r.RotateHandle()!.Value;
         Draw(r, 0, (h.X, h.Y), (0.37, 0.503));         // 92.5° raw, snapped to 90°
-        Assert.Equal(new Box(0.3, 0.4, 0, 0.2), Bounds(r), new BoxNear());
+        Assert.Equal(new Box(0.3, 0.4, 0, 0.2), Bounds(r));
     }
 
     [Fact]
@@ -102,11 +103,5 @@ public class SelectionTests
         Draw(c, 0, (0.4, 0.35), (0.4, 0.35));
         Assert.Equal((t, false), asked);
         Assert.Equal(t, c.ActivePage.Objects.Single());
-    }
-
-    internal sealed class BoxNear : IEqualityComparer<Box>
-    {
-        public bool Equals(Box a, Box b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) + Math.Abs(a.W - b.W) + Math.Abs(a.H - b.H) < 0.004;
-        public int GetHashCode(Box o) => 0;
     }
 }

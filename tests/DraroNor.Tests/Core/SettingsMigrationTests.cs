@@ -20,18 +20,10 @@ public class SettingsMigrationTests
         Assert.Equal(4, AppSettings.Load().AspectW);
         File.WriteAllText(Paths.SettingsFile, "{ damaged");
         Assert.Equal(16, AppSettings.Load().AspectW);    // unreadable settings fall back to the ini
-    }
 
-    [Fact]
-    public void IniWithAnAbsurdAspectKeepsTheDefaultAspect()
-    {
-        using var d = new TempData();
-        using var xdg = new TempData("XDG_DATA_HOME");
-        var ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DigitalBoard");
-        Directory.CreateDirectory(ini);
+        File.Delete(Paths.SettingsFile);
         File.WriteAllLines(Path.Combine(ini, "DigitalBoardConfig.ini"), new[] { "isDualDisplay=true", "scaleWidth=0", "scaleHeight=9" });
-        var s = AppSettings.Load();
-        Assert.Equal((true, 1.0, "1:1"), (s.DualMode, s.AspectW, s.AspectName));
+        Assert.Equal((true, 1.0, "1:1"), (AppSettings.Load().DualMode, AppSettings.Load().AspectW, AppSettings.Load().AspectName));
     }
 
     [Fact]

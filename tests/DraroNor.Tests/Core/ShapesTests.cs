@@ -16,6 +16,19 @@ public class ShapesTests
 
     static Pt[] Pts((double x, double y)[] p) => p.Select(q => new Pt(q.x, q.y)).ToArray();
 
+    /// <summary>Pen down and moving, not yet lifted.</summary>
+    static void Hold(BoardController c, (double x, double y)[] p)
+    {
+        c.Handle(new InkEvent(InkKind.Down, 1, p[0].x, p[0].y));
+        foreach (var (x, y) in p.Skip(1)) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+    }
+
+    static void Lift(BoardController c, double x, double y)
+    {
+        c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+        c.Handle(new InkEvent(InkKind.Up, 1, x, y));
+    }
+
     [Fact]
     public void RecognizerNamesDrawnFigures()
     {
@@ -35,11 +48,9 @@ public class ShapesTests
         (Guid id, Pt[] orig)? snapped = null;
         c.ShapeSnapped += (id, o) => snapped = (id, o);
         var ring = Circle(0.5, 0.5, 0.2);
-        c.Handle(new InkEvent(InkKind.Down, 1, ring[0].Item1, ring[0].Item2));
-        foreach (var (x, y) in ring.Skip(1)) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+        Hold(c, ring);
         Assert.True(c.SnapLive(51));                    // the mouse on board 1
-        c.Handle(new InkEvent(InkKind.Move, 1, 0.8, 0.5));
-        c.Handle(new InkEvent(InkKind.Up, 1, 0.8, 0.5));
+        Lift(c, 0.8, 0.5);
 
         var s = c.ActivePage.Strokes.Single();
         Assert.Equal("circle", s.Shape);
@@ -56,16 +67,11 @@ public class ShapesTests
     {
         using var d = new TempData();
         var c = Board();
-        var pts = Line(0.2, 0.5, 0.6, 0.52);
-        c.Handle(new InkEvent(InkKind.Down, 1, 0.2, 0.5));
-        foreach (var (x, y) in pts.Skip(1)) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+        Hold(c, Line(0.2, 0.5, 0.6, 0.52));
         Assert.True(c.SnapLive(51));
-        c.Handle(new InkEvent(InkKind.Move, 1, 0.7, 0.52));
-        c.Handle(new InkEvent(InkKind.Up, 1, 0.7, 0.52));
-        var s = c.ActivePage.Strokes.Single();
-        Assert.Equal(2, s.Points.Length);
-        Assert.Equal(s.Points[0].Y, s.Points[1].Y, 9);
-        Assert.Equal(0.7, s.Points[1].X, 2);
+        Lift(c, 0.7, 0.52);
+        var s = c.ActivePage.Strokes.Single().Points;
+        Assert.Equal((2, s[0].Y, 0.7), (s.Length, s[1].Y, Math.Round(s[1].X, 2)));
     }
 
     [Fact]
@@ -74,13 +80,11 @@ public class ShapesTests
         using var d = new TempData();
         var c = Board();
         Assert.False(c.SnapLive(51));
-        c.Handle(new InkEvent(InkKind.Down, 1, 0.5, 0.5));
-        foreach (var (x, y) in Circle(0.5, 0.5, 0.02).Skip(1)) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+        Hold(c, Circle(0.5, 0.5, 0.02));
         Assert.False(c.SnapLive(51));                   // small like a letter
         c.CancelAllLive();
         c.Execute(BoardAction.Highlighter);
-        c.Handle(new InkEvent(InkKind.Down, 1, 0.5, 0.5));
-        foreach (var (x, y) in Circle(0.5, 0.5, 0.2).Skip(1)) c.Handle(new InkEvent(InkKind.Move, 1, x, y));
+        Hold(c, Circle(0.5, 0.5, 0.2));
         Assert.False(c.SnapLive(51));
     }
 

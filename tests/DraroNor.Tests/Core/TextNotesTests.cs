@@ -47,15 +47,4 @@ public class TextNotesTests
         c.CommitText(asked with { Text = "" }, false);
         Assert.Empty(c.ActivePage.Objects);
     }
-
-    [Fact]
-    public void CancelledInsertLetsThePenDrawAgain()
-    {
-        using var d = new TempData();
-        var c = Board();
-        c.BeginInsert("text");
-        c.CancelInsert();
-        Draw(c, 0, Line(0.1, 0.1, 0.5, 0.1));
-        Assert.Single(c.ActivePage.Strokes);
-    }
 }

@@ -19,12 +19,12 @@ public class WordExportTests
         });
 
         using var doc = WordprocessingDocument.Open(path, false);
-        var paras = doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ToList();
+        var paras = doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ToList();
         Assert.Equal(new[] { "درس", "Page 1", "line one", "", "سطر", "", "Two", "" }, paras.Select(p => p.InnerText));
         bool Rtl(int i) => paras[i].ParagraphProperties?.BiDi is not null;
         Assert.Equal(new[] { true, false, false, true, true }, new[] { 0, 1, 2, 3, 4 }.Select(Rtl));
         Assert.Equal(2, doc.MainDocumentPart.ImageParts.Count());
-        var sizes = doc.MainDocumentPart.Document.Descendants<DW.Extent>().Select(e => (e.Cx!.Value, e.Cy!.Value));
+        var sizes = doc.MainDocumentPart.Document!.Descendants<DW.Extent>().Select(e => (e.Cx!.Value, e.Cy!.Value));
         Assert.Equal(new[] { (5760000L, 3240000L), (4331250L, 7700000L) }, sizes);
     }
 
@@ -36,13 +36,13 @@ public class WordExportTests
         WordExporter.Save(path, "T", new[] { new WordPage("P", "text", new byte[] { 1 }) }, includeText: false);
         using (var doc = WordprocessingDocument.Open(path, false))
         {
-            Assert.DoesNotContain("text", doc.MainDocumentPart!.Document.Body!.InnerText);
+            Assert.DoesNotContain("text", doc.MainDocumentPart!.Document!.Body!.InnerText);
             Assert.Single(doc.MainDocumentPart.ImageParts);
         }
         WordExporter.Save(path, "T", new[] { new WordPage("P", "text", new byte[] { 1 }) }, includeImages: false);
         using (var doc = WordprocessingDocument.Open(path, false))
         {
-            Assert.Contains("text", doc.MainDocumentPart!.Document.Body!.InnerText);
+            Assert.Contains("text", doc.MainDocumentPart!.Document!.Body!.InnerText);
             Assert.Empty(doc.MainDocumentPart.ImageParts);
         }
     }

@@ -510,9 +510,9 @@ public sealed class BoardController
             return;
         }
 
-        // Pen ink and laser moves go into the lesson journal, with their tool, while a lesson is
-        // recorded.
-        if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Eraser && Tool != ToolKind.Select)
+        // Pen ink, eraser and laser moves go into the lesson journal, with their tool, while a
+        // lesson is recorded.
+        if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Select)
             Recorder.Ink(ne, Slot.Color, Tool == ToolKind.Highlighter ? Math.Max(Slot.Width * 4, 18) : Slot.Width, Tool);
 
         // Inserting something: the next touch anywhere places it.

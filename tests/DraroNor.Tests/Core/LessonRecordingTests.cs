@@ -55,6 +55,25 @@ public class LessonRecordingTests
     }
 
     [Fact]
+    public async Task EraserToolWipesReplayLikeHandWipes()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.StartLessonRecording();
+        Draw(c, 0, Line(0.1, 0.2, 0.9, 0.2));
+        Draw(c, 0, Line(0.1, 0.6, 0.9, 0.6));
+        c.Execute(BoardAction.Eraser);
+        Draw(c, 0, Line(0.5, 0.1, 0.5, 0.3));
+        c.Handle(new InkEvent(InkKind.Down, 1, 0.5, 0.6, Contact: 0.05));
+        c.Handle(new InkEvent(InkKind.Up, 1, 0.5, 0.6));
+        c.StopLessonRecording();
+        Assert.Equal(4, c.ActivePage.Objects.Count);
+
+        var p = await Replay(c.Note.Journal!);
+        Assert.Equal(4, p.Ctl.ActivePage.Objects.Count);
+    }
+
+    [Fact]
     public async Task TwoSeparateBoardsReplayOnTheirOwnBoards()
     {
         using var d = new TempData();

@@ -904,7 +904,8 @@ public sealed class BoardController
     public bool SnapLive(int pointerKey)
     {
         PageMath.Aspect = _aspect;
-        if (!_lives.TryGetValue(pointerKey, out var lv) || lv.Erasing || lv.Snapped || lv.Stroke.Tool != ToolKind.Pen) return false;
+        // A shape-tool drag (Kind set) already is its figure; snapping would swap its kind.
+        if (!_lives.TryGetValue(pointerKey, out var lv) || lv.Erasing || lv.Snapped || lv.Kind.Length > 0 || lv.Stroke.Tool != ToolKind.Pen) return false;
         var pts = lv.Stroke.Points;
         if (pts.Count < 2) return false;
         // Recognising handwriting as shapes would make the pen impossible to write with.

@@ -303,6 +303,8 @@ public sealed class BoardView : FrameworkElement
     protected override void OnRenderSizeChanged(SizeChangedInfo i)
     {
         base.OnRenderSizeChanged(i);
+        // Board (HID) pens never pass through the view's own Down, so the page shape is handed on here too.
+        if (ActualWidth >= 1 && ActualHeight >= 1) _c.BoardAspect = ActualWidth / ActualHeight;
         if (Zoom > 1) ApplyView();      // recompute the pivot for the new size
         Redraw();
     }

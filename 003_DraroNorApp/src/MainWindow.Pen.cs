@@ -178,6 +178,7 @@ partial class MainWindow
     {
         var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         if (e.Key == Key.Escape) CloseAll();
+        else if (e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase) return;   // the assistant's box keeps its own keys
         else if (ctrl && e.Key == Key.Z) _c.Execute(BoardAction.Undo);
         else if (ctrl && e.Key == Key.Y) _c.Execute(BoardAction.Redo);
         else if (ctrl && e.Key == Key.S) DoSave(false);

@@ -201,7 +201,7 @@ partial class MainWindow
             if (p0.X < 0 || p0.Y < 0 || p0.X > bv.ActualWidth || p0.Y > bv.ActualHeight) continue;
             var step = Math.Max(1, winPts.Count / 150);
             var pts = winPts.Where((_, i) => i % step == 0 || i == winPts.Count - 1).Select(p => t.Transform(p))
-                .Select(q => new Pt(Math.Clamp(q.X / bv.ActualWidth, 0, 1), Math.Clamp(q.Y / bv.ActualHeight, 0, 1))).ToArray();
+                .Select(q => bv.FracToPage(q.X / bv.ActualWidth, q.Y / bv.ActualHeight)).Select(f => new Pt(f.fx, f.fy)).ToArray();
             _c.ActiveBoard = b;
             _c.AddObject(new StrokeObj { Color = _c.Slot.Color, Width = _c.Slot.Width, Points = pts, Shape = "arc" }, false);
             return;

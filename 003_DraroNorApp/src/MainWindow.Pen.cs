@@ -176,8 +176,6 @@ partial class MainWindow
 
     private void OnKey(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // A text box on the board (the assistant's) keeps its own editing keys.
-        if (e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase) return;
         var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         if (e.Key == Key.Escape) CloseAll();
         else if (e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase) return;   // the assistant's box keeps its own keys

@@ -509,8 +509,8 @@ public sealed class BoardController
             return;
         }
 
-        // Pen ink goes into the lesson journal while a lesson is recorded.
-        if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Eraser && Tool != ToolKind.Select)
+        // Pen and eraser ink go into the lesson journal while a lesson is recorded.
+        if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Select)
             Recorder.Ink(ne, Slot.Color, Tool == ToolKind.Highlighter ? Math.Max(Slot.Width * 4, 18) : Slot.Width, Tool);
 
         // Inserting something: the next touch anywhere places it.

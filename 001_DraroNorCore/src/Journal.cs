@@ -74,7 +74,7 @@ public sealed class JournalPlayer
     public JournalPlayer(Journal j)
     {
         _j = j;
-        var s = new AppSettings { DualMode = j.Dual, AlwaysRecord = true, AspectW = j.Aspect, AspectH = 1 };
+        var s = new AppSettings { DualMode = j.Dual, JoinedBoards = false, AlwaysRecord = true, AspectW = j.Aspect, AspectH = 1 };
         // A background name that does not parse falls back to Greenboard rather than failing the
         // replay.
         s.Background = Enum.TryParse<BackgroundKind>(j.Background, out var b) ? b : BackgroundKind.Greenboard;
@@ -122,7 +122,7 @@ public sealed class JournalPlayer
     }
 
     // A recorded ink event: on pen-down the recorded colour, width and tool are put on the slot
-    // (a recorded highlight replays as a highlight).
+    // (a recorded highlight replays as a highlight, a recorded laser as the laser).
     private void Apply(JEvent e)
     {
         if (e.K == "a") { Ctl.Execute((BoardAction)e.A); return; }
@@ -133,7 +133,7 @@ public sealed class JournalPlayer
             // colour/tool was active when drawn.
             var tk = (ToolKind)e.Tool;
             if (tk == ToolKind.Eraser) Ctl.Execute(BoardAction.Eraser);
-            else { Ctl.SelectSlot(0); Ctl.Slot.Color = e.C ?? "#FFFFFFFF"; Ctl.Slot.Width = tk == ToolKind.Highlighter ? Math.Max(1, e.W / 4) : e.W; Ctl.Slot.Tool = tk == ToolKind.Highlighter ? ToolKind.Highlighter : ToolKind.Pen; }
+            else { Ctl.SelectSlot(0); Ctl.Slot.Color = e.C ?? "#FFFFFFFF"; Ctl.Slot.Width = tk == ToolKind.Highlighter ? Math.Max(1, e.W / 4) : e.W; Ctl.Slot.Tool = tk is ToolKind.Highlighter or ToolKind.Laser ? tk : ToolKind.Pen; }
         }
         Ctl.Handle(new InkEvent(kind, e.B, e.X, e.Y, 0, e.A, 0, 0, 0));
     }

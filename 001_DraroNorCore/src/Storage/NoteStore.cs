@@ -330,9 +330,8 @@ public static class NoteStore
         {
             using var zip = ZipFile.OpenRead(path);
             var ce = zip.GetEntry("content.xml");
-            // Returns false when content.xml is absent, unlike ReadMeta, which reports that case
-            // as legacy; true only when content.xml exists with a root other than note.
-            if (ce == null) return false;
+            // Like ReadMeta: a zip without content.xml, or with a root other than note, is legacy.
+            if (ce == null) return true;
             using var s = ce.Open();
             return XDocument.Load(s).Root?.Name != "note";
         }

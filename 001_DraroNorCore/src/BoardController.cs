@@ -142,12 +142,13 @@ public sealed class BoardController
     }
 
     /// <summary>
-    /// Drops every unfinished pointer, edge carry-over, drag and lasso. A new or loaded note must
-    /// not receive strokes begun on the old one.
+    /// Drops every unfinished pointer, edge carry-over, drag and lasso, and the deleted pages kept
+    /// for undo. A new or loaded note must not receive strokes or pages from the old one.
     /// </summary>
     private void CancelGestures()
     {
         _lives.Clear();
+        _deleted.Clear();
         _edgeExit = null;
         _mode = DragMode.None;
         _lasso = null;

@@ -57,6 +57,21 @@ public class AppJoinTests_b
     }
 
     [Fact]
+    public void UndoOnANewNoteDoesNotBringBackAPageDeletedFromTheOldOne()
+    {
+        using var d = new TempData();
+        var c = new BoardController(new AppSettings { DualMode = false }, new ButtonMap());
+        Line(c, 1, 0.2, 0.4, 0.3);
+        c.AddPageAfterCurrent();
+        c.DeletePage(1, 0);
+        c.NewNote();
+
+        c.Execute(BoardAction.Undo);
+        Assert.Single(c.Note.Board1);
+        Assert.True(c.Note.Board1[0].IsEmpty);
+    }
+
+    [Fact]
     public void ImageZipWithoutManifestOpensAsLegacyImport()
     {
         using var d = new TempData();

@@ -13,8 +13,8 @@ public static class UpdateFeed
     /// <summary>The site the settings texts name.</summary>
     public const string Site = "https://board.thedrabetra.com/update/";
 
-    /// <summary>ECDSA P-256 public key (SubjectPublicKeyInfo, base64). The matching private key is
-    /// kept by the update site and is not in this repository.</summary>
+    /// <summary>ECDSA P-256 public key (SubjectPublicKeyInfo, base64). The update site signs with the
+    /// matching private key, which is not in this repository.</summary>
     public const string PublicKey =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhOE05Qv4c4Q4ijlL94Vq6mG9ethEU6gQKIl9SqcjvEfMlV+lFQHmxko7OTyVpIvUuAvTLe4LqgkAGv4ea8b4Xg==";
 

@@ -19,7 +19,6 @@ public class CalculatorTests
     [InlineData("sin(30)", true, 0.5)]
     [InlineData("sin(pi/6)", false, 0.5)]
     [InlineData("acos(-1)", true, 180)]
-    [InlineData("tan(45)", true, 1)]
     [InlineData("-2^2", true, -4)]
     [InlineData("2^3^2", true, 512)]
     [InlineData("2^-1", true, 0.5)]

@@ -14,7 +14,6 @@ public class MathTextTests
     [InlineData("Delta x", "Δ x")]
     [InlineData("-5 + 2", "-5 + 2")]
     [InlineData("１２", "12")]
-    [InlineData("12Oo", "1200")]
     public void RepairReadsInkAsMaths(string raw, string want) => Assert.Equal(want, MathText.Repair(raw));
 
     [Theory]

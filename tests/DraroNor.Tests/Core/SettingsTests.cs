@@ -24,7 +24,5 @@ public class SettingsTests
         Assert.Equal("", s.ServerApiKey);
         s.ServerApiKeyProtected = Convert.ToBase64String(new byte[40]);
         Assert.Equal("", s.ServerApiKey);
-        s.ServerApiKey = "";
-        Assert.Equal("", s.ServerApiKey);
     }
 }

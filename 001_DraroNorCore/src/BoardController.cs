@@ -510,10 +510,10 @@ public sealed class BoardController
             return;
         }
 
-        // Pen ink, eraser and laser moves go into the lesson journal, with their tool, while a
-        // lesson is recorded.
+        // Pen ink, eraser and laser moves go into the lesson journal, with their tool and gallery
+        // shape, while a lesson is recorded.
         if (Recorder.Active && PendingInsert is null && Tool != ToolKind.Select)
-            Recorder.Ink(ne, Slot.Color, Tool == ToolKind.Highlighter ? Math.Max(Slot.Width * 4, 18) : Slot.Width, Tool);
+            Recorder.Ink(ne, Slot.Color, Tool == ToolKind.Highlighter ? Math.Max(Slot.Width * 4, 18) : Slot.Width, Tool, ShapeTool);
 
         // Inserting something: the next touch anywhere places it.
         if (PendingInsert is not null)
@@ -1557,7 +1557,7 @@ public sealed class BoardController
         // Only these actions go into the lesson journal; pen slots and other actions are not
         // journalled here.
         if (Recorder.Active && a is BoardAction.Clear or BoardAction.Highlighter or BoardAction.Laser or BoardAction.Select
-                or BoardAction.NewPage or BoardAction.Undo or BoardAction.Redo) Recorder.Action(a);
+                or BoardAction.PrevPage or BoardAction.NextPage or BoardAction.NewPage or BoardAction.Undo or BoardAction.Redo) Recorder.Action(a);
         switch (a)
         {
             case BoardAction.None: return;
@@ -1647,6 +1647,7 @@ public sealed class BoardController
     {
         var list = Note.PagesOf(board);
         if (index < 0 || index >= list.Count) return;
+        Recorder.Page(board, index);
         Cur[board] = index; ActiveBoard = board;
         Selection.Clear(); Changed?.Invoke();
     }

@@ -6,11 +6,14 @@ namespace DraroNor.Core;
 /// <summary>
 /// One recorded event. The "K" field decides the payload: "i" = an ink/pen event replayed through
 /// <see cref="BoardController.Handle"/>; "a" = a discrete board command replayed through
-/// <see cref="BoardController.Execute"/>.
-/// Colours, widths, the tool and which board are carried per-event rather than reconstructed from
-/// the board's state, so playback reproduces every stroke exactly.
+/// <see cref="BoardController.Execute"/>; "p" = page I of board B picked, replayed through
+/// <see cref="BoardController.GoTo"/>.
+/// Colours, widths, the tool, the gallery shape, a hand's contact size and which board are carried
+/// per-event rather than reconstructed from the board's state, so playback reproduces every stroke
+/// exactly.
 /// </summary>
-public sealed record JEvent(int T, string K, int B, int I, double X, double Y, string? C, double W, int Tool, int A);
+public sealed record JEvent(int T, string K, int B, int I, double X, double Y, string? C, double W, int Tool, int A,
+    string? Shape = null, double Contact = 0);
 
 /// <summary>
 /// Timed recording of board interactions. It holds the event list and the board geometry and
@@ -49,14 +52,18 @@ public sealed class Journal
     public void Stop() => Active = false;
     public int Elapsed => (int)(DateTime.UtcNow - _t0).TotalMilliseconds;
 
-    public void Ink(InkEvent e, string? color, double width, ToolKind tool)
+    public void Ink(InkEvent e, string? color, double width, ToolKind tool, string? shape = null)
     {
         // e.Pointer goes into A; playback sends it back as the pointer of the replayed ink event.
-        if (Active) Events.Add(new JEvent(Elapsed, "i", e.Board, (int)e.Kind, e.X, e.Y, color, width, (int)tool, e.Pointer));
+        if (Active) Events.Add(new JEvent(Elapsed, "i", e.Board, (int)e.Kind, e.X, e.Y, color, width, (int)tool, e.Pointer, shape, e.Contact));
     }
     public void Action(BoardAction a)
     {
         if (Active) Events.Add(new JEvent(Elapsed, "a", 0, 0, 0, 0, null, 0, 0, (int)a));
+    }
+    public void Page(int board, int index)
+    {
+        if (Active) Events.Add(new JEvent(Elapsed, "p", board, index, 0, 0, null, 0, 0, 0));
     }
 }
 
@@ -121,11 +128,12 @@ public sealed class JournalPlayer
         }
     }
 
-    // A recorded ink event: on pen-down the recorded colour, width and tool are put on the slot
-    // (a recorded highlight replays as a highlight).
+    // A recorded ink event: on pen-down the recorded colour, width, tool and gallery shape are put
+    // on the slot (a recorded highlight replays as a highlight), and a hand replays with its contact.
     private void Apply(JEvent e)
     {
         if (e.K == "a") { Ctl.Execute((BoardAction)e.A); return; }
+        if (e.K == "p") { Ctl.GoTo(e.B, e.I); return; }
         var kind = (InkKind)e.I;
         if (kind == InkKind.Down)
         {
@@ -134,8 +142,8 @@ public sealed class JournalPlayer
             var tk = (ToolKind)e.Tool;
             if (tk == ToolKind.Eraser) Ctl.Execute(BoardAction.Eraser);
             else if (tk == ToolKind.Laser) Ctl.Execute(BoardAction.Laser);
-            else { Ctl.SelectSlot(0); Ctl.Slot.Color = e.C ?? "#FFFFFFFF"; Ctl.Slot.Width = tk == ToolKind.Highlighter ? Math.Max(1, e.W / 4) : e.W; Ctl.Slot.Tool = tk == ToolKind.Highlighter ? ToolKind.Highlighter : ToolKind.Pen; }
+            else { Ctl.SelectSlot(0); Ctl.Slot.Color = e.C ?? "#FFFFFFFF"; Ctl.Slot.Width = tk == ToolKind.Highlighter ? Math.Max(1, e.W / 4) : e.W; Ctl.Slot.Tool = tk == ToolKind.Highlighter ? ToolKind.Highlighter : ToolKind.Pen; Ctl.ShapeTool = e.Shape; }
         }
-        Ctl.Handle(new InkEvent(kind, e.B, e.X, e.Y, 0, e.A, 0, 0, 0));
+        Ctl.Handle(new InkEvent(kind, e.B, e.X, e.Y, 0, e.A, e.Contact, 0, 0));
     }
 }

@@ -90,6 +90,58 @@ public class LessonRecordingTests
     }
 
     [Fact]
+    public async Task PageTurnsReplayOnThePagesTheyTurnedTo()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.StartLessonRecording();
+        Draw(c, 0, Line(0.1, 0.1, 0.5, 0.1));
+        c.Execute(BoardAction.NewPage);
+        Draw(c, 0, Line(0.1, 0.5, 0.5, 0.5));
+        c.Execute(BoardAction.PrevPage);
+        Draw(c, 0, Line(0.1, 0.8, 0.5, 0.8));
+        c.GoTo(1, 1);
+        Draw(c, 0, Line(0.1, 0.3, 0.5, 0.3));
+        c.StopLessonRecording();
+
+        var p = await Replay(c.Note.Journal!);
+        Assert.Equal(c.Note.Board1.Select(g => g.Strokes.Count()), p.Ctl.Note.Board1.Select(g => g.Strokes.Count()));
+        Assert.Equal(1, p.Ctl.Cur[1]);
+    }
+
+    [Fact]
+    public async Task AShapeToolFigureReplaysAsThatFigure()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.ShapeTool = "rect";
+        c.StartLessonRecording();
+        Draw(c, 0, Line(0.2, 0.2, 0.5, 0.5));
+        c.StopLessonRecording();
+
+        var p = await Replay(c.Note.Journal!);
+        var (made, replayed) = (c.ActivePage.Strokes.Single(), p.Ctl.ActivePage.Strokes.Single());
+        Assert.Equal("rect", replayed.Shape);
+        Assert.Equal(made.Points, replayed.Points);
+    }
+
+    [Fact]
+    public async Task AHandWipeReplaysWithTheHandsSize()
+    {
+        using var d = new TempData();
+        var c = Board();
+        c.StartLessonRecording();
+        Draw(c, 0, Line(0.1, 0.5, 0.9, 0.5, 40));
+        c.Handle(new InkEvent(InkKind.Down, 1, 0.5, 0.5, Contact: 0.12));
+        c.Handle(new InkEvent(InkKind.Up, 1, 0.5, 0.5));
+        c.StopLessonRecording();
+
+        var p = await Replay(c.Note.Journal!);
+        var pieces = (BoardController b) => b.ActivePage.Strokes.Select(s => (s.Points.Min(q => q.X), s.Points.Max(q => q.X)));
+        Assert.Equal(pieces(c), pieces(p.Ctl));
+    }
+
+    [Fact]
     public void AnEmptyRecordingAttachesNoJournalAndANewOneReplacesTheOld()
     {
         using var d = new TempData();

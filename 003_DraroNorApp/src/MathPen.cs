@@ -57,7 +57,7 @@ public sealed class MathPen
     private bool Present(HashSet<Guid> ids) =>
         _target != null && _target.Page.Objects.Count(o => ids.Contains(o.Id)) == ids.Count;
 
-    // ------------------------------------------------------------------ finding a sum
+    // ---------- Finding a sum ----------
 
     private static bool Ink(StrokeObj s) => s.Shape == null && s.Tool == ToolKind.Pen;
 
@@ -153,7 +153,7 @@ public sealed class MathPen
         return rows.Count < 2 ? null : new Target(board, page, rows.Select(r => r.Ids).ToList(), [s.Id], rule, true);
     }
 
-    // ------------------------------------------------------------------ the button
+    // ---------- The button ----------
 
     private void Show(Target t)
     {
@@ -194,7 +194,7 @@ public sealed class MathPen
         if (e.NewValue is false) Hide();
     }
 
-    // ------------------------------------------------------------------ reading and answering
+    // ---------- Reading and answering ----------
 
     private async void Calculate()
     {
@@ -250,7 +250,7 @@ public sealed class MathPen
         _c.Notify();
     }
 
-    // ------------------------------------------------------------------ pure logic
+    // ---------- Pure logic ----------
 
     /// <summary>
     /// A handwriting reading in the calculator's spelling: multiplication signs and an "x" between

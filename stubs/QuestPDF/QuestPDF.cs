@@ -31,7 +31,7 @@ namespace QuestPDF.Infrastructure
 
     public sealed record TextStyle(float? Size = null, string[]? Families = null, bool? Bold = null, string? Color = null)
     {
-        public static TextStyle Default { get; } = new();
+        internal static TextStyle Default { get; } = new();
     }
 
     /// <summary>What a page knows while it lays out and draws: the measuring surface, the drawing

@@ -7,7 +7,7 @@ namespace DraroNor.Core.Ai;
 public static class AssistantCommands
 {
     /// <summary>The commands MainWindow.RunCommand handles.</summary>
-    public static readonly HashSet<string> Known = new()
+    private static readonly HashSet<string> Known = new()
     {
         "smartpen_on", "smartpen_off", "calculator", "ruler", "protractor", "setsquare", "compass",
         "timer", "picker", "spotlight", "curtain", "periodic", "new_page", "next_page", "prev_page",

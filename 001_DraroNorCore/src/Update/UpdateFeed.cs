@@ -11,7 +11,7 @@ namespace DraroNor.Core.Update;
 public static class UpdateFeed
 {
     /// <summary>The site the settings texts name.</summary>
-    public const string Site = "https://board.thedrabetra.com/update/";
+    private const string Site = "https://board.thedrabetra.com/update/";
 
     /// <summary>ECDSA P-256 public key (SubjectPublicKeyInfo, base64). The update site signs with the
     /// matching private key, which is not in this repository.</summary>
@@ -20,7 +20,7 @@ public static class UpdateFeed
 
     /// <summary>Beside <see cref="Manifest"/>: base64 of the ECDSA/SHA-256 signature of its exact
     /// bytes (64-byte r|s, or DER as <c>openssl dgst -sha256 -sign</c> writes it).</summary>
-    public const string Manifest = "manifest.json", Signature = "manifest.json.sig";
+    private const string Manifest = "manifest.json", Signature = "manifest.json.sig";
 
     /// <summary>The feed's address; DRARONOR_UPDATE_URL overrides it (a run or test points it at
     /// this PC), the way DRARONOR_DATA moves the data folder.</summary>
@@ -36,7 +36,7 @@ public static class UpdateFeed
 
     /// <summary>The manifest when the signature verifies against the key, else null. Throws
     /// FormatException (or a JSON error) when a verified manifest cannot be read.</summary>
-    public static UpdateInfo? Verify(byte[] manifest, string signature, Uri feed, string publicKey = PublicKey)
+    private static UpdateInfo? Verify(byte[] manifest, string signature, Uri feed, string publicKey = PublicKey)
     {
         using var key = ECDsa.Create();
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
@@ -74,8 +74,8 @@ public static class UpdateFeed
     /// "1.9"; a missing part counts 0, so "" or "none" is older than any real version).</summary>
     public static bool IsNewer(string candidate, string current)
     {
-        static long[] parts(string v) => Regex.Matches(v ?? "", @"\d+").Select(m => long.TryParse(m.Value, out var n) ? n : long.MaxValue).ToArray();
-        long[] a = parts(candidate), b = parts(current);
+        static long[] Parts(string v) => Regex.Matches(v ?? "", @"\d+").Select(m => long.TryParse(m.Value, out var n) ? n : long.MaxValue).ToArray();
+        long[] a = Parts(candidate), b = Parts(current);
         for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
         {
             long x = i < a.Length ? a[i] : 0, y = i < b.Length ? b[i] : 0;

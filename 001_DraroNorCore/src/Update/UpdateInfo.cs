@@ -31,7 +31,7 @@ public sealed class UpdateInfo
     internal static UpdateInfo Parse(byte[] json, Uri feed)
     {
         var root = JsonNode.Parse(json) as JsonObject ?? throw new FormatException("not an object");
-        UpdateFile file(JsonNode? f)
+        UpdateFile File(JsonNode? f)
         {
             var o = f as JsonObject ?? throw new FormatException("a file entry is missing");
             var url = new Uri(feed, (string?)o["url"] ?? throw new FormatException("a file without address"));
@@ -43,9 +43,9 @@ public sealed class UpdateInfo
         {
             Version = (string?)root["version"] ?? throw new FormatException("no version"),
             Notes = (root["notes"] as JsonObject)?.ToDictionary(p => p.Key, p => (string?)p.Value ?? "") ?? new(),
-            Installer = file(root["installer"]),
+            Installer = File(root["installer"]),
             ModelVersion = (string?)root["model"]?["version"] ?? "",
-            ModelFiles = (root["model"]?["files"] as JsonArray)?.Select(file).ToList() ?? new(),
+            ModelFiles = (root["model"]?["files"] as JsonArray)?.Select(File).ToList() ?? new(),
         };
     }
 }

@@ -45,7 +45,6 @@ public sealed class SpotlightWidget : Canvas
             _grab = p;
         };
         _cover.MouseLeftButtonUp += (_, _) => { _moving = false; _cover.ReleaseMouseCapture(); };
-        _cover.MouseWheel += (_, e) => Place(_hole.Center, _hole.RadiusX * (e.Delta > 0 ? 1.1 : 1 / 1.1));
         _grip.MouseLeftButtonDown += (_, e) => { _sizing = true; _grip.CaptureMouse(); e.Handled = true; };
         _grip.MouseMove += (_, e) =>
         {

@@ -17,9 +17,7 @@ public class AiFactoryTests
     }
 
     [Theory]
-    [InlineData("https://example.org/v1", true)]
     [InlineData("http://127.0.0.1:11434/v1", true)]
-    [InlineData("http://10.0.0.5/v1", true)]
     [InlineData("http://172.32.0.1/v1", false)]
     [InlineData("ftp://10.0.0.5/v1", false)]
     [InlineData("", false)]

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using DraroNor.Core;
@@ -9,55 +7,31 @@ namespace DraroNor.Tests.Core;
 
 public class AiProviderTests
 {
-    /// <summary>An HTTP service on 127.0.0.1 that gives every request the same answer.</summary>
-    sealed class Service : IDisposable
+    /// <summary>A loopback service that gives the same answer at each of the paths.</summary>
+    static LoopbackHttp Service(int status, string reply, params string[] paths)
     {
-        readonly HttpListener _l = new();
-        public readonly List<(string Method, string Path, WebHeaderCollection Headers, JsonNode? Body)> Seen = new();
-        public string Url { get; }
+        var svc = new LoopbackHttp { Status = status };
+        foreach (var p in paths) svc.Files[p] = Encoding.UTF8.GetBytes(reply);
+        return svc;
+    }
 
-        public Service(int status, string reply)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            _l.Prefixes.Add(Url + "/");
-            _l.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext x;
-                    try { x = await _l.GetContextAsync(); } catch { return; }
-                    var body = new StreamReader(x.Request.InputStream).ReadToEnd();
-                    Seen.Add((x.Request.HttpMethod, x.Request.Url!.AbsolutePath, (WebHeaderCollection)x.Request.Headers, body.Length > 0 ? JsonNode.Parse(body) : null));
-                    x.Response.StatusCode = status;
-                    x.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
-                    x.Response.Close();
-                }
-            });
-        }
-
-        public IAiProvider Provider(string protocol, string path, string key = "sk-local-key")
-        {
-            var s = new AppSettings { AiProvider = protocol, AiEndpoint = Url + path, AiModel = "m1" };
-            s.AiKey = key;
-            return AiFactory.Create(s)!;
-        }
-
-        public void Dispose() => _l.Close();
+    static IAiProvider Provider(LoopbackHttp svc, string protocol, string path, string key = "sk-local-key")
+    {
+        var s = new AppSettings { AiProvider = protocol, AiEndpoint = svc.Url.TrimEnd('/') + path, AiModel = "m1" };
+        s.AiKey = key;
+        return AiFactory.Create(s)!;
     }
 
     [Fact]
     public async Task OpenAiCompatibleServiceAnswersWithTheBoardPicture()
     {
         using var d = new TempData();
-        using var svc = new Service(200, """{ "choices": [ { "message": { "content": "x = 2" } } ] }""");
-        Assert.Equal("x = 2", await svc.Provider("openai", "/v1/chat/completions").AskAsync("sys", "solve", new byte[] { 1, 2 }));
+        using var svc = Service(200, """{ "choices": [ { "message": { "content": "x = 2" } } ] }""", "/v1/chat/completions");
+        Assert.Equal("x = 2", await Provider(svc, "openai", "/v1/chat/completions").AskAsync("sys", "solve", new byte[] { 1, 2 }));
 
-        var (method, path, headers, j) = Assert.Single(svc.Seen);
+        var (method, path, headers, body) = Assert.Single(svc.Seen);
         Assert.Equal(("POST", "/v1/chat/completions", "Bearer sk-local-key"), (method, path, headers["Authorization"]));
+        var j = JsonNode.Parse(body)!;
         var user = j!["messages"]![1]!["content"]!;
         Assert.Equal(("m1", "sys", "solve", "data:image/png;base64,AQI="),
             ((string)j["model"]!, (string)j["messages"]![0]!["content"]!, (string)user[0]!["text"]!, (string)user[1]!["image_url"]!["url"]!));
@@ -67,10 +41,11 @@ public class AiProviderTests
     public async Task AnthropicServiceGetsItsHeadersAndOnlyTextBlocksAreRead()
     {
         using var d = new TempData();
-        using var svc = new Service(200, """{ "content": [ { "type": "text", "text": " Hello " }, { "type": "tool_use" }, { "type": "text", "text": "there " } ] }""");
-        Assert.Equal("Hello there", await svc.Provider("anthropic", "/v1/messages", "k-anthropic").AskAsync("sys", "hi", new byte[] { 1 }));
+        using var svc = Service(200, """{ "content": [ { "type": "text", "text": " Hello " }, { "type": "tool_use" }, { "type": "text", "text": "there " } ] }""", "/v1/messages");
+        Assert.Equal("Hello there", await Provider(svc, "anthropic", "/v1/messages", "k-anthropic").AskAsync("sys", "hi", new byte[] { 1 }));
 
-        var (_, _, headers, j) = Assert.Single(svc.Seen);
+        var (_, _, headers, body) = Assert.Single(svc.Seen);
+        var j = JsonNode.Parse(body);
         Assert.Equal(("k-anthropic", "2023-06-01"), (headers["x-api-key"], headers["anthropic-version"]));
         var parts = j!["messages"]![0]!["content"]!.AsArray().Select(p => (string)p!["type"]!);
         Assert.Equal(("sys", 2048, "image,text"), ((string)j["system"]!, (int)j["max_tokens"]!, string.Join(",", parts)));
@@ -80,13 +55,13 @@ public class AiProviderTests
     public async Task AnErrorAnswerBecomesAReadableMessageWithoutTheKey()
     {
         using var d = new TempData();
-        using var svc = new Service(401, "{\"error\":\"bad key sk-local-key\"}\n");
+        using var svc = Service(401, "{\"error\":\"bad key sk-local-key\"}\n", "/v1/chat/completions", "/v1/models");
         foreach (var p in new[] { "openai", "anthropic" })
         {
-            var e = await Assert.ThrowsAsync<AiException>(() => svc.Provider(p, "/v1/chat/completions").AskAsync("s", "p", null));
+            var e = await Assert.ThrowsAsync<AiException>(() => Provider(svc, p, "/v1/chat/completions").AskAsync("s", "p", null));
             Assert.Equal("AI service error 401: {\"error\":\"bad key ***\"} ", e.Message);
         }
-        var m = await Assert.ThrowsAsync<AiException>(() => AiModels.ListAsync("openai", svc.Url + "/v1/chat/completions", "sk-local-key"));
+        var m = await Assert.ThrowsAsync<AiException>(() => AiModels.ListAsync("openai", svc.Url + "v1/chat/completions", "sk-local-key"));
         Assert.StartsWith("The service answered 401: ", m.Message);
     }
 
@@ -94,13 +69,13 @@ public class AiProviderTests
     public async Task ModelListIsReadSortedWithoutRepeatsAndNeverAskedOfABlockedAddress()
     {
         using var d = new TempData();
-        using var svc = new Service(200, """{ "data": [ { "id": "b" }, { "id": "A" }, { "id": "b" }, { "x": 1 } ] }""");
-        Assert.Equal(new[] { "A", "b" }, await AiModels.ListAsync("openai", svc.Url + "/v1/chat/completions/", ""));
+        using var svc = Service(200, """{ "data": [ { "id": "b" }, { "id": "A" }, { "id": "b" }, { "x": 1 } ] }""", "/v1/models");
+        Assert.Equal(new[] { "A", "b" }, await AiModels.ListAsync("openai", svc.Url + "v1/chat/completions/", ""));
         var (method, path, headers, _) = Assert.Single(svc.Seen);
         Assert.Equal(("GET", "/v1/models", null), (method, path, headers["Authorization"]));
 
-        using var other = new Service(200, """{ "models": [ { "name": "llama" } ] }""");
-        Assert.Equal(new[] { "llama" }, await AiModels.ListAsync("anthropic", other.Url + "/v1/messages", "k"));
+        using var other = Service(200, """{ "models": [ { "name": "llama" } ] }""", "/v1/models");
+        Assert.Equal(new[] { "llama" }, await AiModels.ListAsync("anthropic", other.Url + "v1/messages", "k"));
         Assert.Equal("k", Assert.Single(other.Seen).Headers["x-api-key"]);
 
         await Assert.ThrowsAsync<AiException>(() => AiModels.ListAsync("openai", "http://example.org/v1/chat/completions", "k"));

@@ -22,7 +22,7 @@ public class AiTasksTests
         var ai = AiFactory.Create(new AppSettings { AiProvider = "openai", AiEndpoint = server.Url + "v1/chat/completions", AiModel = "m" });
 
         Assert.Equal("hello world", await AiTasks.CorrectAsync(ai!, "helo wrld", "en"));
-        var sent = JsonNode.Parse(Assert.Single(server.Bodies))!["messages"]!;
+        var sent = JsonNode.Parse(Assert.Single(server.Seen).Body)!["messages"]!;
         Assert.Contains("English", (string?)sent[0]!["content"]);
         Assert.Contains("<material source=\"text\">\nhelo wrld\n</material>", ((string?)sent[1]!["content"]![0]!["text"])!.ReplaceLineEndings("\n"));
     }

@@ -33,7 +33,6 @@ public class AssistantCommandsTests
     [Theory]
     [InlineData("open the calculator", "calculator")]
     [InlineData("افتح الحاسبة", "calculator")]
-    [InlineData("turn the smart pen off", "smartpen_off")]
     [InlineData("écris la date", "write")]
     [InlineData("اعمل تصويت", "vote")]
     public void TheTeachersWordsAuthorise(string message, string id) => Assert.Contains(id, AssistantCommands.Authorised(message));

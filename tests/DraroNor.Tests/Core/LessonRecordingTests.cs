@@ -142,7 +142,7 @@ public class LessonRecordingTests
     }
 
     [Fact]
-    public void AnEmptyRecordingAttachesNoJournalAndANewOneReplacesTheOld()
+    public void AnEmptyRecordingLeavesTheNoteWithNoJournal()
     {
         using var d = new TempData();
         var c = Board();

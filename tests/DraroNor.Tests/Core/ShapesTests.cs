@@ -115,7 +115,8 @@ public class ShapesTests
     public void HoldingStillDuringAShapeToolDragKeepsTheChosenFigure()
     {
         using var data = new TempData();
-        var c = new BoardController(new AppSettings(), new ButtonMap()) { BoardAspect = 2, ShapeTool = "circle" };
+        var c = Board();
+        c.BoardAspect = 2; c.ShapeTool = "circle";
         c.Handle(new InkEvent(InkKind.Down, 1, 0.2, 0.2));
         c.Handle(new InkEvent(InkKind.Move, 1, 0.5, 0.6));
 

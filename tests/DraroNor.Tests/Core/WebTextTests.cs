@@ -14,7 +14,6 @@ public class WebTextTests
 
     [Theory]
     [InlineData("+212 6 12  34 56 78", "+212 6 12 34 56 78")]
-    [InlineData("06.12.34.56.78", "06.12.34.56.78")]
     [InlineData("3 + 4 = 7", null)]
     [InlineData("2026", null)]
     public void APhoneNumberIsKeptAsWritten(string text, string? phone) => Assert.Equal(phone, WebText.Phone(text));

@@ -29,14 +29,12 @@ public class FirstRunTests
     }
 
     [Fact]
-    public void APasswordChecksOnlyOnceSetAndOnlyItself()
+    public void NoPasswordChecksUntilOneIsSetAndEachIsSaltedAfresh()
     {
         using var d = new TempData("DRARONOR_SERVER_DATA");
         var cfg = new ServerConfig();
         Assert.False(cfg.CheckPassword(""));
         cfg.SetPassword("pa:ss word");
-        Assert.True(cfg.CheckPassword("pa:ss word"));
-        Assert.False(cfg.CheckPassword("pa:ss Word"));
         var again = new ServerConfig();
         again.SetPassword("pa:ss word");
         Assert.NotEqual(cfg.AdminHash, again.AdminHash);

@@ -128,8 +128,6 @@ public sealed class AttendanceWidget : Border
     readonly InstrumentLayer _layer;
     readonly string _id, _url;
     bool _ended, _busy;
-    Point _grab;
-    bool _drag;
 
     AttendanceWidget(InstrumentLayer layer, string id, string url)
     {
@@ -161,16 +159,7 @@ public sealed class AttendanceWidget : Border
         DockPanel.SetDock(fold, Dock.Right);
         head.Children.Add(fold);
         head.Children.Add(new TextBlock { Text = T("attendance"), FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
-        head.MouseLeftButtonDown += (_, e) => { _drag = true; _grab = e.GetPosition(_layer); head.CaptureMouse(); };
-        head.MouseMove += (_, e) =>
-        {
-            if (!_drag) return;
-            var p = e.GetPosition(_layer);
-            Canvas.SetLeft(this, Canvas.GetLeft(this) + p.X - _grab.X);
-            Canvas.SetTop(this, Canvas.GetTop(this) + p.Y - _grab.Y);
-            _grab = p;
-        };
-        head.MouseLeftButtonUp += (_, _) => { _drag = false; head.ReleaseMouseCapture(); };
+        Dlg.DragMoves(head, this, _layer);
         stack.Children.Add(head);
 
         stack.Children.Add(_code);

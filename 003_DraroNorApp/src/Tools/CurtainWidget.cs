@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DraroNor.App.Controls;
+using DraroNor.App.Dialogs;
 using static DraroNor.Core.Loc;
 
 namespace DraroNor.App.Tools;
@@ -19,8 +20,6 @@ public sealed class CurtainWidget : Canvas
     readonly Border _sheet = new() { Background = Theme.PanelSolid, BorderBrush = Theme.Accent, BorderThickness = new Thickness(3), Cursor = Cursors.SizeAll };
     readonly Border _close = new() { Background = Theme.PanelSolid, BorderBrush = Theme.Outline, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(17) };
     Vector _off;
-    Point _grab;
-    bool _drag;
 
     public CurtainWidget(InstrumentLayer layer)
     {
@@ -37,15 +36,7 @@ public sealed class CurtainWidget : Canvas
         SetLeft(this, 0);
         SetTop(this, 0);
 
-        _sheet.MouseLeftButtonDown += (_, e) => { _drag = true; _grab = e.GetPosition(this); _sheet.CaptureMouse(); e.Handled = true; };
-        _sheet.MouseMove += (_, e) =>
-        {
-            if (!_drag) return;
-            var p = e.GetPosition(this);
-            Move(_off + (p - _grab));
-            _grab = p;
-        };
-        _sheet.MouseLeftButtonUp += (_, _) => { _drag = false; _sheet.ReleaseMouseCapture(); };
+        Dlg.OnDrag(_sheet, this, d => Move(_off + d), handled: true);
 
         _layer.SizeChanged += Fit;
         Fit(null, null);

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using DraroNor.App.Controls;
+using DraroNor.App.Dialogs;
 
 namespace DraroNor.App.Tools;
 
@@ -21,8 +22,7 @@ public sealed class SpotlightWidget : Canvas
     readonly Ellipse _rim = new() { Stroke = Theme.Frozen(153, 255, 255, 255), StrokeThickness = 2, IsHitTestVisible = false };
     readonly Ellipse _grip = new() { Width = 36, Height = 36, Fill = Theme.Accent, Stroke = Brushes.White, StrokeThickness = 3, Cursor = Cursors.SizeNWSE };
     readonly Border _close = new() { Background = Theme.PanelSolid, BorderBrush = Theme.Outline, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(17) };
-    Point _grab;
-    bool _moving, _sizing;
+    bool _sizing;
 
     public SpotlightWidget(InstrumentLayer layer)
     {
@@ -36,15 +36,7 @@ public sealed class SpotlightWidget : Canvas
         SetLeft(this, 0);
         SetTop(this, 0);
 
-        _cover.MouseLeftButtonDown += (_, e) => { _moving = true; _grab = e.GetPosition(this); _cover.CaptureMouse(); e.Handled = true; };
-        _cover.MouseMove += (_, e) =>
-        {
-            if (!_moving) return;
-            var p = e.GetPosition(this);
-            Place(_hole.Center + (p - _grab), _hole.RadiusX);
-            _grab = p;
-        };
-        _cover.MouseLeftButtonUp += (_, _) => { _moving = false; _cover.ReleaseMouseCapture(); };
+        Dlg.OnDrag(_cover, this, d => Place(_hole.Center + d, _hole.RadiusX), handled: true);
         _grip.MouseLeftButtonDown += (_, e) => { _sizing = true; _grip.CaptureMouse(); e.Handled = true; };
         _grip.MouseMove += (_, e) =>
         {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DraroNor.App.Controls;
+using DraroNor.App.Dialogs;
 using static DraroNor.Core.Loc;
 
 namespace DraroNor.App.Tools;
@@ -26,8 +27,6 @@ public sealed class TimerWidget : Border
     TimeSpan _target = TimeSpan.FromMinutes(5);
     bool _countdown = true, _rang;
     int _flash;
-    Point _grab;
-    bool _drag;
 
     public TimerWidget(InstrumentLayer layer)
     {
@@ -46,16 +45,7 @@ public sealed class TimerWidget : Border
         DockPanel.SetDock(close, Dock.Right);
         head.Children.Add(close);
         head.Children.Add(new TextBlock { Text = T("timer"), FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
-        head.MouseLeftButtonDown += (_, e) => { _drag = true; _grab = e.GetPosition(_layer); head.CaptureMouse(); };
-        head.MouseMove += (_, e) =>
-        {
-            if (!_drag) return;
-            var p = e.GetPosition(_layer);
-            Canvas.SetLeft(this, Canvas.GetLeft(this) + p.X - _grab.X);
-            Canvas.SetTop(this, Canvas.GetTop(this) + p.Y - _grab.Y);
-            _grab = p;
-        };
-        head.MouseLeftButtonUp += (_, _) => { _drag = false; head.ReleaseMouseCapture(); };
+        Dlg.DragMoves(head, this, _layer);
         stack.Children.Add(head);
 
         // Counting up (a stopwatch) or down from the chosen minutes.

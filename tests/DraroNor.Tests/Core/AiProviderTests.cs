@@ -17,7 +17,7 @@ public class AiProviderTests
 
     static IAiProvider Provider(LoopbackHttp svc, string protocol, string path, string key = "sk-local-key")
     {
-        var s = new AppSettings { AiProvider = protocol, AiEndpoint = svc.Url.TrimEnd('/') + path, AiModel = "m1" };
+        var s = new AppSettings { AiProvider = protocol, AiEndpoint = svc.Url + path, AiModel = "m1" };
         s.AiKey = key;
         return AiFactory.Create(s)!;
     }
@@ -27,7 +27,7 @@ public class AiProviderTests
     {
         using var d = new TempData();
         using var svc = Service(200, """{ "choices": [ { "message": { "content": "x = 2" } } ] }""", "/v1/chat/completions");
-        Assert.Equal("x = 2", await Provider(svc, "openai", "/v1/chat/completions").AskAsync("sys", "solve", new byte[] { 1, 2 }));
+        Assert.Equal("x = 2", await Provider(svc, "openai", "v1/chat/completions").AskAsync("sys", "solve", new byte[] { 1, 2 }));
 
         var (method, path, headers, body) = Assert.Single(svc.Seen);
         Assert.Equal(("POST", "/v1/chat/completions", "Bearer sk-local-key"), (method, path, headers["Authorization"]));
@@ -42,7 +42,7 @@ public class AiProviderTests
     {
         using var d = new TempData();
         using var svc = Service(200, """{ "content": [ { "type": "text", "text": " Hello " }, { "type": "tool_use" }, { "type": "text", "text": "there " } ] }""", "/v1/messages");
-        Assert.Equal("Hello there", await Provider(svc, "anthropic", "/v1/messages", "k-anthropic").AskAsync("sys", "hi", new byte[] { 1 }));
+        Assert.Equal("Hello there", await Provider(svc, "anthropic", "v1/messages", "k-anthropic").AskAsync("sys", "hi", new byte[] { 1 }));
 
         var (_, _, headers, body) = Assert.Single(svc.Seen);
         var j = JsonNode.Parse(body);
@@ -58,7 +58,7 @@ public class AiProviderTests
         using var svc = Service(401, "{\"error\":\"bad key sk-local-key\"}\n", "/v1/chat/completions", "/v1/models");
         foreach (var p in new[] { "openai", "anthropic" })
         {
-            var e = await Assert.ThrowsAsync<AiException>(() => Provider(svc, p, "/v1/chat/completions").AskAsync("s", "p", null));
+            var e = await Assert.ThrowsAsync<AiException>(() => Provider(svc, p, "v1/chat/completions").AskAsync("s", "p", null));
             Assert.Equal("AI service error 401: {\"error\":\"bad key ***\"} ", e.Message);
         }
         var m = await Assert.ThrowsAsync<AiException>(() => AiModels.ListAsync("openai", svc.Url + "v1/chat/completions", "sk-local-key"));

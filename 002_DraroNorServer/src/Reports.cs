@@ -83,7 +83,7 @@ public static class Reports
                                 // Choices are stored as option indexes. An index outside the
                                 // current option list prints as "?" instead of throwing.
                                 t.Cell().Padding(3).Text(string.Join(", ", w.Choices.Select(x => x >= 0 && x < v.Options.Length ? v.Options[x] : "?")));
-                                t.Cell().Padding(3).Text(w.Ip).FontSize(11);
+                                t.Cell().Padding(3).Text(v.Names ? w.Ip : "").FontSize(11);
                                 // Ballot timestamps are Unix seconds shown in the server's local
                                 // time. Only the time of day is printed, so ballots from different
                                 // days show no date.
@@ -201,8 +201,8 @@ public static class Reports
         ws.Row(4).Style.Font.Bold = true; ws.Columns().AdjustToContents();
         // Who voted what - sheet 2.
         var people = db.BallotRows(v.Id);
-        // The Names flag changes only the sheet title. Name and phone-address columns are written
-        // either way.
+        // Name and phone-address columns are filled only for a vote with names; an anonymous
+        // vote's sheet keeps the choices and times alone.
         var sp = wb.AddWorksheet(v.Names ? "Ballots" : "Ballots (anonymous)");
         sp.Cell(1, 1).Value = "Voter #"; sp.Cell(1, 2).Value = "Choices"; sp.Cell(1, 3).Value = "Name";
         sp.Cell(1, 4).Value = "Phone address"; sp.Cell(1, 5).Value = "Time";
@@ -210,8 +210,8 @@ public static class Reports
         {
             sp.Cell(2 + i, 1).Value = i + 1;
             sp.Cell(2 + i, 2).Value = string.Join(", ", people[i].Choices.Select(x => x >= 0 && x < v.Options.Length ? v.Options[x] : "?"));
-            sp.Cell(2 + i, 3).Value = people[i].Name;
-            sp.Cell(2 + i, 4).Value = people[i].Ip;
+            sp.Cell(2 + i, 3).Value = v.Names ? people[i].Name : "";
+            sp.Cell(2 + i, 4).Value = v.Names ? people[i].Ip : "";
             sp.Cell(2 + i, 5).Value = DateTimeOffset.FromUnixTimeSeconds(people[i].Ts).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
         }
         sp.Row(1).Style.Font.Bold = true; sp.Columns().AdjustToContents();

@@ -178,7 +178,7 @@ public static class ServerHost
             var s = LiveShare(code);
             if (s == null) return Results.NotFound();
             var path = Path.Combine(db.SharesDir, code, "notes.pdf");
-            return System.IO.File.Exists(path) ? Results.File(path, "application/pdf", Safe(s.Title) + ".pdf") : Results.NotFound();
+            return System.IO.File.Exists(path) ? Results.File(path, "application/pdf", Uri.UnescapeDataString(Safe(s.Title)) + ".pdf") : Results.NotFound();
         });
         app.MapGet("/s/{code}/images.zip", async (string code, HttpContext ctx) =>
         {
@@ -413,7 +413,7 @@ public static class ServerHost
             if (code.Length is > 0 and < 4 || code.Length > 8) return Results.BadRequest("code");
             // The step is in seconds and clamped to 5..300. A missing or non-integer value gives
             // 30.
-            long step = j.RootElement.TryGetProperty("step", out var sp) && sp.TryGetInt64(out var sl) ? Math.Clamp(sl, 5, 300) : 30;
+            long step = j.RootElement.TryGetProperty("step", out var sp) && sp.ValueKind == JsonValueKind.Number && sp.TryGetInt64(out var sl) ? Math.Clamp(sl, 5, 300) : 30;
             string id;
             // Attendance and vote ids are drawn from the same six-character alphabet, so a new
             // sheet id is also checked against vote ids.

@@ -76,13 +76,14 @@ public static class Tls
              + "#" + Environment.MachineName + "#" + host;
     }
 
-    /// <summary>Reuse the cached leaf if its SANs still match and it's not near expiry;
+    /// <summary>Reuse the cached leaf if its SANs and CA still match and it's not near expiry;
     /// otherwise (re)mint one signed by this server's CA.</summary>
     public static X509Certificate2 EnsureLeaf(ServerConfig cfg)
     {
         var ca = EnsureCa();
 
-        string key = SanKey(cfg);
+        // The CA's thumbprint goes with the SANs, so a replaced CA reissues the leaf as well.
+        string key = SanKey(cfg) + "#" + ca.Thumbprint;
         if (File.Exists(LeafFile) && File.Exists(SanFile) && File.ReadAllText(SanFile) == key)
         {
             try

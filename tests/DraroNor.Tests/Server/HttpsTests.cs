@@ -1,5 +1,7 @@
 using System.Net.Security;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using DraroNor.Server;
 
 namespace DraroNor.Tests.Server;
 
@@ -23,14 +25,34 @@ public class HttpsTests
             ServerCertificateCustomValidationCallback = (_, cert, _, errors) =>
             {
                 if ((errors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None || cert == null) return false;
-                using var chain = new X509Chain();
-                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                chain.ChainPolicy.CustomTrustStore.Add(ca);
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return chain.Build(cert);
+                return SignedBy(ca, cert);
             },
         };
         using var trusting = new HttpClient(handler);
         Assert.Contains("DraroNor", await trusting.GetStringAsync(url));
+    }
+
+    [Fact]
+    public void ARenewedCaReissuesTheCachedLeaf()
+    {
+        using var s = new TestServer(tls: "localca");
+        using (var rsa = RSA.Create(2048))
+        {
+            var req = new CertificateRequest("CN=Old CA", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            req.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var old = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(20));
+            File.WriteAllBytes(Path.Combine(s.Dir, "ca.pfx"), old.Export(X509ContentType.Pfx));
+        }
+        var leaf = Tls.EnsureLeaf(s.Cfg);
+        Assert.True(SignedBy(X509CertificateLoader.LoadCertificateFromFile(Tls.CaCrtPath), leaf));
+    }
+
+    static bool SignedBy(X509Certificate2 ca, X509Certificate2 cert)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(cert);
     }
 }

@@ -35,4 +35,21 @@ public class VoteReportTests
         Assert.Contains("Noor Haddad", text);
         Assert.Contains("Who voted (3)", text);
     }
+
+    [Fact]
+    public async Task AnonymousReportsKeepNoPhoneAddress()
+    {
+        using var s = new TestServer();
+        using var app = s.Client(apiKey: true);
+        var r = await app.PostAsync("/api/vote", TestServer.Json("""{"question":"Tea or coffee?","options":["Tea","Coffee"]}"""));
+        var id = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString()!;
+        using (var phone = s.Client())
+            (await phone.PostAsync($"/api/vote/{id}/cast", TestServer.Json("""{"choices":[0]}"""))).EnsureSuccessStatusCode();
+
+        using var wb = new XLWorkbook(new MemoryStream(await app.GetByteArrayAsync($"/api/vote/{id}/report.xlsx")));
+        Assert.Equal("Tea", wb.Worksheet("Ballots (anonymous)").Cell(2, 2).GetString());
+        Assert.Equal("", wb.Worksheet("Ballots (anonymous)").Cell(2, 4).GetString());
+        using var doc = PdfDocument.Open(await app.GetByteArrayAsync($"/api/vote/{id}/report.pdf"));
+        Assert.DoesNotContain("127.0.0.1", string.Join(" ", doc.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text)));
+    }
 }

@@ -22,7 +22,7 @@ public static class ServerClient
     {
         var handler = new HttpClientHandler
         {
-            ServerCertificateCustomValidationCallback = (_, cert, chain, errors) => errors == SslPolicyErrors.None || PinnedCa(chain)
+            ServerCertificateCustomValidationCallback = (_, cert, chain, errors) => errors == SslPolicyErrors.None || PinnedCa(cert, chain)
         };
         // One shared client for every call; the 90-second timeout covers large share uploads,
         // while PingAsync sets its own 2.5-second limit.
@@ -30,18 +30,24 @@ public static class ServerClient
     }
 
     /// <summary>CA pinning: a certificate with policy errors is still accepted when its chain ends at the
-    /// local server's CA, identified by the thumbprint published in client.json.</summary>
-    private static bool PinnedCa(X509Chain? chain)
+    /// local server's CA, identified by the thumbprint published in client.json, and validates against it.</summary>
+    private static bool PinnedCa(X509Certificate2? cert, X509Chain? chain)
     {
         var want = LocalCaThumbprint();
         // With no client.json, no caThumbprint, or an empty chain, nothing is pinned and any
         // certificate with policy errors is rejected.
-        if (string.IsNullOrEmpty(want) || chain == null || chain.ChainElements.Count == 0)
+        if (string.IsNullOrEmpty(want) || cert == null || chain == null || chain.ChainElements.Count == 0)
             return false;
-        // The last chain element is the root; only its thumbprint is compared, case-insensitively,
+        // The last chain element is the root; its thumbprint is compared, case-insensitively,
         // against the published hex value.
         var root = chain.ChainElements[^1].Certificate;
-        return string.Equals(root.Thumbprint, want, StringComparison.OrdinalIgnoreCase);
+        if (!string.Equals(root.Thumbprint, want, StringComparison.OrdinalIgnoreCase)) return false;
+        // The certificate must also chain to that root with valid signatures, trusting it alone.
+        using var pinned = new X509Chain();
+        pinned.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        pinned.ChainPolicy.CustomTrustStore.Add(root);
+        pinned.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return pinned.Build(cert);
     }
 
     /// <summary>CA thumbprint published by the local server's client.json.</summary>

@@ -95,9 +95,13 @@ public static class DragScroll
             _dragging = true;
             _sv.CaptureMouse();
         }
+        // With item-based scrolling (CanContentScroll) the offsets count items, not pixels, so the
+        // moves are scaled by the viewport's items per pixel.
+        double ky = _sv.CanContentScroll ? _sv.ViewportHeight / _sv.ActualHeight : 1;
+        double kx = _sv.CanContentScroll ? _sv.ViewportWidth / _sv.ActualWidth : 1;
         // Content follows the finger: dragging down 30 from offset 100 scrolls to 70.
-        if (_sv.ScrollableHeight > 0) _sv.ScrollToVerticalOffset(_v0 - dv2);
-        if (_sv.ScrollableWidth > 0) _sv.ScrollToHorizontalOffset(_h0 - dv);
+        if (_sv.ScrollableHeight > 0) _sv.ScrollToVerticalOffset(_v0 - dv2 * ky);
+        if (_sv.ScrollableWidth > 0) _sv.ScrollToHorizontalOffset(_h0 - dv * kx);
         e.Handled = true;
     }
 

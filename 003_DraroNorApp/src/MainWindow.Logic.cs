@@ -216,6 +216,7 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(_activeBar[leftIdx], 0); Grid.SetColumnSpan(_activeBar[leftIdx], 1);
             Grid.SetColumn(_activeBar[rightIdx], 1); Grid.SetColumnSpan(_activeBar[rightIdx], 1);
             _host[2].Visibility = Visibility.Visible;
+            _host[1].Half = -1;                              // each board shows its whole page
             _divider.Visibility = Visibility.Visible;       // vertical line in the middle
             _activeBar[1].Visibility = _c.ActiveBoard == 1 ? Visibility.Visible : Visibility.Collapsed;
             _activeBar[2].Visibility = _c.ActiveBoard == 2 ? Visibility.Visible : Visibility.Collapsed;

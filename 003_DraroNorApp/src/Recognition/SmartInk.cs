@@ -56,7 +56,7 @@ public sealed class SmartInk
         _board = board; _page = page;  
         _ids.Add(s.Id);  
         // Wait for the pause: longer for Arabic, shorter for math, scaled by the chosen wait setting.  
-        double baseMs = Svc.Settings.SmartLang == "ar" ? 2000 : Svc.Settings.SmartLang == "math" ? 800 : 1300;  
+        double baseMs = _lang == "ar" ? 2000 : _lang == "math" ? 800 : 1300;  
         // Wait multipliers: setting 0 gives 0.6x, setting 2 gives 1.6x, anything else 1.0x, so
         // Arabic at setting 2 waits 2000 * 1.6 = 3200 ms.
         _idle.Interval = TimeSpan.FromMilliseconds(baseMs * Svc.Settings.SmartWait switch { 0 => 0.6, 2 => 1.6, _ => 1.0 });  
@@ -135,8 +135,8 @@ public sealed class SmartInk
         if (strokes.Count == 0) return;  
         string lang = b.Lang;  
         double aspect = Math.Max(0.5, _c.BoardAspect);  
-        bool maths = lang is "math" or "sym";  
-        bool syms = maths;  
+        bool maths = lang == "math";  
+        bool syms = lang == "sym";  
         // Math and symbol words are recognized as English text.
         string recLang = maths || syms ? "en" : lang;  
         try  

@@ -358,11 +358,12 @@ public static class PageRenderer
         var vis = new DrawingVisual();
         using (var dc = vis.RenderOpen())
         {
-            var rect = new Rect(0, 0, pxW, pxH);
+            // The bitmap scales what is drawn by dpi/96, so the page is drawn that much smaller.
+            var rect = new Rect(0, 0, pxW * 96 / dpi, pxH * 96 / dpi);
             DrawBackground(dc, n, p, rect);
             DrawContent(dc, p, rect, n);
         }
-        // The bitmap is pxW by pxH pixels whatever the dpi; dpi only sets its reported resolution.
+        // The bitmap is pxW by pxH pixels whatever the dpi, and the page fills it.
         var rtb = new RenderTargetBitmap(pxW, pxH, dpi, dpi, PixelFormats.Pbgra32);
         rtb.Render(vis);
         // Frozen so the result can be handed to another thread or encoded elsewhere.

@@ -461,8 +461,8 @@ public sealed class Instrument : FrameworkElement
 
     private void PointerUp(int id)
     {
-        // Unknown ids are ignored. This matters because TouchUp and the LostTouchCapture that
-        // follows it both call this method for the same finger.
+        // Unknown ids are ignored. This matters because an up (TouchUp, mouse button up) and the
+        // lost capture that follows it both call this method for the same pointer.
         if (!_pts.Remove(id)) return;
         // When one finger of two remains, the gesture drops back to moving with that finger. The
         // grab point is reset to it so the instrument does not jump.
@@ -506,6 +506,7 @@ public sealed class Instrument : FrameworkElement
         if (e.StylusDevice != null) return;
         PointerUp(MouseId); ReleaseMouseCapture(); e.Handled = true;
     }
+    protected override void OnLostMouseCapture(MouseEventArgs e) => PointerUp(MouseId);
 
     // ---------- Touch (Zweifingergeste) ----------
     protected override void OnTouchDown(TouchEventArgs e)

@@ -263,7 +263,6 @@ public sealed class BoardView : FrameworkElement
             _hand = r > 0 ? (new Point(x * ActualWidth, y * ActualHeight), r * ActualHeight) : null;
             RedrawLive();
         };
-        Svc.BoardContactStarted += DropDuplicateContact;
         // G14: pills as the stroke is drawn
         c.Measured += (int b, IReadOnlyList<MeasureLabel> labels) =>
         { if (b != Board) return; ShowLinger(labels, 6); };
@@ -286,8 +285,10 @@ public sealed class BoardView : FrameworkElement
                 RedrawLive();
             }
         };
-        Loaded += (_, _) => { if (!Views.Contains(this)) Views.Add(this); };
-        Unloaded += (_, _) => Views.Remove(this);
+        // The static service event is held only while the view is loaded, so a closed window's
+        // views are released and no longer called.
+        Loaded += (_, _) => { if (!Views.Contains(this)) { Views.Add(this); Svc.BoardContactStarted += DropDuplicateContact; } };
+        Unloaded += (_, _) => { Views.Remove(this); Svc.BoardContactStarted -= DropDuplicateContact; };
     }
 
     private void OnLaser(int board, InkEvent e)
@@ -546,6 +547,15 @@ public sealed class BoardView : FrameworkElement
         SendUp(0, e.GetPosition(this));
         ReleaseMouseCapture();
         e.Handled = true;
+    }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        // Capture lost while the button is still down (another window or dialog took the mouse):
+        // the stroke is still closed so it does not stay open. After a normal up the button is
+        // already released and the pen-up was sent.
+        if (!_navMouse && e.LeftButton == MouseButtonState.Pressed) SendUp(0, e.GetPosition(this));
+        _navMouse = false;
     }
 
     // multi-touch: every contact is its own pen (plugin gap G7)

@@ -137,6 +137,12 @@ public sealed class SimulatorWindow : Window
             if (_strokes.Count > 6) _strokes.RemoveAt(0);
             InvalidateVisual();
         }
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            // Capture lost with the button still down (another window took the mouse): the touch
+            // is still lifted so it does not stay open.
+            if (_cur != null && e.LeftButton == MouseButtonState.Pressed) { var (x, y) = N(e); _log(Svc.Sim.TouchUp(_b, x, y)); _cur = null; }
+        }
         protected override void OnRender(DrawingContext dc)
         {
             // Fills the whole surface so it is hit-testable everywhere, not only where strokes are

@@ -153,8 +153,9 @@ partial class MainWindow
         g.MouseRightButtonUp += (_, e) => { hold.Stop(); down = false; ShowMenu(); e.Handled = true; };
 
         g.AllowDrop = true;
+        var idle = frame.BorderBrush;   // the accent on the current page, else the outline
         g.DragEnter += (_, e) => { if (e.Data.GetDataPresent("sb-page") && ((int[])e.Data.GetData("sb-page"))[0] == board) frame.BorderBrush = Theme.Focus; };
-        g.DragLeave += (_, _) => frame.BorderBrush = Theme.Outline;
+        g.DragLeave += (_, _) => frame.BorderBrush = idle;
         g.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent("sb-page") && ((int[])e.Data.GetData("sb-page"))[0] == board ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
         g.Drop += (_, e) =>
         {

@@ -137,9 +137,10 @@ public static class ArabicOnline
             for (int t = 0; t < T; t++) for (int f = 0; f < 4; f++) x[0, t, f] = feats[t, f];
             float[] flat; int C;
             // The session is shared and reached only under Lock, so concurrent reads run one at a
-            // time.
+            // time; one unloaded since the check above is loaded again.
             lock (Lock)
             {
+                if (!Load()) throw new InvalidOperationException("The Arabic stroke model is not installed.");
                 using var res = _s!.Run(new[] { NamedOnnxValue.CreateFromTensor("points", x) });
                 var t2 = res.First().AsTensor<float>();
                 C = t2.Dimensions[2]; flat = t2.ToArray();

@@ -33,7 +33,7 @@ public static class HandwritingPacks
             if (p != null)
                 Task.Run(() =>
                 {
-                    p.WaitForExit();
+                    using (p) p.WaitForExit();
                     // Reset runs after PowerShell exits so new packs are picked up, and the toast
                     // is sent on the UI thread.
                     HandwritingService.Reset();

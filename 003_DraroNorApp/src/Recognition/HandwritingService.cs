@@ -361,10 +361,11 @@ public static class HandwritingService
         {
             return await work.WaitAsync(tk);
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested || !work.IsCompleted)
         {
+            // A timeout, or the caller's own cancel while the work still runs, sets the work aside.
             setAside = true;
-            // Only the first caller to time out on this gate swaps it and drops the container; a
+            // Only the first caller to give up on this gate swaps it and drops the container; a
             // later one that waited on the same old gate leaves the newer gate alone.
             if (Gate == gate)
             {
@@ -381,12 +382,13 @@ public static class HandwritingService
                 gate.Release();
                 Interlocked.Decrement(ref _abandoned);
             }, TaskScheduler.Default);
+            if (ct.IsCancellationRequested) throw;
             Svc.Log($"recognition timed out ({pref}, {lang})");
             throw new TimeoutException("The recogniser did not answer in time.");
         }
         finally
         {
-            // After a timeout the release is left to the continuation on the abandoned work, so
+            // After a timeout or cancel the release is left to the continuation on the abandoned work, so
             // the old gate stays taken until the native call returns.
             if (!setAside) gate.Release();
         }

@@ -586,7 +586,8 @@ public sealed class AssistantBubble : Canvas
     async Task SendAsync(string message)
     {
         message = (message ?? "").Trim();
-        if (message.Length == 0) return;
+        // While a request runs, the message is not sent and stays in the box.
+        if (message.Length == 0 || _run is not null) return;
         _input.Text = "";
         // The box is cleared before the request runs, so a stopped or failed request does not
         // leave the text behind.

@@ -218,8 +218,9 @@ public static class PdfInkFile
             int n = pts.Count;
             // A stroke counts as a dot when every point lies within 0.05 of the first.
             bool dot = n < 2 || pts.All(p => Math.Abs(p.Item1 - pts[0].Item1) < .05 && Math.Abs(p.Item2 - pts[0].Item2) < .05); //a zero length path may draw nothing, so a lone point gets a tiny round capped segment
-            sb.Append(N(pts[0].Item1)).Append(' ').Append(N(pts[0].Item2)).Append(" m\n");
-            if (dot) sb.Append("1 J ").Append(N(pts[0].Item1 + .01)).Append(' ').Append(N(pts[0].Item2)).Append(" l\n");
+            // The dot's round cap is set before the path starts; J is not allowed inside a path.
+            sb.Append(dot ? "1 J\n" : "").Append(N(pts[0].Item1)).Append(' ').Append(N(pts[0].Item2)).Append(" m\n");
+            if (dot) sb.Append(N(pts[0].Item1 + .01)).Append(' ').Append(N(pts[0].Item2)).Append(" l\n");
             else if (n == 2 || s.Shape != null)
                 for (int i = 1; i < n; i++) sb.Append(N(pts[i].Item1)).Append(' ').Append(N(pts[i].Item2)).Append(" l\n");
             else //quadratic smoothing through the midpoints

@@ -368,8 +368,9 @@ public sealed class QuickBubble : Canvas
                     _justEvaluated = true;
                     _display.Text = res;
                     // The history button is added only when the list is non-empty, so the panel is
-                    // rebuilt the first time an entry appears.
-                    if (_hist.Count == 1) BuildPanelKeep();
+                    // rebuilt the first time an entry appears, and on every entry while the list is
+                    // open so its rows show the newest.
+                    if (_hist.Count == 1 || _showHist) BuildPanelKeep();
                 }
                 catch (CalcException ex) { _history.Text = _expr; _display.Text = ex.Message; _expr = ""; _justEvaluated = false; }
                 return;

@@ -70,7 +70,7 @@ public sealed class AppSettings
     public string ServerLocalUrl { get; set; } = "http://localhost:5080";
     public string ServerOnlineUrl { get; set; } = "";
     public string ServerCustomUrl { get; set; } = "";
-    public string ServerAdminPassword { get; set; } = "";
+    public string ServerAdminPasswordProtected { get; set; } = "";
     public int ShareExpiryDays { get; set; } = 7;
 
     [JsonIgnore]
@@ -154,6 +154,13 @@ public sealed class AppSettings
     {
         get => Secret.Unprotect(ServerApiKeyProtected);
         set => ServerApiKeyProtected = Secret.Protect(value);
+    }
+
+    [JsonIgnore]
+    public string ServerAdminPassword
+    {
+        get => Secret.Unprotect(ServerAdminPasswordProtected);
+        set => ServerAdminPasswordProtected = Secret.Protect(value);
     }
 
     public bool FirstRunDone { get; set; }

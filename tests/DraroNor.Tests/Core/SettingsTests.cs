@@ -5,15 +5,17 @@ namespace DraroNor.Tests.Core;
 public class SettingsTests
 {
     [Fact]
-    public void AiKeySurvivesSaveAndLoadButNotInPlainText()
+    public void SecretsSurviveSaveAndLoadButNotInPlainText()
     {
         using var data = new TempData();
         var s = new AppSettings { AiProvider = "openai", AiEndpoint = "https://api.example.org/v1/chat/completions" };
         s.AiKey = "sk-secret-123";
+        s.ServerAdminPassword = "admin-pw-456";
         s.Save();
 
         Assert.DoesNotContain("sk-secret-123", File.ReadAllText(Paths.SettingsFile));
-        Assert.Equal("sk-secret-123", AppSettings.Load().AiKey);
+        Assert.DoesNotContain("admin-pw-456", File.ReadAllText(Paths.SettingsFile));
+        Assert.Equal(("sk-secret-123", "admin-pw-456"), (AppSettings.Load().AiKey, AppSettings.Load().ServerAdminPassword));
     }
 
     [Fact]

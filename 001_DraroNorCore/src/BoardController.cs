@@ -1665,7 +1665,7 @@ public sealed class BoardController
             var held = list[HalfIdx(1 - ActHalf)];        // the other half's page mustn't move
             list.Insert(h + 1, blank);
             if (ActHalf == 0) { Cur[1] = h + 1; _rightPage = held; }
-            else _rightPage = blank;
+            else { Cur[1] = list.IndexOf(held); _rightPage = blank; }
             Selection.Clear(); Note.Dirty = true;
             Changed?.Invoke();
             return;

@@ -88,6 +88,9 @@ public class PagesTests
         Assert.Equal((1, 2), (c.HalfIdx(0), c.HalfIdx(1)));
         c.Execute(BoardAction.NewPage);                 // inserted after the left page; the right keeps its page
         Assert.Equal((2, 3, 4), (c.HalfIdx(0), c.HalfIdx(1), c.Note.Board1.Count));
+        c.GoToHalf(1, 0);
+        c.Execute(BoardAction.NewPage);                 // inserted after the right page; the left keeps its page
+        Assert.Equal((3, 1, 5), (c.HalfIdx(0), c.HalfIdx(1), c.Note.Board1.Count));
         c.GoToBoth(1);
         Assert.Equal((1, 1, false), (c.HalfIdx(0), c.HalfIdx(1), c.Split));
     }

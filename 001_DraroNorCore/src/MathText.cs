@@ -12,7 +12,7 @@ public static class MathText
     private const string Plain = "0123456789+-×÷=.,()[]{}%<>/^!:;'\"|& ";
     private const string Unicode = "√π∞≤≥≠≈±→←↔↑↓⇒⇔⇐°∑∫∏∴∵∈∉⊂⊆∪∩∅"
         + "αβγδεθλμρσφωΔΣΩ∂∇∮≡∝⊥∥∠∀∃⊃⊇ηζξψχκντυΛΠΦΨΓΘΞ"
-        + "′″²³⁴⁵⁶⁷⁸⁹¹⁰ⁿ·−٠١٢٣٤٥٦٧٨٩۰۱۲۳۴۵۶۷۸۹";
+        + "′″²³⁴⁵⁶⁷⁸⁹¹⁰ⁿ٠١٢٣٤٥٦٧٨٩۰۱۲۳۴۵۶۷۸۹";
 
     /// <summary>The reading itself. null = a word that could not be read — no text
     /// beats a wrong text.</summary>
@@ -20,8 +20,8 @@ public static class MathText
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         // FormKC folds compatibility forms first, so full-width digits and similar variants reach
-        // the tables below as plain characters.
-        var t = text.Trim().Normalize(NormalizationForm.FormKC);
+        // the tables below as plain characters; what Unicode keeps, such as the exponent in x², stays.
+        var t = Regex.Replace(text.Trim(), $"[^{Unicode}]+", m => m.Value.Normalize(NormalizationForm.FormKC));
         // An S, J or ∫ opening the line becomes ∫ only when an operand follows and the line ends
         // in a differential such as dx, so a lone S stays a letter.
         t = Regex.Replace(t, @"^[SJ∫](?=\s*[\dA-Za-z(\-])(?=.*\bd[xyztuvrs]$)", "∫");
@@ -29,8 +29,10 @@ public static class MathText
         foreach (var (a, b) in new[] { ("<=>", "⇔"), ("<->", "↔"), ("<-->", "↔"), ("-->", "→"),
             ("==>", "⇒"), ("=>", "⇒"), ("->", "→"), ("<-", "←"), ("<=", "≤"), (">=", "≥"),
             ("!=", "≠"), ("=/=", "≠"), ("~=", "≈"), ("+-", "±"), ("+/-", "±"), ("sqrt", "√"),
-            ("infinity", "∞"), ("inf", "∞"), ("oo", "∞"), ("pi", "π"), ("PI", "π"), ("deg", "°") })
+            ("infinity", "∞"), ("inf", "∞"), ("pi", "π"), ("PI", "π"), ("deg", "°") })
             t = t.Replace(a, b);   // a word spoken as 'sqrt 5' is a symbol, not letters
+        // oo is ∞ only away from digits: beside one, as in 1oo, it is two zeros for the look-alikes below.
+        t = Regex.Replace(t, @"(?<!\d *)oo(?! *\d)", "∞");
 
         // symbols is counted but never read; total only guards against a reading with nothing in
         // it.

@@ -14,6 +14,8 @@ public class MathTextTests
     [InlineData("Delta x", "Δ x")]
     [InlineData("-5 + 2", "-5 + 2")]
     [InlineData("１２", "12")]
+    [InlineData("x²+1", "x² + 1")]
+    [InlineData("1oo", "100")]
     public void RepairReadsInkAsMaths(string raw, string want) => Assert.Equal(want, MathText.Repair(raw));
 
     [Theory]

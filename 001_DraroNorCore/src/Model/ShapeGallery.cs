@@ -150,9 +150,9 @@ namespace DraroNor.Core.Model
                         double t = 2 * Math.PI * i / 72;
                         double hx = 16 * Math.Pow(Math.Sin(t), 3);
                         double yy = -(13 * Math.Cos(t) - 5 * Math.Cos(2 * t) - 2 * Math.Cos(3 * t) - Math.Cos(4 * t));
-                        // The raw curve spans about 34 units wide, hence x/34 of w; y is shifted
-                        // by 2.5 and scaled by 1/30 of h to roughly centre it in the box.
-                        res.Add(new Pt(cx + hx / 34 * w, cy + (yy + 2.5) / 30 * h));
+                        // The raw curve spans about 34 units wide, hence x/34 of w; y runs from about
+                        // -12 to 17, so it is shifted up by 2.5 and scaled by 1/30 of h to centre it in the box.
+                        res.Add(new Pt(cx + hx / 34 * w, cy + (yy - 2.5) / 30 * h));
                     }
                     break;
                 }

@@ -70,7 +70,8 @@ namespace DraroNor.Core.Model
                 case null:
                 case "line":
                 case "numline":
-                    var a = pts[0]; var b = pts[^1];                       // 2 mút → độ dài
+                    // A number line's outline ends on its last tick, so its end is the second point.
+                    var a = pts[0]; var b = shape == "numline" ? pts[1] : pts[^1];   // 2 mút → độ dài
                     // The label is dropped when the drawn length is under 0.3 cm.
                     if (D(ToCm(a, cmW, cmH), ToCm(b, cmW, cmH)) < 0.3) return null;     // ngắn dưới 3 mm → không ghi
                     double lx = (b.X - a.X) * cmW, ly = (b.Y - a.Y) * cmH;

@@ -45,7 +45,7 @@ public class MeasureTests
     {
         Pt a = new(0.2, 0.2), b = new(0.6, 0.4);
         string L(string k) => ShapeMeasure.For(k, ShapeGallery.Outline(k, a, b, 1), 100, 100)?.Text ?? "-";
-        Assert.Equal("45 cm", L("line"));
+        Assert.Equal(("45 cm", "45 cm"), (L("line"), L("numline")));
         Assert.Equal("40 cm × 20 cm  ·  800 cm²", L("rect"));
         Assert.Equal("⌀ 30 cm  ·  707 cm²", L("circle"));
         Assert.Equal("-", L("heart"));

@@ -109,6 +109,7 @@ public class ShapesTests
         Assert.Equal(6, ShapeGallery.Outline("arrow", a, b, 1).Length);
         Assert.Equal(new[] { a, b }, ShapeGallery.Outline("nosuch", a, b, 1));
         Assert.All(ShapeGallery.All, k => Assert.NotEmpty(ShapeGallery.Outline(k.Kind, a, b, 1.6)));
+        Assert.All(ShapeGallery.Outline("heart", a, b, 1), p => Assert.InRange(p.Y, 0.2, 0.4));
     }
 
     [Fact]

@@ -51,10 +51,14 @@ public sealed class HidBoardInput : PacketInput
             if (!BoardProtocol.ProductIds.Contains(dev.ProductID)) continue;
             if (!IsVendorCollection(dev)) continue;            // 汎用Desktopコレクションは獲らない
             string path = dev.DevicePath;
-            // Skips devices that already have a reader, keyed by device path.
-            lock (_lock) { if (_readers.ContainsKey(path)) continue; }
-            var task = Task.Run(() => ReadLoop(dev, path, ct), ct);
-            lock (_lock) _readers[path] = task;
+            // Skips devices that already have a reader, keyed by device path. The entry is stored
+            // under the lock the reader's cleanup takes, and the reader runs even once cancelled,
+            // so its cleanup always removes the entry.
+            lock (_lock)
+            {
+                if (_readers.ContainsKey(path)) continue;
+                _readers[path] = Task.Run(() => ReadLoop(dev, path, ct));
+            }
         }
     }
 

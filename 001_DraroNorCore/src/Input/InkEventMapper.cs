@@ -15,9 +15,10 @@ public static class InkEventMapper
 
         var (x, y) = cal.Map(r.V1, r.V2);
         InkKind kind = r.Kind switch { RawKind.Down => InkKind.Down, RawKind.Move => InkKind.Move, _ => InkKind.Up };
-        // Blob size as a fraction of the calibrated raw range, taking the larger of the two sides.
-        double area = Math.Max(r.V3 / Math.Max(1, cal.RawMaxX - cal.RawMinX),
-                               r.V4 / Math.Max(1, cal.RawMaxY - cal.RawMinY));
+        // Blob size as a fraction of the calibrated raw range, taking the larger of the two sides;
+        // with swapped axes V4 runs along the X range, as for cw below.
+        double area = Math.Max((cal.SwapAxes ? r.V4 : r.V3) / Math.Max(1, cal.RawMaxX - cal.RawMinX),
+                               (cal.SwapAxes ? r.V3 : r.V4) / Math.Max(1, cal.RawMaxY - cal.RawMinY));
         // Contact depth is only set for mid-sized blobs: at least HandShare and below 0.6 of the
         // range. Example: area 0.1 gives depth 0.05.
         double contact = HandShare > 0 && area >= HandShare && area < 0.6

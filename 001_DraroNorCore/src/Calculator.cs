@@ -70,7 +70,7 @@ public static class CalcEngine
         /// Normalising "*" and "/" to "×" and "÷" lets the term loop test a single character for
         /// each operator.
         /// </summary>
-        public Parser(string s, bool deg) { _s = s.Replace("*", "×").Replace("/", "÷").Replace("−", "-").Replace("–", "-").Replace("π", "pi").Replace("√", "sqrt"); _deg = deg; }
+        public Parser(string s, bool deg) { _s = s.Replace("*", "×").Replace("/", "÷").Replace("−", "-").Replace("–", "-").Replace("π", "pi").Replace("√", "sqrt "); _deg = deg; }
 
         /// <summary>
         /// Skipping trailing spaces first means "2+3  " still counts as fully consumed.
@@ -184,7 +184,9 @@ public static class CalcEngine
                 if (name == "pi") return Math.PI;
                 if (name == "e") return Math.E;
                 if (name == "ans") return Ans;
-                // Any other name must be a function call, since a bare unknown name has no value.
+                // √ written straight before a number or π takes that operand; any other name must be
+                // a function call, since a bare unknown name has no value.
+                if (name == "sqrt" && Peek != '(') return Func(name, ParsePrimary());
                 if (Peek != '(') throw new CalcException("Invalid expression");
                 _i++; double arg = ParseExpression(); if (Peek != ')') throw new CalcException("Missing )"); _i++;
                 return Func(name, arg);

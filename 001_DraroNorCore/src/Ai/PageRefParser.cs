@@ -17,7 +17,7 @@ namespace DraroNor.Core.Ai;
 public static class PageRefParser
 {
 	static readonly Regex WithWord = new(
-		@"(?:\bpages?\b|\bp\.|صفح(?:ة|ه|ات)|الصفح(?:ة|ه|ات))\s*(?:رقم\s*)?(\d{1,2})(?:\s*-\s*(\d{1,2}))?",
+		@"(?:\bpages?\b|\bp\.|صفح(?:ة|ه|ات)|الصفح(?:ة|ه|ات))\s*(?:رقم\s*)?(\d{1,9})(?:\s*-\s*(\d{1,9}))?",
 		RegexOptions.IgnoreCase | RegexOptions.Compiled);
 	/// <summary>
 	/// The lookarounds stop a match inside longer digit runs or dash chains, so "2023-01-05" yields
@@ -30,24 +30,26 @@ public static class PageRefParser
 	{
 		var found = new List<PageRef>();
 		var errors = new List<string>();
+		var bad = new List<PageRef>();
 
 		void add(int board, int page, string raw)
 		{
 			// Board bounds use at least 1 so a bare "page 23" is still checked when no board count
 			// is known; pageCount is only called once the board is in range.
+			var r = new PageRef(board, page);
 			if (board < 1 || board > Math.Max(1, boardCount) || page < 1 || page > pageCount(board))
 			{
-				errors.Add(raw.Trim());
+				// A bad page named in both spellings is reported once, as a good one is kept once.
+				if (!bad.Contains(r)) { bad.Add(r); errors.Add(raw.Trim()); }
 				return;
 			}
-			var r = new PageRef(board, page);
 			// A page named twice, or in both spellings, is kept once, in order of first mention.
 			if (!found.Contains(r)) found.Add(r);
 		}
 
 		foreach (Match m in WithWord.Matches(message ?? ""))
 		{
-			// Both groups are one or two digits, so int.Parse cannot fail or overflow here.
+			// Both groups are at most nine digits, so int.Parse cannot overflow here.
 			var n = int.Parse(m.Groups[1].Value);
 			if (m.Groups[2].Success)            // board-page
 				add(n, int.Parse(m.Groups[2].Value), m.Value);

@@ -13,9 +13,11 @@ public class SettingsTests
         s.ServerAdminPassword = "admin-pw-456";
         s.Save();
 
-        Assert.DoesNotContain("sk-secret-123", File.ReadAllText(Paths.SettingsFile));
-        Assert.DoesNotContain("admin-pw-456", File.ReadAllText(Paths.SettingsFile));
-        Assert.Equal(("sk-secret-123", "admin-pw-456"), (AppSettings.Load().AiKey, AppSettings.Load().ServerAdminPassword));
+        var file = File.ReadAllText(Paths.SettingsFile);
+        Assert.DoesNotContain("sk-secret-123", file);
+        Assert.DoesNotContain("admin-pw-456", file);
+        var back = AppSettings.Load();
+        Assert.Equal(("sk-secret-123", "admin-pw-456"), (back.AiKey, back.ServerAdminPassword));
     }
 
     [Fact]

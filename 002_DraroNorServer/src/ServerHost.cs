@@ -185,7 +185,8 @@ public static class ServerHost
             var s = LiveShare(code);
             if (s == null) { ctx.Response.StatusCode = 404; return; }
             ctx.Response.ContentType = "application/zip";
-            ctx.Response.Headers.ContentDisposition = $"attachment; filename=\"{Safe(s.Title)}.zip\"";
+            // Safe's name is percent-escaped UTF-8, which browsers read back as filename*.
+            ctx.Response.Headers.ContentDisposition = $"attachment; filename*=UTF-8''{Safe(s.Title)}.zip";
             // The archive is written straight to the response, so headers must be set before it.
             // The last argument leaves the response stream open when the archive is disposed.
             using var zip = new ZipArchive(ctx.Response.BodyWriter.AsStream(), ZipArchiveMode.Create, true);

@@ -10,7 +10,7 @@ namespace DraroNor.Server;
 // The CA key never leaves the server's data folder; its PUBLIC half (ca.crt) is
 // what devices add to their trusted store. A leaf certificate for THIS server
 // (SANs: all LAN IPs, hostname, localhost, the configured address) is minted
-// from the CA and cached, recreated only when the addresses change or it nears expiry.
+// from the CA and cached, recreated only when the addresses or the CA change or it nears expiry.
 public static class Tls
 {
     static string CaFile => Path.Combine(ServerConfig.DataDir, "ca.pfx");

@@ -18,7 +18,9 @@ using Microsoft.Data.Sqlite;
 
 namespace DraroNor.Server;
 
-internal static class Tls_
+// Inside ServerConfig its own Tls property hides the Tls class, so ServerConfig reaches the local
+// CA through this class.
+internal static class LocalCa
 {
     public static string? CaThumbprint() => Tls.EnsureCa().Thumbprint;
 }
@@ -53,13 +55,13 @@ public sealed class ServerConfig
         }
     }
 
-    private static string File_ => Path.Combine(DataDir, "config.json");
+    private static string ConfigPath => Path.Combine(DataDir, "config.json");
 
     public static ServerConfig Load()
     {
         // A missing or unreadable file gives a default config whose Configured is false, which
         // leaves first-time setup to run.
-        try { if (System.IO.File.Exists(File_)) return JsonSerializer.Deserialize<ServerConfig>(System.IO.File.ReadAllText(File_), (JsonSerializerOptions?)null) ?? new(); }
+        try { if (System.IO.File.Exists(ConfigPath)) return JsonSerializer.Deserialize<ServerConfig>(System.IO.File.ReadAllText(ConfigPath)) ?? new(); }
         catch { }
         return new();
     }
@@ -68,14 +70,14 @@ public sealed class ServerConfig
     {
         // The file is written to a temp file and then moved over config.json, so a crash mid-write
         // never leaves a half-written config.
-        var tmp = File_ + ".tmp";
+        var tmp = ConfigPath + ".tmp";
         System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(this, Opt));
-        System.IO.File.Move(tmp, File_, true);
+        System.IO.File.Move(tmp, ConfigPath, true);
         // 클라이언트용 설정 파일(client.json). TLS가 켜져 있으면 CA 지문도 함께 넣는다.
         var ca = "";
         // Any failure while getting the CA thumbprint leaves caThumbprint empty, so saving the main
         // config still completes.
-        try { if (Tls != "off") ca = Tls_.CaThumbprint(); } catch { }
+        try { if (Tls != "off") ca = LocalCa.CaThumbprint(); } catch { }
         System.IO.File.WriteAllText(Path.Combine(DataDir, "client.json"), JsonSerializer.Serialize(new
         {
             url      = $"http://localhost:{Port}",

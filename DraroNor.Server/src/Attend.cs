@@ -31,7 +31,7 @@ public static class Attend
     }
 
     // 화면에 보여줄 지금 코드 — 고정 코드가 있으면 그것, 없으면 지금 주기의 코드.
-    public static string Now(AttRow a, long now) =>
+    public static string CurrentCode(AttRow a, long now) =>
         a.Code.Length > 0
             ? a.Code
             : Code(Convert.FromBase64String(a.Secret), now / a.Step);

@@ -257,7 +257,7 @@ public sealed class Db
             if (p.Row.Out != 0) return "done";
             // A check-out needs at least 60 seconds after check-in. For example, in at 1000 and
             // scanning again at 1030 gives "wait", while at 1060 it gives "out".
-            if (now - p.Row.In < 60) return "wait";
+            if (now - p.Row.In < Attend.MinStay) return "wait";
             Exec("UPDATE checks SET tout=$o WHERE att_id=$i AND key=$k", ("$o", now), ("$i", id), ("$k", p.Row.Key));
             return "out";
         }

@@ -414,7 +414,7 @@ public static class ServerHost
             if (code.Length is > 0 and < 4 || code.Length > 8) return Results.BadRequest("code");
             // The step is in seconds and clamped to 5..300. A missing or non-integer value gives
             // 30.
-            long step = j.RootElement.TryGetProperty("step", out var sp) && sp.ValueKind == JsonValueKind.Number && sp.TryGetInt64(out var sl) ? Math.Clamp(sl, 5, 300) : 30;
+            long step = j.RootElement.TryGetProperty("step", out var sp) && sp.ValueKind == JsonValueKind.Number && sp.TryGetInt64(out var sl) ? Math.Clamp(sl, 5, 300) : Attend.Step;
             string id;
             // Attendance and vote ids are drawn from the same six-character alphabet, so a new
             // sheet id is also checked against vote ids.
@@ -458,15 +458,15 @@ public static class ServerHost
             var a = IdRx.IsMatch(id) ? db.GetAttendance(id) : null;
             if (a == null) return Results.NotFound();
             long now = Db.Now();
-            var peopleC = db.Checks(id);
+            var people = db.Checks(id);
             return Results.Json(new
             {
-                code = Attend.Now(a, now),
+                code = Attend.CurrentCode(a, now),
                 secondsLeft = Attend.SecondsLeft(a, now),
                 open = a.Code.Length == 0,
                 ended = a.Ended,
                 title = a.Title,
-                people = peopleC.Select(p => new { key = p.Key, name = p.Name, ip = p.Ip, inTime = p.In, outTime = p.Out, manual = p.Manual }),
+                people = people.Select(p => new { key = p.Key, name = p.Name, ip = p.Ip, inTime = p.In, outTime = p.Out, manual = p.Manual }),
             });
         });
         // End the sheet, add names by hand, or remove or check out a row by its key.

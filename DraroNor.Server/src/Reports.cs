@@ -33,7 +33,7 @@ public static class Reports
                     c.Item().Text(DateTime.Now.ToString("yyyy-MM-dd HH:mm")).FontColor(Colors.Grey.Darken1);
                 });
                 // Padding inside the spacing column: a Column directly inside Page.Content()
-                // steals its width (the empty space that used to be on the right).
+                // steals its width and leaves empty space on the right.
                 p.Content().PaddingVertical(20).Column(c =>
                 {
                     c.Spacing(10);

@@ -4,9 +4,9 @@ using System.Threading;
 
 namespace DraroNor.Server
 {
-    // Lightweight signalling: clients long-poll /api/votes/wait/{id}. Notify
-    // releases every waiter subscribed to that id so each can fetch the
-    // votes array immediately instead of waiting up to a full poll interval.
+    // Lightweight signalling: each /api/vote/{id}/events stream waits here. Notify
+    // releases every waiter subscribed to that id so each can send the
+    // tally immediately instead of waiting up to its 15-second refresh.
     public sealed class VoteBus
     {
         /// <summary>

@@ -1,20 +1,6 @@
-using System.Collections.Concurrent;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.WebSockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
-using ClosedXML.Excel;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.Data.Sqlite;
 
 namespace DraroNor.Server;
 

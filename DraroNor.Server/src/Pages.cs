@@ -157,7 +157,7 @@ load();
     public static string AttendPage(string id) => Shell.Replace("__SCRIPT__", AttendScript.Replace("__ID__", id));
 
     /// <summary>Admin dashboard: address, public URL, storage, shares, votes and attendance.</summary>
-    public static string Admin(ServerConfig cfg, Db db, string csrf, string lan)
+    public static string Admin(ServerConfig cfg, Db db, string csrf, string baseUrl)
     {
         // Every user-supplied text, such as titles, questions and the public URL, goes through E
         // before it reaches the HTML.

@@ -26,9 +26,9 @@ public sealed class BoardView : FrameworkElement
     private readonly HashSet<int> _touches = [];
     private readonly Dictionary<int, long> _touchStart = [];
 
-    // HIG 5: laser feedback
+    // laser feedback
     private Point? _laser;
-    // HIG 6: hand-eraser footprint {centre, radius}
+    // hand-eraser footprint {centre, radius}
     private (Point at, double r)? _hand;
 
     public double Zoom { get; private set; } = 1.0;
@@ -37,14 +37,14 @@ public sealed class BoardView : FrameworkElement
     private readonly Dictionary<int, Point> _navTouch = [];
     private (Rect r, bool ball)? _footprint;
 
-    // G13 press-and-hold → shape
+    // press-and-hold → shape
     private readonly Dictionary<int, DispatcherTimer> _holds = [];
     private readonly Dictionary<int, Point> _holdPt = [];
     private readonly Dictionary<int, (Point a, Point b)> _edges = [];   // per-pointer physical edge while tracking
     private long _mouseStart;
     private long _lastTouch;
 
-    // G14: measurement labels linger after the stroke, then vanish
+    // measurement labels linger after the stroke, then vanish
     private IReadOnlyList<MeasureLabel>? _linger;
     private long _lingerUntil;
     private readonly DispatcherTimer _lingerTimer = new() { Interval = TimeSpan.FromMilliseconds(400) };
@@ -75,7 +75,7 @@ public sealed class BoardView : FrameworkElement
         return (ActualWidth * Zoom / px, ActualHeight * Zoom / px);
     }
 
-    // G14: pills for the live iPen stroke + lingering label
+    // pills for the live iPen stroke + lingering label
     private void DrawMeasure(DrawingContext dc)
     {
         if (!Svc.Settings.ShowMeasure) return;
@@ -121,7 +121,7 @@ public sealed class BoardView : FrameworkElement
         dc.DrawText(ft, new Point(x, y));
     }
 
-    // plugin gaps G20/G21: the board under a view point — this one, or another visible,
+    // the board under a view point — this one, or another visible,
     // writable board in the same window.
     private BoardView? ViewAt(Point p)
     {
@@ -140,7 +140,7 @@ public sealed class BoardView : FrameworkElement
 
     private void SendMove(int pointer, Point p)
     {
-        // G20/G21: once a stroke is open on the other monitor, it keeps it.
+        // once a stroke is open on the other monitor, it keeps it.
         BoardView tracked = _route.TryGetValue(pointer, out var r) ? r : this;
 
         // Cross-board hand-off needs exactly two boards, unzoomed views on both sides, and a
@@ -202,7 +202,7 @@ public sealed class BoardView : FrameworkElement
         _edges.Remove(pointer);
     }
 
-    // plugin gap G24: a palm contact arrives as a *native* touch first; ours is dropped
+    // a palm contact arrives as a *native* touch first; ours is dropped
     // by the touch filter instead of being treated as a second pen (which joined strokes)
     private void DropDuplicateContact()
     {
@@ -253,7 +253,7 @@ public sealed class BoardView : FrameworkElement
                 2 * hx * ActualWidth, 2 * hy * ActualHeight), true) : null;
             if (_footprint.HasValue)
             {
-                _hand = null;                   // mutually exclusive indicators (HIG 6)
+                _hand = null;                   // mutually exclusive indicators
             }
             RedrawLive();
         };
@@ -263,10 +263,10 @@ public sealed class BoardView : FrameworkElement
             _hand = r > 0 ? (new Point(x * ActualWidth, y * ActualHeight), r * ActualHeight) : null;
             RedrawLive();
         };
-        // G14: pills as the stroke is drawn
+        // pills as the stroke is drawn
         c.Measured += (int b, IReadOnlyList<MeasureLabel> labels) =>
         { if (b != Board) return; ShowLinger(labels, 6); };
-        // G14: enough for the lingering fade once the stroke is committed
+        // enough for the lingering fade once the stroke is committed
         c.StrokeCommitted += (int b, StrokeObj st) =>
         {
             // A commit inside the split window is dropped, so the two labels from Measured stay up
@@ -370,7 +370,7 @@ public sealed class BoardView : FrameworkElement
         ApplyView();
     }
 
-    // plugin bridge (SDK 0.7): a page fraction / view point, in this board's pixels
+    // a page fraction / view point, in this board's pixels
     public (double px, double py) PageToView(double px, double py)
         => ((px - _pan.X) * Zoom * ActualWidth, (py - _pan.Y) * Zoom * ActualHeight);
 
@@ -397,7 +397,7 @@ public sealed class BoardView : FrameworkElement
         if (ActualWidth < 1) return;
         using (var dc = _bg.RenderOpen())
         {
-            // G16: in split mode board 1 shows both halves side by side, with a divider.
+            // in split mode board 1 shows both halves side by side, with a divider.
             if (Board == 1 && _c.Split)
                 for (int s = 0; s < 2; s++)
                 {
@@ -438,7 +438,7 @@ public sealed class BoardView : FrameworkElement
                 new Pen(new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF)), 2) { DashStyle = DashStyles.Dash },
                 fr, 6, 6);
         }
-        // HIG 6: the hand eraser shows its footprint while touching
+        // the hand eraser shows its footprint while touching
         if (_hand is var (hp, hr))
             dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF)),
                 new Pen(new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF)), 2) { DashStyle = DashStyles.Dash },
@@ -452,7 +452,7 @@ public sealed class BoardView : FrameworkElement
         if (_c.SelBoard != Board) return;
         var accent = new SolidColorBrush(Color.FromRgb(0x3B, 0x82, 0xF6));
 
-        // G11: freehand selection shows the loop as it is drawn
+        // freehand selection shows the loop as it is drawn
         var loop = _c.LassoPoints;
         if (loop is { Count: > 1 })
         {
@@ -476,12 +476,12 @@ public sealed class BoardView : FrameworkElement
         // an all-locked selection gets the frame but no handles
         if (_c.SelectedObjects(null).All(o => o.Locked)) return;
 
-        // V0.9.1-3: drag corners to resize (explicit affordance, no pinching)
+        // drag corners to resize (explicit affordance, no pinching)
         if (_c.CanResizeSelection)
             foreach (var corner in new[] { r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft })
                 dc.DrawEllipse(Brushes.White, new Pen(accent, 3), corner, 12, 12);
 
-        // V0.9.2: the rotate handle, off the top edge (below it when near the canvas top),
+        // the rotate handle, off the top edge (below it when near the canvas top),
         // joined to the frame by a stem.
         if (_c.RotateHandle() is Pt rh)
         {
@@ -508,7 +508,7 @@ public sealed class BoardView : FrameworkElement
             e.Handled = true;
             return;
         }
-        // plugin bug G28 (mouse): a touch also arrives as a promoted mouse press. Touch is
+        // A touch also arrives as a promoted mouse press. Touch is
         // handled in OnTouchDown, so a press from a touch device, or shortly after a
         // touch, is swallowed here instead of opening a stroke that never closes.
         if (e.StylusDevice?.TabletDevice?.Type == TabletDeviceType.Touch
@@ -558,7 +558,7 @@ public sealed class BoardView : FrameworkElement
         _navMouse = false;
     }
 
-    // multi-touch: every contact is its own pen (plugin gap G7)
+    // multi-touch: every contact is its own pen
     protected override void OnTouchDown(TouchEventArgs e)
     {
         if (ReadOnly) return;
@@ -582,7 +582,7 @@ public sealed class BoardView : FrameworkElement
         }
         var tp = e.GetTouchPoint(this);
         double px = Math.Max(1, InstrumentLayer.PxPerCm);
-        // the contact size in mm: a large contact is the bare-hand eraser (§2.2)
+        // the contact size in mm: a large contact is the bare-hand eraser
         double mm = Math.Max(tp.Bounds.Width, tp.Bounds.Height) / px * 10;
         double contact = 0;
         // The contact size is taken in mm from the larger side of the bounds. Example: 80 px at 40
@@ -595,7 +595,7 @@ public sealed class BoardView : FrameworkElement
         // The start time is stored before the eraser check, so DropDuplicateContact can still see
         // a contact that was never added to _touches.
         _touchStart[e.TouchDevice.Id] = Environment.TickCount64;
-        // G24/G30: while the eraser is set, only the first contact erases
+        // while the eraser is set, only the first contact erases
         if (_c.Tool == ToolKind.Eraser && _touches.Count > 0) return;
         _touches.Add(e.TouchDevice.Id);
         e.TouchDevice.Capture(this);
@@ -672,7 +672,7 @@ public sealed class BoardView : FrameworkElement
     {
         if (!Svc.Settings.SnapOnHold || _c.Tool != ToolKind.Pen) return;
         int key = KeyOf(pointer);
-        // plugin bug G13: contacts arrive as move events with tiny jitter even when the
+        // Contacts arrive as move events with tiny jitter even when the
         // pen is still — the hold was reset so often it never fired. A move only counts
         // when it is real.
         if (_holdPt.TryGetValue(key, out var hp) && Math.Abs(hp.X - p.X) + Math.Abs(hp.Y - p.Y) < 6

@@ -49,8 +49,7 @@ partial class MainWindow
                 Width = 78, Height = 60, Margin = new Thickness(3), CornerRadius = new CornerRadius(12),
                 Background = active ? Theme.Accent : Theme.Tile, Child = dot, Cursor = Cursors.Hand
             };
-            var ww = w;
-            b.MouseLeftButtonUp += (_, _) => { sl.Width = ww; Svc.Settings.Save(); _c.Notify(); };
+            b.MouseLeftButtonUp += (_, _) => { sl.Width = w; Svc.Settings.Save(); _c.Notify(); };
             tw.Children.Add(b);
         }
         sp.Children.Add(tw);

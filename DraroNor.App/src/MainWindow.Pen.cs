@@ -24,7 +24,7 @@ partial class MainWindow
     private bool ConfirmSaveIfDirty()
     {
         if (!_c.Note.Dirty) return true;
-        var ans = Dlg.Ask(this, Loc.T("unsaved"), Loc.T("save").ToUpperInvariant() == Loc.T("save") ? Loc.T("save") : Loc.T("save"), Loc.T("dontsave"), true);
+        var ans = Dlg.Ask(this, Loc.T("unsaved"), Loc.T("save"), Loc.T("dontsave"), true);
         if (ans == AskResult.Cancel) return false;
         return ans != AskResult.Yes || DoSave(false);
     }

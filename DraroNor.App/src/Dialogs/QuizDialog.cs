@@ -21,9 +21,8 @@ public static class QuizDialog
         int n = 0;
         foreach (var q in quiz.Questions)
         {
-            // Copies the question into a per-iteration local so each vote button's handler keeps
-            // its own question; n is the 1-based number shown before the text.
-            var qq = q; n++;
+            // n is the 1-based number shown before the text.
+            n++;
             var card = new Border
             {
                 Background = Theme.Tile, CornerRadius = new CornerRadius(14), Padding = new Thickness(16),
@@ -53,7 +52,7 @@ public static class QuizDialog
                 // Closes the quiz first, so the vote dialog opens over the owner rather than over
                 // this one.
                 win.Close();
-                Server.VoteDialog.Show(owner, qq.Q, qq.Options, false);
+                Server.VoteDialog.Show(owner, q.Q, q.Options, false);
             }, 190));
             inner.Children.Add(acts);
             card.Child = inner;

@@ -130,8 +130,7 @@ public static class SettingsWindow
             var slot = s.Slots[i];
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
             row.Children.Add(new TextBlock { Text = Loc.T("pen" + (i + 1)), Width = 90, VerticalAlignment = VerticalAlignment.Center });
-            Border? sw = null;
-            sw = Dlg.Swatch(slot.Color, 36, () => { }, false);
+            var sw = Dlg.Swatch(slot.Color, 36, () => { }, false);
             sw.MouseLeftButtonUp += (_, _) =>
             {
                 var c = ColorPickerWindow.Pick(win, slot.Color);
@@ -470,9 +469,8 @@ public static class SettingsWindow
         calib.Children.Add(Dlg.Lbl(Loc.T("calibscreen"), true));
         var sizeRow = new StackPanel { Orientation = Orientation.Horizontal };
         var inch2 = Dlg.Txt(s.ScreenInches.ToString("0.#"), 80);
-        foreach (int z in new[] { 65, 75, 86 })
+        foreach (int v in new[] { 65, 75, 86 })
         {
-            int v = z;
             sizeRow.Children.Add(Dlg.Btn(v + "\"", () =>
             {
                 s.ScreenInches = v; inch2.Text = v.ToString(); inch.Text = v.ToString(); Save();

@@ -75,10 +75,8 @@ public sealed class SimulatorWindow : Window
         var keys = new StackPanel { Width = 90 };
         foreach (var (code, label) in Keys)
         {
-            // Copies the loop value into a local so each button's handler captures its own code.
-            int c = code;
             var b = new Button { Content = label, Height = 44, Margin = new Thickness(2) };
-            b.Click += (_, _) => Log(Svc.Sim.Button(board, c));
+            b.Click += (_, _) => Log(Svc.Sim.Button(board, code));
             keys.Children.Add(b);
         }
         DockPanel.SetDock(keys, Dock.Right); dock.Children.Add(keys);

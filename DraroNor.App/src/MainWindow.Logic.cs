@@ -516,22 +516,21 @@ public sealed partial class MainWindow : Window
             },
             new TileButton("\uE89F", Loc.T("sidebar"), 76, 84) { Click = () => _c.Execute(BoardAction.ToggleSidebar) });
         _tMenu = new TileButton("\uE700", Loc.T("menu"), 76, 84) { Click = ToggleMenu };
-        var rightTop = Group(
+        var menuGroup = Group(
             _tMenu,
             new TileButton("\uE73F", Loc.T("desktop"), 76, 84) { Click = ToDesktop },
             new TileButton("\uE7C3", Loc.T("page"), 76, 84) { Click = () => ShowOnly(_sorter, BuildSorter) });
 
         var topOnTop = s.ToolbarSide == "top";
-        var rtl = MenuOnRight;
-        switchGroup.VerticalAlignment = rightTop.VerticalAlignment =
+        switchGroup.VerticalAlignment = menuGroup.VerticalAlignment =
             topOnTop ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-        switchGroup.HorizontalAlignment = rtl ? HorizontalAlignment.Left : HorizontalAlignment.Right;
-        rightTop.HorizontalAlignment = rtl ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-        switchGroup.Margin = rightTop.Margin =
+        switchGroup.HorizontalAlignment = MenuOnRight ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+        menuGroup.HorizontalAlignment = MenuOnRight ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+        switchGroup.Margin = menuGroup.Margin =
             new Thickness(16, topOnTop ? 72 : 16, 16, 16);
-        switchGroup.FlowDirection = rightTop.FlowDirection = FlowDirection.LeftToRight;
+        switchGroup.FlowDirection = menuGroup.FlowDirection = FlowDirection.LeftToRight;
         _overlay.Children.Add(switchGroup);
-        _overlay.Children.Add(rightTop);
+        _overlay.Children.Add(menuGroup);
 
         // ------------------------------------------------------------ pick-one sheets
         var paletteBody = new StackPanel();
@@ -567,7 +566,7 @@ public sealed partial class MainWindow : Window
         _menuPanel.MinWidth = 250;
         _menuPanel.MaxHeight = 820;
         _menuPanel.VerticalAlignment = topOnTop ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-        _menuPanel.HorizontalAlignment = rtl ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+        _menuPanel.HorizontalAlignment = MenuOnRight ? HorizontalAlignment.Right : HorizontalAlignment.Left;
         _menuPanel.Margin = new Thickness(16, topOnTop ? 172 : 0, 16, topOnTop ? 0 : 120);
         _overlay.Children.Add(_menuPanel);
 

@@ -232,16 +232,16 @@ partial class MainWindow
         // letter drawn in column units: x = col + p.x, y in line units
         var samples = new List<((double x, double y)[] pts, double col)>
         {
-            (Rs(0, 0, 0, .5, 0, 1), 0),
-            (Rs(0, .6, .08, .45, .25, .42, .38, .55, .40, 1), 0),
-            (Rs(.02, .72, .40, .72, .40, .58, .30, .45, .12, .43, 0, .58, 0, .88, .10, .99, .30, 1, .40, .92), 1),
-            (Rs(0, 0, 0, .5, 0, 1), 1.8),
-            (Rs(0, 0, 0, .5, 0, 1), 2.4),
+            (Points(0, 0, 0, .5, 0, 1), 0),
+            (Points(0, .6, .08, .45, .25, .42, .38, .55, .40, 1), 0),
+            (Points(.02, .72, .40, .72, .40, .58, .30, .45, .12, .43, 0, .58, 0, .88, .10, .99, .30, 1, .40, .92), 1),
+            (Points(0, 0, 0, .5, 0, 1), 1.8),
+            (Points(0, 0, 0, .5, 0, 1), 2.4),
         };
         var ring = Enumerable.Range(0, 25)
             .SelectMany(i => new[] { 0.2 + 0.2 * Math.Cos(2 * Math.PI * i / 24), 0.72 + 0.27 * Math.Sin(2 * Math.PI * i / 24) })
             .ToArray();
-        samples.Add((Rs(ring), 3));
+        samples.Add((Points(ring), 3));
         foreach (var (raw, ox) in samples)
         {
             var mapped = raw.Select(p => (x: 0.25 + (ox + p.x) * 0.05, y: 0.35 + p.y * 0.12)).ToArray();
@@ -253,7 +253,7 @@ partial class MainWindow
     }
 
     /// <summary>Pairs a flat list of numbers into points.</summary>
-    private static (double x, double y)[] Rs(params double[] v) =>
+    private static (double x, double y)[] Points(params double[] v) =>
         Enumerable.Range(0, v.Length / 2).Select(i => (v[2 * i], v[2 * i + 1])).ToArray();
 
     private void UpdateZoomBar()

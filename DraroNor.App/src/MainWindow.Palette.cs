@@ -267,9 +267,9 @@ partial class MainWindow
         add.Children.Add(Big("\uE8A5", T("importdoc"), () => { CloseAll(); DoImportDocument(); }));
         add.Children.Add(Big("\uE80A", T("periodic"), () => { CloseAll(); AddImage(PeriodicTable.RenderPng(), "png"); }));
 
-        var ins2 = Section(T("insert"));
+        var instruments = Section(T("insert"));
         void instr(string glyph, string label, InstrumentKind k) =>
-            ins2.Children.Add(Big(glyph, label, () => { CloseAll(); _layer.Toggle(k); }));
+            instruments.Children.Add(Big(glyph, label, () => { CloseAll(); _layer.Toggle(k); }));
         instr("\uE7B8", T("ruler"), InstrumentKind.Ruler);
         instr("\uE7C6", T("protractor"), InstrumentKind.Protractor);
         instr("\uE7BA", T("setsquare"), InstrumentKind.SetSquare);

@@ -83,12 +83,11 @@ public static class DragScroll
         // drag stuck on.
         if (e.LeftButton != MouseButtonState.Pressed) { _sv = null; _dragging = false; return; }
         var p = e.GetPosition(_sv);
-        // dv is the X movement and dv2 the Y movement, despite the names.
-        double dv = p.X - _start.X, dv2 = p.Y - _start.Y;
+        double dx = p.X - _start.X, dy = p.Y - _start.Y;
         if (!_dragging)
         {
-            bool vy = _sv.ScrollableHeight > 0 && System.Math.Abs(dv2) > Threshold;
-            bool hx = _sv.ScrollableWidth > 0 && System.Math.Abs(dv) > Threshold;
+            bool vy = _sv.ScrollableHeight > 0 && System.Math.Abs(dy) > Threshold;
+            bool hx = _sv.ScrollableWidth > 0 && System.Math.Abs(dx) > Threshold;
             // Below 14 pixels in every scrollable direction it stays a click; more than 14, e.g.
             // 15, starts the drag.
             if (!vy && !hx) return;
@@ -100,8 +99,8 @@ public static class DragScroll
         double ky = _sv.CanContentScroll ? _sv.ViewportHeight / _sv.ActualHeight : 1;
         double kx = _sv.CanContentScroll ? _sv.ViewportWidth / _sv.ActualWidth : 1;
         // Content follows the finger: dragging down 30 from offset 100 scrolls to 70.
-        if (_sv.ScrollableHeight > 0) _sv.ScrollToVerticalOffset(_v0 - dv2 * ky);
-        if (_sv.ScrollableWidth > 0) _sv.ScrollToHorizontalOffset(_h0 - dv * kx);
+        if (_sv.ScrollableHeight > 0) _sv.ScrollToVerticalOffset(_v0 - dy * ky);
+        if (_sv.ScrollableWidth > 0) _sv.ScrollToHorizontalOffset(_h0 - dx * kx);
         e.Handled = true;
     }
 

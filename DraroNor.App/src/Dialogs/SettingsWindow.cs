@@ -331,7 +331,7 @@ public static class SettingsWindow
         ai.Children.Add(Dlg.Lbl(Loc.T("aiinfo"), true));
         var presets = AiPresets.All;
         ai.Children.Add(Dlg.Lbl(Loc.T("aiprovider"), true));
-        var prov = Dlg.Combo(presets.Select(Pname), Math.Max(0, Array.FindIndex(presets, p => p.Id == s.AiPresetId)), 520);
+        var prov = Dlg.Combo(presets.Select(PresetName), Math.Max(0, Array.FindIndex(presets, p => p.Id == s.AiPresetId)), 520);
         var note = new TextBlock { Foreground = Dlg.Muted, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) };
         void UpdateNote()
         {
@@ -341,17 +341,17 @@ public static class SettingsWindow
         }
         UpdateNote();
         var ep = Dlg.Txt(s.AiEndpoint, 520);
-        var mo2 = new ComboBox { IsEditable = true, Text = s.AiModel, Width = 380, MinHeight = 42, HorizontalAlignment = HorizontalAlignment.Left };
+        var modelBox = new ComboBox { IsEditable = true, Text = s.AiModel, Width = 380, MinHeight = 42, HorizontalAlignment = HorizontalAlignment.Left };
         var aiRes = Dlg.Lbl("", true);
         var key = new PasswordBox { Password = s.AiKey, Width = 520, MinHeight = 42, HorizontalAlignment = HorizontalAlignment.Left };
         prov.SelectionChanged += (_, _) =>
         {
             var p = presets[Math.Max(0, prov.SelectedIndex)];
             s.AiPreset = p.Id; s.AiProvider = p.Protocol;
-            if (p.Id != "custom") { ep.Text = p.Endpoint; mo2.Text = p.Model; }
-            s.AiEndpoint = ep.Text; s.AiModel = mo2.Text; aiRes.Text = ""; UpdateNote();
+            if (p.Id != "custom") { ep.Text = p.Endpoint; modelBox.Text = p.Model; }
+            s.AiEndpoint = ep.Text; s.AiModel = modelBox.Text; aiRes.Text = ""; UpdateNote();
             key.Password = s.AiKey;                 // the key belongs to the preset
-            mo2.ItemsSource = null;                 // the fetched list belonged to the old one
+            modelBox.ItemsSource = null;                 // the fetched list belonged to the old one
             Save();
         };
         ep.LostFocus += (_, _) =>
@@ -361,8 +361,8 @@ public static class SettingsWindow
             key.Password = s.AiKey;                 // per-address storage
             Save();
         };
-        mo2.LostFocus += (_, _) => { s.AiModel = mo2.Text.Trim(); Save(); };
-        mo2.SelectionChanged += (_, _) => { if (mo2.SelectedItem is string m) { s.AiModel = m; Save(); } };
+        modelBox.LostFocus += (_, _) => { s.AiModel = modelBox.Text.Trim(); Save(); };
+        modelBox.SelectionChanged += (_, _) => { if (modelBox.SelectedItem is string m) { s.AiModel = m; Save(); } };
         key.LostFocus += (_, _) => { s.AiKey = key.Password; Save(); };
         ai.Children.Add(prov);
         ai.Children.Add(note);
@@ -370,7 +370,7 @@ public static class SettingsWindow
         ai.Children.Add(ep);
         ai.Children.Add(Dlg.Lbl(Loc.T("aimodel"), true));
         var modelRow = new StackPanel { Orientation = Orientation.Horizontal };
-        modelRow.Children.Add(mo2);
+        modelRow.Children.Add(modelBox);
         modelRow.Children.Add(new Border { Width = 10 });
         modelRow.Children.Add(Dlg.Btn(Loc.T("aimodels"), async () =>
         {
@@ -380,11 +380,11 @@ public static class SettingsWindow
                 if (ep.Text.Trim() != s.AiEndpoint)
                 { s.AiEndpoint = ep.Text.Trim(); key.Password = s.AiKey; Save(); }
                 var list = await AiModels.ListAsync(s.AiProvider, ep.Text.Trim(), key.Password);
-                string keep = mo2.Text;
-                mo2.ItemsSource = list;
-                mo2.Text = keep.Length > 0 ? keep : list.FirstOrDefault() ?? "";
+                string keep = modelBox.Text;
+                modelBox.ItemsSource = list;
+                modelBox.Text = keep.Length > 0 ? keep : list.FirstOrDefault() ?? "";
                 aiRes.Text = list.Count > 0 ? "✔ " + list.Count + " " + Loc.T("aimodelsfound") : Loc.T("aimodelsnone");
-                if (list.Count > 0) mo2.IsDropDownOpen = true;
+                if (list.Count > 0) modelBox.IsDropDownOpen = true;
             }
             catch (Exception ex) { aiRes.Text = "✖ " + AiRedact.Clean(ex.Message, key.Password); }
         }, 200));
@@ -401,7 +401,7 @@ public static class SettingsWindow
             var probe = new AppSettings
             {
                 AiProvider = s.AiProvider, AiPreset = s.AiPresetId,
-                AiEndpoint = ep.Text.Trim(), AiModel = mo2.Text.Trim(),
+                AiEndpoint = ep.Text.Trim(), AiModel = modelBox.Text.Trim(),
                 AiKey = key.Password, AiConsentFor = s.AiConsentFor,
             };
             var p = AiFactory.Create(probe);
@@ -644,7 +644,7 @@ public static class SettingsWindow
     }
 
     private static StackPanel Stack() => new() { Margin = new Thickness(18) };
-    private static string Pname(AiPreset p) => p.Id == "none"
+    private static string PresetName(AiPreset p) => p.Id == "none"
         ? Loc.T("aioffopt")
         : p.Name + (p.Local ? "   ·  " + Loc.T("ailocal") : "   ·  " + Loc.T("aicloud"));
 }

@@ -12,7 +12,7 @@ namespace DraroNor.App.Controls;
 /// </summary>
 public sealed class TileButton : Border
 {
-    readonly TextBlock _g = new(), _t = new();
+    readonly TextBlock _glyph = new(), _label = new();
     readonly Border _iconBox = new();
     readonly Border _bar = new()
     {
@@ -38,30 +38,30 @@ public sealed class TileButton : Border
         Cursor = Cursors.Hand; Focusable = false;
         UseLayoutRounding = true; SnapsToDevicePixels = true;
 
-        _g.FontFamily = Theme.Icons; _g.FontSize = glyphSize;
+        _glyph.FontFamily = Theme.Icons; _glyph.FontSize = glyphSize;
         // A fixed line height keeps the glyph row the same height whatever the icon font's own
         // metrics are.
-        _g.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
-        _g.LineHeight = iconBoxH;
-        _g.Height = iconBoxH; _g.TextAlignment = TextAlignment.Center;
-        _g.HorizontalAlignment = HorizontalAlignment.Stretch;
-        _g.VerticalAlignment = VerticalAlignment.Center;
-        _g.Foreground = Theme.Text; _g.FlowDirection = FlowDirection.LeftToRight;
+        _glyph.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
+        _glyph.LineHeight = iconBoxH;
+        _glyph.Height = iconBoxH; _glyph.TextAlignment = TextAlignment.Center;
+        _glyph.HorizontalAlignment = HorizontalAlignment.Stretch;
+        _glyph.VerticalAlignment = VerticalAlignment.Center;
+        _glyph.Foreground = Theme.Text; _glyph.FlowDirection = FlowDirection.LeftToRight;
         // Icon and caption widths leave 6 on each side of the tile, with 20 as the floor for very
         // small tiles.
         _iconBox.Width = Math.Max(20, width - 12);
         _iconBox.Height = iconBoxH;
         _iconBox.HorizontalAlignment = HorizontalAlignment.Center;
         _iconBox.VerticalAlignment = VerticalAlignment.Center;
-        _iconBox.Child = _g;
-        _t.FontFamily = Theme.Ui; _t.FontSize = 13;
-        _t.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
-        _t.LineHeight = 17; _t.Height = 17;
-        _t.Width = Math.Max(20, width - 12);
-        _t.TextAlignment = TextAlignment.Center; _t.TextTrimming = TextTrimming.CharacterEllipsis;
-        _t.TextWrapping = TextWrapping.NoWrap;
-        _t.HorizontalAlignment = HorizontalAlignment.Center;
-        _t.Foreground = Theme.SubText;
+        _iconBox.Child = _glyph;
+        _label.FontFamily = Theme.Ui; _label.FontSize = 13;
+        _label.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
+        _label.LineHeight = 17; _label.Height = 17;
+        _label.Width = Math.Max(20, width - 12);
+        _label.TextAlignment = TextAlignment.Center; _label.TextTrimming = TextTrimming.CharacterEllipsis;
+        _label.TextWrapping = TextWrapping.NoWrap;
+        _label.HorizontalAlignment = HorizontalAlignment.Center;
+        _label.Foreground = Theme.SubText;
         _bar.HorizontalAlignment = HorizontalAlignment.Center;
 
         var grid = new Grid();
@@ -73,11 +73,11 @@ public sealed class TileButton : Border
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         Grid.SetRow(_iconBox, 1);
-        Grid.SetRow(_bar, 2); Grid.SetRow(_t, 3);
+        Grid.SetRow(_bar, 2); Grid.SetRow(_label, 3);
         grid.Children.Add(_iconBox);
-        grid.Children.Add(_bar); grid.Children.Add(_t);
+        grid.Children.Add(_bar); grid.Children.Add(_label);
         Child = grid;
-        _g.Text = glyph; _t.Text = label;
+        _glyph.Text = glyph; _label.Text = label;
         UpdateContent();
 
         MouseLeftButtonDown += (_, e) =>
@@ -108,16 +108,16 @@ public sealed class TileButton : Border
 
     void UpdateContent()
     {
-        bool hasIcon = !string.IsNullOrWhiteSpace(_g.Text);
-        bool hasText = !string.IsNullOrWhiteSpace(_t.Text);
+        bool hasIcon = !string.IsNullOrWhiteSpace(_glyph.Text);
+        bool hasText = !string.IsNullOrWhiteSpace(_label.Text);
         _iconBox.Visibility = hasIcon ? Visibility.Visible : Visibility.Collapsed;
-        _t.Visibility = hasText ? Visibility.Visible : Visibility.Collapsed;
+        _label.Visibility = hasText ? Visibility.Visible : Visibility.Collapsed;
         _bar.Visibility = _barOn ? Visibility.Visible : Visibility.Collapsed;
         // Spacing goes in only when something sits above it, so a tile with no icon loses no
         // height.
         _bar.Margin = new Thickness(0, hasIcon ? 3 : 0, 0, 0);
-        _t.Margin = new Thickness(0, hasIcon || _barOn ? 2 : 0, 0, 0);
-        _t.FlowDirection = Loc.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        _label.Margin = new Thickness(0, hasIcon || _barOn ? 2 : 0, 0, 0);
+        _label.FlowDirection = Loc.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
     }
 
     /// <summary>Pressed‑in look for stroke/marker tiles.</summary>
@@ -125,8 +125,8 @@ public sealed class TileButton : Border
             // Setting Active false returns to the resting background, grey for subtle tiles and
             // transparent otherwise.
             Background = value ? Theme.TileActive : Subtle ? Theme.Tile : Brushes.Transparent;
-        _g.Foreground = value ? Brushes.White : Theme.Text;
-        _t.Foreground = value ? Brushes.White : Theme.SubText; } }
+        _glyph.Foreground = value ? Brushes.White : Theme.Text;
+        _label.Foreground = value ? Brushes.White : Theme.SubText; } }
 
     /// <summary>Subtle = a soft grey tile even at rest.</summary>
     public bool Subtle;
@@ -141,8 +141,8 @@ public sealed class TileButton : Border
         // limited to 4..14.
         _bar.Height = Math.Clamp(thickness * 0.6 + 3, 4, 14); UpdateContent();
     }
-    public void SetLabel(string s) { _t.Text = s; UpdateContent(); }
-    public void SetGlyph(string s) { _g.Text = s; UpdateContent(); }
+    public void SetLabel(string s) { _label.Text = s; UpdateContent(); }
+    public void SetGlyph(string s) { _glyph.Text = s; UpdateContent(); }
 }
 
 /// <summary>

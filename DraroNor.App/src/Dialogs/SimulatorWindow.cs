@@ -102,12 +102,12 @@ public sealed class SimulatorWindow : Window
     /// <summary>Mouse → normalized 0..1 touch events.</summary>
     sealed class SimSurface : FrameworkElement
     {
-        readonly int _b; readonly Action<byte[]> _log;
+        readonly int _board; readonly Action<byte[]> _log;
         readonly List<List<Point>> _strokes = new();
         List<Point>? _cur;
-        public SimSurface(int b, Action<byte[]> log) { _b = b; _log = log; Cursor = Cursors.Cross; }
+        public SimSurface(int board, Action<byte[]> log) { _board = board; _log = log; Cursor = Cursors.Cross; }
 
-        (double, double) N(MouseEventArgs e) => (
+        (double, double) Normalized(MouseEventArgs e) => (
             Math.Clamp(e.GetPosition(this).X / ActualWidth, 0, 1),
             Math.Clamp(e.GetPosition(this).Y / ActualHeight, 0, 1));
 
@@ -116,19 +116,19 @@ public sealed class SimulatorWindow : Window
             // Capture keeps move and up events coming while the pointer is outside the surface.
             CaptureMouse();
             _cur = new List<Point> { e.GetPosition(this) }; _strokes.Add(_cur);
-            var (x, y) = N(e); _log(Svc.Sim.TouchDown(_b, x, y)); InvalidateVisual();
+            var (x, y) = Normalized(e); _log(Svc.Sim.TouchDown(_board, x, y)); InvalidateVisual();
         }
         protected override void OnMouseMove(MouseEventArgs e)
         {
             // Moves without a press in progress send nothing.
             if (!IsMouseCaptured) return;
             _cur?.Add(e.GetPosition(this));
-            var (x, y) = N(e); _log(Svc.Sim.TouchMove(_b, x, y)); InvalidateVisual();
+            var (x, y) = Normalized(e); _log(Svc.Sim.TouchMove(_board, x, y)); InvalidateVisual();
         }
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             if (!IsMouseCaptured) return;
-            var (x, y) = N(e); _log(Svc.Sim.TouchUp(_b, x, y));
+            var (x, y) = Normalized(e); _log(Svc.Sim.TouchUp(_board, x, y));
             ReleaseMouseCapture(); _cur = null;
             // Keeps only the last few strokes on screen; the oldest is dropped when a seventh
             // finishes.
@@ -139,7 +139,7 @@ public sealed class SimulatorWindow : Window
         {
             // Capture lost with the button still down (another window took the mouse): the touch
             // is still lifted so it does not stay open.
-            if (_cur != null && e.LeftButton == MouseButtonState.Pressed) { var (x, y) = N(e); _log(Svc.Sim.TouchUp(_b, x, y)); _cur = null; }
+            if (_cur != null && e.LeftButton == MouseButtonState.Pressed) { var (x, y) = Normalized(e); _log(Svc.Sim.TouchUp(_board, x, y)); _cur = null; }
         }
         protected override void OnRender(DrawingContext dc)
         {

@@ -75,7 +75,7 @@ public sealed class BoardView : FrameworkElement
         return (ActualWidth * Zoom / px, ActualHeight * Zoom / px);
     }
 
-    // pills for the live iPen stroke + lingering label
+    // pills for the live pen stroke + lingering label
     private void DrawMeasure(DrawingContext dc)
     {
         if (!Svc.Settings.ShowMeasure) return;
@@ -513,7 +513,7 @@ public sealed class BoardView : FrameworkElement
         // touch, is swallowed here instead of opening a stroke that never closes.
         if (e.StylusDevice?.TabletDevice?.Type == TabletDeviceType.Touch
             || _touches.Count > 0 || Environment.TickCount64 - _lastTouch < 500) { e.Handled = true; return; }
-        // A stale/invalid contact may still be draining after a plugin opened. Do not
+        // The board's own touch may still be reporting this contact (Svc.BoardBusy). Do not
         // start a second stroke on top of it; that read as connected strokes.
         if (Svc.BoardBusy) { e.Handled = true; return; }
         _mouseStart = Environment.TickCount64;
@@ -591,7 +591,7 @@ public sealed class BoardView : FrameworkElement
         if (Svc.Settings.HandEraser && mm >= Svc.Settings.HandEraserMm)
             contact = Math.Clamp((mm / 2 + 3) / 10 * px / Math.Max(1, ActualHeight), 0.015, 0.14);
         else if (!Svc.Settings.HandEraser && mm > 45) return;   // palm rejection
-        if (Svc.BoardBusy) return;             // see mouse down: stale plugin contact
+        if (Svc.BoardBusy) return;             // see mouse down: the board's own contact
         // The start time is stored before the eraser check, so DropDuplicateContact can still see
         // a contact that was never added to _touches.
         _touchStart[e.TouchDevice.Id] = Environment.TickCount64;

@@ -173,8 +173,8 @@ public sealed class BoardView : FrameworkElement
 
         if (ReferenceEquals(tracked, this))
         {
-            (double a, double ay) = Norm(SnapEdge(p, false, pointer));
-            Svc.Pointer.Move(Board, a, ay, pointer, _moveContact);
+            (double ax, double ay) = Norm(SnapEdge(p, false, pointer));
+            Svc.Pointer.Move(Board, ax, ay, pointer, _moveContact);
             ArmHold(pointer, p);
         }
         else
@@ -191,8 +191,8 @@ public sealed class BoardView : FrameworkElement
         StopHold(pointer);
         if (ReferenceEquals(tracked, this))
         {
-            (double a, double ay) = Norm(SnapEdge(p, false, pointer));
-            Svc.Pointer.Up(Board, a, ay, pointer);
+            (double ax, double ay) = Norm(SnapEdge(p, false, pointer));
+            Svc.Pointer.Up(Board, ax, ay, pointer);
         }
         else
         {

@@ -101,9 +101,9 @@ public static class HandwritingDialog
         void Run(string label, Func<IAiProvider, System.Threading.Tasks.Task<string>> job, bool replaceBox = true)
             => RunHelperAsync(label, job, replaceBox);
 
-        foreach (var tt in langs)
-            ai.Children.Add(Tile("\uE8C1", Loc.T("translate") + " → " + tt.ToUpperInvariant(),
-                () => Run(Loc.T("translate"), p => AiTasks.TranslateAsync(p, Source(), tt))));
+        foreach (var target in langs)
+            ai.Children.Add(Tile("\uE8C1", Loc.T("translate") + " → " + target.ToUpperInvariant(),
+                () => Run(Loc.T("translate"), p => AiTasks.TranslateAsync(p, Source(), target))));
         ai.Children.Add(Tile("\uE8AC", Loc.T("aicorrect"), () => Run(Loc.T("aicorrect"), p => AiTasks.CorrectAsync(p, Source(), lang))));
         ai.Children.Add(Tile("\uE8EF", Loc.T("solve"), () => Run(Loc.T("solve"), p => AiTasks.SolveAsync(p, Source(), lang))));
         ai.Children.Add(Tile("\uE8D3", Loc.T("mathlatex"), () => Run("LaTeX", async p =>

@@ -29,7 +29,7 @@ partial class MainWindow
                 _sorterBody.Children.Add(new TextBlock { Text = $"{Loc.T("board")} {b}", FontSize = 15, Foreground = Theme.SubText, Margin = new Thickness(10, 10, 10, 2) });
             for (var p = 0; p < pages.Count; p++)
             {
-                int bb = b, ii = p;
+                int board = b, index = p;
                 var img = new System.Windows.Controls.Image
                 { Source = PageRenderer.Render(_c.Note, pages[p], (int)w * 2, (int)h * 2), Width = w, Height = h, Stretch = Stretch.Uniform };
                 var joined1 = _c.Joined && _c.BoardCount == 1;
@@ -64,11 +64,11 @@ partial class MainWindow
                 });
                 if (active)   // visible button to remove the current page (undoable)
                 {
-                    var del = new TileButton("\uE74D", "", 56) { Click = () => DeletePageWithUndo(bb, ii), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(8) };
+                    var del = new TileButton("\uE74D", "", 56) { Click = () => DeletePageWithUndo(board, index), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(8) };
                     del.Background = Theme.Frozen(221, 17, 24, 39);   // dark so the glyph reads
                     g.Children.Add(del);
                 }
-                AttachPageGestures(g, frame, b, ii);
+                AttachPageGestures(g, frame, b, index);
                 _sorterBody.Children.Add(g);
             }
         }

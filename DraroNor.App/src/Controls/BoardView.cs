@@ -85,9 +85,8 @@ public sealed class BoardView : FrameworkElement
         foreach (var st in _c.LiveStrokes(Board))
         {
             if (st.Tool != ToolKind.Pen || st.Points.Count < 2) continue;
-            // The null-forgiving operator only quiets the compiler. A shape that is neither set
-            // nor straight gives null and is skipped on the next line.
-            string shape = st.Shape ?? (ShapeMeasure.IsStraight(st.Points, _c.BoardAspect) ? "line" : null)!;
+            // A shape that is neither set nor straight gives null and is skipped on the next line.
+            string? shape = st.Shape ?? (ShapeMeasure.IsStraight(st.Points, _c.BoardAspect) ? "line" : null);
             if (shape == null) continue;
             MeasureLabel? m = null;
             // A measurement failure is logged and skipped, so one bad stroke cannot break the live

@@ -55,13 +55,13 @@ public sealed partial class MainWindow : Window
                 _bubble?.Open();
                 return Loc.T("calculator") + " ✓";
             case "ruler":
-                return Instrument(InstrumentKind.Ruler, "ruler");
+                return ShowInstrument(InstrumentKind.Ruler, "ruler");
             case "protractor":
-                return Instrument(InstrumentKind.Protractor, "protractor");
+                return ShowInstrument(InstrumentKind.Protractor, "protractor");
             case "setsquare":
-                return Instrument(InstrumentKind.SetSquare, "setsquare");
+                return ShowInstrument(InstrumentKind.SetSquare, "setsquare");
             case "compass":
-                return Instrument(InstrumentKind.Compass, "compass");
+                return ShowInstrument(InstrumentKind.Compass, "compass");
             case "timer":
                 {
                     var t = new TimerWidget(_layer);
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private string Instrument(InstrumentKind k, string label)
+    private string ShowInstrument(InstrumentKind k, string label)
     {
         if (!_layer.Children.OfType<Instrument>().Any(i => i.Kind == k))
         {

@@ -3,7 +3,7 @@ using DraroNor.Core;
 namespace DraroNor.App.Dialogs;
 
 /// <summary>
-/// Localised names of mouse/keyboard actions - shown when assigning them to gestures and hotkeys.
+/// Localised names of board actions - shown when assigning them to the board's buttons and in the help.
 /// </summary>
 public static class ActionNames
 {

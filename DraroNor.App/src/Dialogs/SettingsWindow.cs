@@ -156,8 +156,8 @@ public static class SettingsWindow
         Page("general", gen);
 
         // ===== Scale / Aspect =====
-        var sc = Stack();
-        sc.Children.Add(Dlg.Lbl(Loc.T("aspect"), true));
+        var scale = Stack();
+        scale.Children.Add(Dlg.Lbl(Loc.T("aspect"), true));
         var wbox = Dlg.Txt(s.AspectW.ToString("0.##"), 70);
         var hbox = Dlg.Txt(s.AspectH.ToString("0.##"), 70);
         void SetAspect(string name, double w, double h)
@@ -170,7 +170,7 @@ public static class SettingsWindow
         pr.Children.Add(Dlg.Btn("16:9", () => SetAspect("16:9", 16, 9), 80));
         pr.Children.Add(Dlg.Btn("4:3", () => SetAspect("4:3", 4, 3), 80));
         pr.Children.Add(Dlg.Btn("1:1", () => SetAspect("1:1", 1, 1), 80));
-        sc.Children.Add(pr);
+        scale.Children.Add(pr);
         var cr = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         cr.Children.Add(Dlg.Lbl(Loc.T("custom") + ":  "));
         cr.Children.Add(wbox); cr.Children.Add(Dlg.Lbl("  :  ")); cr.Children.Add(hbox);
@@ -179,29 +179,29 @@ public static class SettingsWindow
             if (double.TryParse(wbox.Text, out double w) && double.TryParse(hbox.Text, out double h) && w > 0 && h > 0)
                 SetAspect("Custom", w, h);
         }, 70));
-        sc.Children.Add(cr);
-        Page("scale", sc);
+        scale.Children.Add(cr);
+        Page("scale", scale);
 
         // ===== Mode =====
-        var mo = Stack();
+        var mode = Stack();
         var m2 = new RadioButton { Content = Loc.T("modetwo"), IsChecked = s.DualMode && !s.SingleView, Margin = new Thickness(0, 6, 0, 6), GroupName = "mode" };
         var m1 = new RadioButton { Content = Loc.T("modeone"), IsChecked = s.DualMode && s.SingleView, Margin = new Thickness(0, 6, 0, 6), GroupName = "mode" };
         var m0 = new RadioButton { Content = Loc.T("modeboard"), IsChecked = !s.DualMode, Margin = new Thickness(0, 6, 0, 6), GroupName = "mode" };
         m2.Click += (_, _) => { Svc.Ctl.CancelAllLive(); s.DualMode = true; s.JoinedBoards = true; s.SingleView = false; Save(); };
         m1.Click += (_, _) => { Svc.Ctl.CancelAllLive(); s.DualMode = true; s.JoinedBoards = true; s.SingleView = true; Save(); };
         m0.Click += (_, _) => { Svc.Ctl.CancelAllLive(); s.DualMode = false; s.JoinedBoards = false; s.SingleView = false; Save(); };
-        mo.Children.Add(m2);
-        mo.Children.Add(Dlg.Lbl(Loc.T("modetwodesc"), true));
-        mo.Children.Add(m1);
-        mo.Children.Add(Dlg.Lbl(Loc.T("modeonedesc"), true));
-        mo.Children.Add(m0);
-        mo.Children.Add(Dlg.Lbl(Loc.T("dualnote"), true));
-        mo.Children.Add(Dlg.Lbl($"{Loc.T("boardsconnected")}: {Svc.Hid.ConnectedCount}", true));
-        Page("mode", mo);
+        mode.Children.Add(m2);
+        mode.Children.Add(Dlg.Lbl(Loc.T("modetwodesc"), true));
+        mode.Children.Add(m1);
+        mode.Children.Add(Dlg.Lbl(Loc.T("modeonedesc"), true));
+        mode.Children.Add(m0);
+        mode.Children.Add(Dlg.Lbl(Loc.T("dualnote"), true));
+        mode.Children.Add(Dlg.Lbl($"{Loc.T("boardsconnected")}: {Svc.Hid.ConnectedCount}", true));
+        Page("mode", mode);
 
         // ===== Position (board swap) =====
-        var po = Stack();
-        po.Children.Add(Dlg.Lbl(Loc.T("posdesc"), true));
+        var position = Stack();
+        position.Children.Add(Dlg.Lbl(Loc.T("posdesc"), true));
         var sideLbl = Dlg.Lbl("", false, 20);
         void RefreshSide()
         {
@@ -209,8 +209,8 @@ public static class SettingsWindow
                            $"{Loc.T("sideright")}: {Loc.T("board")} {(s.BoardsSwapped ? 1 : 2)}";
         }
         RefreshSide();
-        po.Children.Add(sideLbl);
-        po.Children.Add(Dlg.Btn(Loc.T("switch"), () =>
+        position.Children.Add(sideLbl);
+        position.Children.Add(Dlg.Btn(Loc.T("switch"), () =>
         {
             Svc.Ctl.CancelAllLive(); s.BoardsSwapped = !s.BoardsSwapped; RefreshSide(); Save();
         }, 160));
@@ -221,15 +221,15 @@ public static class SettingsWindow
             sl.ValueChanged += (_, _) => { set(sl.Value); Save(); };
             return sl;
         }
-        po.Children.Add(Dlg.Lbl(Loc.T("board") + " 1  ←→", true));
-        po.Children.Add(OffsetSlider(s.OffsetX1, v => s.OffsetX1 = v));
-        po.Children.Add(Dlg.Lbl(Loc.T("board") + " 2  ←→", true));
-        po.Children.Add(OffsetSlider(s.OffsetX2, v => s.OffsetX2 = v));
-        Page("position", po);
+        position.Children.Add(Dlg.Lbl(Loc.T("board") + " 1  ←→", true));
+        position.Children.Add(OffsetSlider(s.OffsetX1, v => s.OffsetX1 = v));
+        position.Children.Add(Dlg.Lbl(Loc.T("board") + " 2  ←→", true));
+        position.Children.Add(OffsetSlider(s.OffsetX2, v => s.OffsetX2 = v));
+        Page("position", position);
 
         // ===== Buttons =====
-        var bt = Stack();
-        bt.Children.Add(Dlg.Lbl(Loc.T("buttonmap"), true));
+        var buttons = Stack();
+        buttons.Children.Add(Dlg.Lbl(Loc.T("buttonmap"), true));
         var rows = new StackPanel();
         var actions = Enum.GetValues<BoardAction>();
         void RefreshRows()
@@ -248,9 +248,9 @@ public static class SettingsWindow
             }
         }
         RefreshRows();
-        bt.Children.Add(rows);
+        buttons.Children.Add(rows);
         var learnMsg = Dlg.Lbl("", true);
-        bt.Children.Add(Dlg.Btn(Loc.T("learn"), () =>
+        buttons.Children.Add(Dlg.Btn(Loc.T("learn"), () =>
         {
             learnMsg.Text = Loc.T("learnhint");
             Svc.Learn = code =>
@@ -260,16 +260,16 @@ public static class SettingsWindow
                 RefreshRows();
             };
         }, 200));
-        bt.Children.Add(learnMsg);
-        bt.Children.Add(Dlg.Btn("Reset", () => { Svc.Buttons.Map = new ButtonMap().Map; Svc.Buttons.Save(); RefreshRows(); }, 100));
-        Page("buttons", bt);
+        buttons.Children.Add(learnMsg);
+        buttons.Children.Add(Dlg.Btn("Reset", () => { Svc.Buttons.Map = new ButtonMap().Map; Svc.Buttons.Save(); RefreshRows(); }, 100));
+        Page("buttons", buttons);
 
         // ===== Server =====
-        var se = Stack();
+        var server = Stack();
         var pwLbl = Dlg.Lbl(DraroNor.App.Server.ServerClient.AdminPassword() is { Length: > 0 } pw0
             ? Loc.T("adminpw") + ": " + pw0 : Loc.T("adminpwnone"), true);
-        se.Children.Add(pwLbl);
-        se.Children.Add(Dlg.Btn(Loc.T("openadmin"), async () =>
+        server.Children.Add(pwLbl);
+        server.Children.Add(Dlg.Btn(Loc.T("openadmin"), async () =>
         {
             // open the embedded admin and refresh the current password
             if (!await DraroNor.App.Server.ServerClient.EnsureServerAsync())
@@ -278,13 +278,13 @@ public static class SettingsWindow
             string? now = DraroNor.App.Server.ServerClient.AdminPassword();
             pwLbl.Text = now is { Length: > 0 } ? Loc.T("adminpw") + ": " + now : Loc.T("adminpwnone");
         }, 260));
-        se.Children.Add(Dlg.Lbl(Loc.T("servermode"), true));
+        server.Children.Add(Dlg.Lbl(Loc.T("servermode"), true));
         var modes = new[] { ServerMode.Local, ServerMode.Online, ServerMode.Custom };
         var mc = Dlg.Combo(new[] { Loc.T("local"), Loc.T("online"), Loc.T("custom") }, Array.IndexOf(modes, s.ServerMode), 220);
-        se.Children.Add(mc);
+        server.Children.Add(mc);
         var url = Dlg.Txt(s.ActiveServerUrl, 420);
-        se.Children.Add(Dlg.Lbl(Loc.T("serverurl"), true));
-        se.Children.Add(url);
+        server.Children.Add(Dlg.Lbl(Loc.T("serverurl"), true));
+        server.Children.Add(url);
         mc.SelectionChanged += (_, _) =>
         {
             s.ServerMode = modes[mc.SelectedIndex];
@@ -301,12 +301,12 @@ public static class SettingsWindow
             }
             Save();
         };
-        se.Children.Add(Dlg.Lbl(Loc.T("apikey"), true));
+        server.Children.Add(Dlg.Lbl(Loc.T("apikey"), true));
         var ak = new PasswordBox { Password = s.ServerApiKey, Width = 420, MinHeight = 38, HorizontalAlignment = HorizontalAlignment.Left };
         ak.LostFocus += (_, _) => { s.ServerApiKey = ak.Password; Save(); };
-        se.Children.Add(ak);
+        server.Children.Add(ak);
         var res = Dlg.Lbl("", true);
-        se.Children.Add(Dlg.Btn(Loc.T("test"), async () =>
+        server.Children.Add(Dlg.Btn(Loc.T("test"), async () =>
         {
             res.Text = "…";
             try
@@ -317,14 +317,14 @@ public static class SettingsWindow
             }
             catch (Exception ex) { res.Text = "✖ " + Loc.T("failed") + ": " + ex.Message; }
         }, 180));
-        se.Children.Add(res);
-        se.Children.Add(Dlg.Lbl(Loc.T("expiry"), true));
+        server.Children.Add(res);
+        server.Children.Add(Dlg.Lbl(Loc.T("expiry"), true));
         var exp = Dlg.Txt(s.ShareExpiryDays.ToString(), 70);
         exp.LostFocus += (_, _) => { if (int.TryParse(exp.Text, out int d) && d > 0) { s.ShareExpiryDays = d; Save(); } };
-        se.Children.Add(exp);
-        se.Children.Add(Dlg.Lbl(Loc.T("ipadminpw") + "  ·  " + Loc.T("adminpwhint"), true));
-        se.Children.Add(Dlg.Btn("🔒  " + Loc.T("ipadminpw"), () => DraroNor.App.Server.Addresses.Change(win), 260));
-        Page("server", se);
+        server.Children.Add(exp);
+        server.Children.Add(Dlg.Lbl(Loc.T("ipadminpw") + "  ·  " + Loc.T("adminpwhint"), true));
+        server.Children.Add(Dlg.Btn("🔒  " + Loc.T("ipadminpw"), () => DraroNor.App.Server.Addresses.Change(win), 260));
+        Page("server", server);
 
         // ===== AI =====
         var ai = Stack();
@@ -351,7 +351,7 @@ public static class SettingsWindow
             if (p.Id != "custom") { ep.Text = p.Endpoint; modelBox.Text = p.Model; }
             s.AiEndpoint = ep.Text; s.AiModel = modelBox.Text; aiRes.Text = ""; UpdateNote();
             key.Password = s.AiKey;                 // the key belongs to the preset
-            modelBox.ItemsSource = null;                 // the fetched list belonged to the old one
+            modelBox.ItemsSource = null;            // the fetched list belonged to the old one
             Save();
         };
         ep.LostFocus += (_, _) =>
@@ -560,11 +560,11 @@ public static class SettingsWindow
         Page("developer", dev);
 
         // ===== About / Updates =====
-        var ab = Stack();
-        ab.Children.Add(Dlg.Lbl("Digital Panel", false, 32));
-        ab.Children.Add(Dlg.Lbl($"{Loc.T("version")} {Updater.Version}", true));
-        ab.Children.Add(Dlg.Lbl(Loc.T("aboutline"), false));
-        ab.Children.Add(new Border { Height = 1, Background = Theme.Outline, Margin = new Thickness(0, 12, 0, 12) });
+        var about = Stack();
+        about.Children.Add(Dlg.Lbl("Digital Panel", false, 32));
+        about.Children.Add(Dlg.Lbl($"{Loc.T("version")} {Updater.Version}", true));
+        about.Children.Add(Dlg.Lbl(Loc.T("aboutline"), false));
+        about.Children.Add(new Border { Height = 1, Background = Theme.Outline, Margin = new Thickness(0, 12, 0, 12) });
         var upStatus = new TextBlock { Foreground = Theme.Text, FontSize = 16, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 6), Text = Loc.T("updatehint") };
         var upNotes = new TextBlock { Foreground = Theme.SubText, FontSize = 15, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
         var upBar = new ProgressBar { Height = 10, Minimum = 0, Maximum = 1, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 8) };
@@ -608,7 +608,7 @@ public static class SettingsWindow
             if (info == null) upStatus.Text = why == "badsig" ? Loc.T("updatebad") : Loc.T("updateoffline");
             else ShowUpdate(info);
         }
-        ab.Children.Add(Dlg.Btn(Loc.T("openguide"), () =>
+        about.Children.Add(Dlg.Btn(Loc.T("openguide"), () =>
         {
             try
             {
@@ -619,16 +619,16 @@ public static class SettingsWindow
             }
             catch { }
         }, 260));
-        ab.Children.Add(Dlg.Btn(Loc.T("updatecheck"), CheckNow, 260));
-        ab.Children.Add(upStatus);
-        ab.Children.Add(upNotes);
-        ab.Children.Add(upBar);
-        ab.Children.Add(upBtns);
+        about.Children.Add(Dlg.Btn(Loc.T("updatecheck"), CheckNow, 260));
+        about.Children.Add(upStatus);
+        about.Children.Add(upNotes);
+        about.Children.Add(upBar);
+        about.Children.Add(upBtns);
         var autoChk = new CheckBox { Content = Loc.T("updateauto"), IsChecked = s.AutoCheckUpdates, Margin = new Thickness(0, 14, 0, 4) };
         autoChk.Click += (_, _) => { s.AutoCheckUpdates = autoChk.IsChecked == true; Save(); };
-        ab.Children.Add(autoChk);
-        ab.Children.Add(Dlg.Lbl(Loc.T("updateprivacy"), true));
-        Page("about", ab);
+        about.Children.Add(autoChk);
+        about.Children.Add(Dlg.Lbl(Loc.T("updateprivacy"), true));
+        Page("about", about);
 
         Select(0);
 

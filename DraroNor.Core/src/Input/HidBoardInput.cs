@@ -46,7 +46,7 @@ public sealed class HidBoardInput : PacketInput
 
     private void Scan(CancellationToken ct)
     {
-        foreach (var dev in DeviceList.Local.GetHidDevices(vendorID: 0x13FF))
+        foreach (var dev in DeviceList.Local.GetHidDevices(vendorID: BoardProtocol.VendorId))
         {
             if (!BoardProtocol.ProductIds.Contains(dev.ProductID)) continue;
             if (!IsVendorCollection(dev)) continue;            // 汎用Desktopコレクションは獲らない
@@ -69,7 +69,7 @@ public sealed class HidBoardInput : PacketInput
             var desc = dev.GetReportDescriptor();
             foreach (var item in desc.DeviceItems)
                 foreach (uint usage in item.Usages.GetAllValues())
-                    if ((usage >> 16) == 0xFF00) return true;
+                    if ((usage >> 16) == BoardProtocol.UsagePage) return true;
             return false;
         }
         catch { return true; }   // 記述子が読めなければ受け入れる
@@ -86,7 +86,7 @@ public sealed class HidBoardInput : PacketInput
                 Log?.Invoke($"opened {dev.ProductID:X4}");
                 // At least 64 bytes are allocated even when the device reports a shorter input
                 // length.
-                var buf = new byte[Math.Max(dev.GetMaxInputReportLength(), 64)];
+                var buf = new byte[Math.Max(dev.GetMaxInputReportLength(), BoardProtocol.ReportLength)];
                 stream.ReadTimeout = System.Threading.Timeout.Infinite;
                 while (!ct.IsCancellationRequested)
                 {

@@ -642,9 +642,9 @@ public sealed class BoardController
                         var shaped = StrokeFinished?.Invoke(obj) ?? obj;
                         var page = CurrentPage(b);
                         page.Add(shaped);
-                        if (Settings.ShowMeasure && shaped is { } mObj) TryMeasureSplit(b, page, mObj);
+                        if (Settings.ShowMeasure) TryMeasureSplit(b, page, shaped);
                         if (fin.Snapped) ShapeSnapped?.Invoke(shaped.Id, fin.Original);
-                        if (shaped is { } so) StrokeCommitted?.Invoke(b, so);
+                        StrokeCommitted?.Invoke(b, shaped);
                         Note.Dirty = true;
                         // Stopping with the nib on a line heading into the fold's edge means
                         // "keep writing over there"; any other lift disarms it.

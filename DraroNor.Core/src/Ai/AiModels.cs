@@ -46,17 +46,16 @@ public static class AiModels
         // OpenAI-style { "data":[{ "id": "..." }] } , or some servers use { "models":[{ "id"/"name": ... }] }
         var root = JsonNode.Parse(raw);
         // Falls back to "models" for servers that do not use the "data" list.
-        JsonNode? arr = root?["data"] ?? (JsonNode?)root?["models"];
+        JsonNode? arr = root?["data"] ?? root?["models"];
         // An unexpected shape yields an empty list rather than an error.
         if (arr is not JsonArray models) return Array.Empty<string>();
         // Entries with neither id nor name are dropped; duplicates are removed and the rest sorted
         // case-insensitively for display.
-        var ids = models
+        return models
             .Select(m => (string?)m?["id"] ?? (string?)m?["name"] ?? "")
             .Where(s => s.Length > 0)
             .Distinct()
             .OrderBy(s => s, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        return ids;
     }
 }

@@ -465,9 +465,7 @@ public static class ShapeRecognizer
         var V = new List<Pt>();
         for (int i = 0; i < n; i++)
         {
-            var (C, U) = lines[(i + n - 1) % n];
-            var (C2, U2) = lines[i];
-            var pt = Intersect((C, U), (C2, U2));
+            var pt = Intersect(lines[(i + n - 1) % n], lines[i]);
             // A corner produced by intersecting two fitted lines is used only when it stays within
             // 35% of the longer adjacent side from the RDP vertex. Otherwise the RDP vertex is
             // kept.
@@ -616,10 +614,9 @@ public static class ShapeRecognizer
 
         // --- Path B: closed star outline — ten RDP vertices alternating outer/inner.
         {
-            Pt endS = r[0]; var centerline = r;
             // Path B needs a closed outline. If the ends are more than 0.3·diag apart, there is no
             // star.
-            if (Dist(endS, centerline[^1]) > 0.3 * diag) return null;
+            if (Dist(r[0], r[^1]) > 0.3 * diag) return null;
             var closed = new List<Pt>(r) { r[0] };
             foreach (double eps in new[] { 0.025, 0.035, 0.05 })
             {

@@ -100,7 +100,7 @@ public static class WordExporter
             new DW.Inline(
                 new DW.Extent { Cx = cx, Cy = cy },
                 new DW.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-                new DW.DocProperties { Id = (UInt32Value)(uint)idx, Name = $"Page {idx}", Description = $"Handwritten page {idx}" },
+                new DW.DocProperties { Id = (uint)idx, Name = $"Page {idx}", Description = $"Handwritten page {idx}" },
                 new DW.NonVisualGraphicFrameDrawingProperties(new D.GraphicFrameLocks { NoChangeAspect = true }),
                 new D.Graphic(new D.GraphicData(
                     new DrawingPicture.Picture(

@@ -96,7 +96,7 @@ public static class MinutesExtractor
         // Topics come only from lines no earlier pass consumed; headings are preferred, otherwise
         // a summary of 1 to 5 points, about one per three leftover lines (e.g. 10 lines give 3).
         var rest = lines.Select((l, i) => (l.Text, i)).Where(x => !used.Contains(x.i)).ToList();
-        foreach (var h in rest.Where(x => SentenceSegmenter.IsHeading(x.Text))) { var t = h.Text; m.Topics.Add(t.TrimStart('#', ' ').TrimEnd(':')); }
+        foreach (var h in rest.Where(x => SentenceSegmenter.IsHeading(x.Text))) m.Topics.Add(h.Text.TrimStart('#', ' ').TrimEnd(':'));
         if (m.Topics.Count == 0 && rest.Count > 0)
             m.Topics.AddRange(OfflineSummarizer.Summarize(string.Join("\n", rest.Select(x => x.Text)), Math.Min(5, Math.Max(1, rest.Count / 3))).Points);
 

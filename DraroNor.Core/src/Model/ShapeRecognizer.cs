@@ -139,15 +139,15 @@ public static class ShapeRecognizer
         double syy = r.Average(p => (p.Y - ctr.Y) * (p.Y - ctr.Y));
         double sxy = r.Average(p => (p.X - ctr.X) * (p.Y - ctr.Y));
         double theta = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
-        double l1 = sxx + syy, det = sxx * syy - sxy * sxy;
-        double com = Math.Sqrt(Math.Max(0, l1 * l1 / 4 - det));
+        double trace = sxx + syy, det = sxx * syy - sxy * sxy;
+        double com = Math.Sqrt(Math.Max(0, trace * trace / 4 - det));
         // These are the eigenvalues of the covariance matrix. The smaller one is floored at 1e-9
         // so that b is never zero and the division below stays finite.
-        double l1m = l1 / 2 + com, l2 = Math.Max(1e-9, l1 / 2 - com);
+        double l1 = trace / 2 + com, l2 = Math.Max(1e-9, trace / 2 - com);
         // For points spread evenly on an ellipse, the variance along an axis is half that
         // semi-axis squared, so the semi-axis is sqrt(2λ). Example: a unit circle gives sxx = syy
         // = 0.5, so λ = 0.5 and a = b = 1.
-        double a = Math.Sqrt(2 * l1m), b = Math.Sqrt(2 * l2);
+        double a = Math.Sqrt(2 * l1), b = Math.Sqrt(2 * l2);
         double ct = Math.Cos(theta), st = Math.Sin(theta);
         double meanErr = r.Average(p =>
         {
@@ -168,27 +168,27 @@ public static class ShapeRecognizer
             polyScore = r.Average(p => DistToPolygon(p, refv)) / diag;
         }
 
-        double cw = 0, prev = Math.Atan2(r[0].Y - ctr.Y, r[0].X - ctr.X);
+        double winding = 0, prev = Math.Atan2(r[0].Y - ctr.Y, r[0].X - ctr.X);
         foreach (var q in r.Skip(1))
         {
             double a2 = Math.Atan2(q.Y - ctr.Y, q.X - ctr.X);
             double d = a2 - prev;
             while (d > Math.PI) d -= 2 * Math.PI;
             while (d < -Math.PI) d += 2 * Math.PI;
-            cw += d;
+            winding += d;
             prev = a2;
         }
         // A freehand closed stroke winds about 2π around its centroid. Accepting 5.0 to 7.8 rad
         // lets through a slight overshoot or undershoot but rejects a spiral or double loop, which
         // reaches about 4π.
-        bool wholeTurn = Math.Abs(cw) is > 5.0 and < 7.8;   // ~2π: the stroke winds once around its centre
+        bool wholeTurn = Math.Abs(winding) is > 5.0 and < 7.8;   // ~2π: the stroke winds once around its centre
         double perim = PathLength(r);
         double ePerim = Math.PI * (3 * (a + b) - Math.Sqrt((3 * a + b) * (a + 3 * b)));   // Ramanujan
         // The drawn length must fall roughly between 0.63 and 1.95 times the Ramanujan perimeter
         // of the fitted ellipse. This rejects strokes that wind once but wander far off any
         // ellipse.
-        bool closuresame = perim > 0.7 * ePerim * 0.9 && perim < 1.5 * ePerim * 1.3;
-        if (!wholeTurn || !closuresame) return ("", null);
+        bool perimeterFits = perim > 0.7 * ePerim * 0.9 && perim < 1.5 * ePerim * 1.3;
+        if (!wholeTurn || !perimeterFits) return ("", null);
 
         bool polyGood = refv != null && polyScore < 0.032;
         bool ellipseGood = meanErr < 0.075;
@@ -245,13 +245,13 @@ public static class ShapeRecognizer
     private static (string Name, List<Pt>? V) Polygon(List<Pt> v)
     {
         int n = v.Count;
-        var b = Enumerable.Range(0, n).Select(i => Dist(v[i], v[(i + 1) % n])).ToArray();
-        double mean = b.Average();
+        var sides = Enumerable.Range(0, n).Select(i => Dist(v[i], v[(i + 1) % n])).ToArray();
+        double mean = sides.Average();
 
         if (n == 3)
         {
             var tri = new List<Pt>(v);
-            if (b.All(s => Math.Abs(s - mean) / mean < 0.11))
+            if (sides.All(s => Math.Abs(s - mean) / mean < 0.11))
             {
                 // Equilateral ONLY when the drawn sides agree.
                 var triCen = new Pt(v.Average(p => p.X), v.Average(p => p.Y));
@@ -296,15 +296,15 @@ public static class ShapeRecognizer
         {
             // Right-angle corners + roughly matching opposite sides → rectangle, snapped to
             // the axes when its edges are within 7° of them.
-            bool sq4 = Enumerable.Range(0, 4).All(i => Math.Abs(Angle(v[(i + 3) % 4], v[i], v[(i + 1) % 4]) * 180 / Math.PI - 90) < 16);
-            bool opp = Math.Abs(b[0] - b[2]) / Math.Max(b[0], b[2]) < 0.22 && Math.Abs(b[1] - b[3]) / Math.Max(b[1], b[3]) < 0.22;
-            if (sq4 && opp)
+            bool rightAngles = Enumerable.Range(0, 4).All(i => Math.Abs(Angle(v[(i + 3) % 4], v[i], v[(i + 1) % 4]) * 180 / Math.PI - 90) < 16);
+            bool opp = Math.Abs(sides[0] - sides[2]) / Math.Max(sides[0], sides[2]) < 0.22 && Math.Abs(sides[1] - sides[3]) / Math.Max(sides[1], sides[3]) < 0.22;
+            if (rightAngles && opp)
             {
                 var ctr = new Pt(v.Average(p => p.X), v.Average(p => p.Y));
                 // Edge direction estimated from the vertex geometry.
                 double dirx = (v[1].X - v[0].X + (v[2].X - v[3].X)) / 2;
                 double diry = (v[1].Y - v[0].Y + (v[2].Y - v[3].Y)) / 2;
-                double w = (b[0] + b[2]) / 2, h = (b[1] + b[3]) / 2;
+                double w = (sides[0] + sides[2]) / 2, h = (sides[1] + sides[3]) / 2;
                 double ang = Math.Atan2(diry, dirx);
                 // The edge angle is folded into [0°, 180°). Values from 45° to 135° mean the first
                 // edge runs nearer vertical, so w and h swap.
@@ -343,11 +343,11 @@ public static class ShapeRecognizer
         var cen = new Pt(v.Average(p => p.X), v.Average(p => p.Y));
         var radii = v.Select(p => Dist(p, cen)).ToArray();
         double rm = radii.Average();
-        double qx = Math.Sqrt(b.Select(s => (s - mean) * (s - mean)).Average()) / mean;
-        double qr = Math.Sqrt(radii.Select(x => (x - rm) * (x - rm)).Average()) / rm;
+        double sideSpread = Math.Sqrt(sides.Select(s => (s - mean) * (s - mean)).Average()) / mean;
+        double radiusSpread = Math.Sqrt(radii.Select(x => (x - rm) * (x - rm)).Average()) / rm;
         // Requires side lengths with an RMS spread below 20% and centre distances with an RMS
         // spread below 16%.
-        if (qx < 0.2 && qr < 0.16)
+        if (sideSpread < 0.2 && radiusSpread < 0.16)
         {
             double a0 = Math.Atan2(v[0].Y - cen.Y, v[0].X - cen.X);
             var o = Enumerable.Range(0, n).Select(i => new Pt(cen.X + rm * Math.Cos(a0 + 2 * Math.PI * i / n), cen.Y + rm * Math.Sin(a0 + 2 * Math.PI * i / n))).ToList();
@@ -462,7 +462,7 @@ public static class ShapeRecognizer
             lines.Add(FitLine(fit));
         }
 
-        var V = new List<Pt>();
+        var corners = new List<Pt>();
         for (int i = 0; i < n; i++)
         {
             var pt = Intersect(lines[(i + n - 1) % n], lines[i]);
@@ -470,11 +470,11 @@ public static class ShapeRecognizer
             // 35% of the longer adjacent side from the RDP vertex. Otherwise the RDP vertex is
             // kept.
             if (pt == null || Dist(pt.Value, v[i]) > 0.35 * Math.Max(Dist(v[i], v[(i + 1) % n]), Dist(v[i], v[(i + n - 1) % n])))
-                V.Add(v[i]);
-            else V.Add(pt.Value);
+                corners.Add(v[i]);
+            else corners.Add(pt.Value);
         }
 
-        return V;
+        return corners;
     }
 
     private static (Pt C, Pt U) FitLine(List<Pt> pts)
@@ -599,13 +599,13 @@ public static class ShapeRecognizer
             keepStar.Sort();
             var vStar = keepStar.Select(i => r[i]).ToList();
             if (vStar.Count < 5 || vStar.Count > 9) continue;
-            double rowStart = 0;
-            for (int i = 1; i < vStar.Count; i++) rowStart += Dist(vStar[i - 1], vStar[i]);
-            rowStart /= (vStar.Count - 1);
+            double meanStep = 0;
+            for (int i = 1; i < vStar.Count; i++) meanStep += Dist(vStar[i - 1], vStar[i]);
+            meanStep /= (vStar.Count - 1);
             var tipsStar = new List<Pt>();
             // In a closed pentagram the start point is also the fifth tip, so it is counted only
             // when the stroke ends near it.
-            if (Dist(vStar[0], vStar[^1]) < 0.4 * rowStart) tipsStar.Add(vStar[0]);
+            if (Dist(vStar[0], vStar[^1]) < 0.4 * meanStep) tipsStar.Add(vStar[0]);
             for (int i = 1; i < vStar.Count - 1; i++) { if (Angle(vStar[i - 1], vStar[i], vStar[i + 1]) * 180 / Math.PI < 75) tipsStar.Add(vStar[i]); }
             if (tipsStar.Count != 5) continue;
             var star = PentaFrom(tipsStar, true);
@@ -627,20 +627,20 @@ public static class ShapeRecognizer
                 if (v2.Count != 10) continue;
                 var cen = new Pt(v2.Average(p => p.X), v2.Average(p => p.Y));
                 var ra = v2.Select(p => Dist(p, cen)).ToArray();
-                double outer = (ra[0] + ra[2] + ra[4] + ra[6] + ra[8]) / 5, innerW = (ra[1] + ra[3] + ra[5] + ra[7] + ra[9]) / 5;
+                double evenMean = (ra[0] + ra[2] + ra[4] + ra[6] + ra[8]) / 5, oddMean = (ra[1] + ra[3] + ra[5] + ra[7] + ra[9]) / 5;
                 // Whichever parity class has the larger mean radius is taken as the tips. This
                 // works whether RDP started on a tip or on an inner corner.
-                int outIs = (outer >= innerW) ? 0 : 1;
-                double mx = Math.Max(outer, innerW), mn = Math.Min(outer, innerW);
+                int tipParity = (evenMean >= oddMean) ? 0 : 1;
+                double mx = Math.Max(evenMean, oddMean), mn = Math.Min(evenMean, oddMean);
                 // The outer-to-inner ratio must be between 1.5 and 4. Below that range the outline
                 // is closer to a decagon, and above it the outline is closer to spikes.
                 if (mx / Math.Max(1e-9, mn) < 1.5 || mx / mn > 4) continue;
                 bool alt = true;
                 // Each outer vertex must be at least 1.2× farther from the centre than both of its
                 // neighbours. Otherwise the ten vertices do not alternate as a star does.
-                for (int i = 0; i < 10; i++) if (i % 2 == outIs && (ra[i] < 1.2 * ra[(i + 1) % 10] || ra[i] < 1.2 * ra[(i + 9) % 10])) { alt = false; break; }
+                for (int i = 0; i < 10; i++) if (i % 2 == tipParity && (ra[i] < 1.2 * ra[(i + 1) % 10] || ra[i] < 1.2 * ra[(i + 9) % 10])) { alt = false; break; }
                 if (!alt) continue;
-                var tips2 = Enumerable.Range(0, 10).Where(i => i % 2 == outIs).Select(i => v2[i]).ToList();
+                var tips2 = Enumerable.Range(0, 10).Where(i => i % 2 == tipParity).Select(i => v2[i]).ToList();
                 var star = PentaFrom(tips2, false);
                 if (star != null) return star;
             }
@@ -710,9 +710,9 @@ public static class ShapeRecognizer
         // An arrow drawn in one stroke is short relative to its size. More than 3.2 diagonals of
         // length is not an arrow.
         if (len > 3.2 * diag) return null;
-        foreach (double trim in new[] { 0.045, 0.07 })
+        foreach (double eps in new[] { 0.045, 0.07 })
         {
-            var keep = RdpIdx(r, 0, r.Count - 1, trim * diag);
+            var keep = RdpIdx(r, 0, r.Count - 1, eps * diag);
             keep.Sort();
             var v = keep.Select(i => r[i]).ToList();
             if (v.Count < 4 || v.Count > 7) continue;
@@ -731,14 +731,14 @@ public static class ShapeRecognizer
             foreach (var (tip, other) in new[] { (From: v[best + 1], To: v[best]), (From: v[best], To: v[best + 1]) })
             {
                 // Wing points are vertices away from both shaft ends. Exactly two are required.
-                var near = v.Where(p => Dist(p, tip) > 0.12 * shaft && Dist(p, other) > 0.12 * shaft).ToList();
-                if (near.Count != 2) continue;
+                var wings = v.Where(p => Dist(p, tip) > 0.12 * shaft && Dist(p, other) > 0.12 * shaft).ToList();
+                if (wings.Count != 2) continue;
                 double ux = (other.X - tip.X) / shaft, uy = (other.Y - tip.Y) / shaft;
                 bool ok = true;
                 double cross0 = 0;
                 for (int k = 0; k < 2; k++)
                 {
-                    double dx = near[k].X - tip.X, dy = near[k].Y - tip.Y, dl = Math.Sqrt(dx * dx + dy * dy);
+                    double dx = wings[k].X - tip.X, dy = wings[k].Y - tip.Y, dl = Math.Sqrt(dx * dx + dy * dy);
                     if (dl < 0.12 * shaft || dl > 0.5 * shaft) { ok = false; break; }
                     double ang = Math.Acos(Math.Clamp((dx * ux + dy * uy) / dl, -1, 1)) * 180 / Math.PI;
                     // Each wing must open 15° to 70° from the shaft direction.
@@ -751,7 +751,7 @@ public static class ShapeRecognizer
                 }
 
                 if (!ok) continue;
-                double d0 = Dist(near[0], tip), d1 = Dist(near[1], tip);
+                double d0 = Dist(wings[0], tip), d1 = Dist(wings[1], tip);
                 if (Math.Max(d0, d1) / Math.Min(d0, d1) > 2.2) continue;   // the two wings may differ, but not by more than 2.2×
                 return (From: other, To: tip);
             }

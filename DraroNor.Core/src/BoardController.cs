@@ -16,7 +16,7 @@ public sealed class BoardController
     public Note Note { get; private set; } = new();
     public int ActiveBoard { get; set; } = 1;
     public int ActiveSlot { get; private set; }
-    public int[] Cur { get; } = new int[3];           // 1-based
+    public int[] Cur { get; } = new int[3];           // indexed by board 1 or 2
     public HashSet<Guid> Selection { get; } = new();
     public int SelBoard { get; private set; } = 1;
     public ToolKind? ToolOverride { get; private set; }
@@ -734,17 +734,17 @@ public sealed class BoardController
     {
         var page = CurrentPage(board);
         // A hand erases with its footprint, never with the settings' radius.
-        bool ell = hx > 0 && hy > 0;
+        bool footprint = hx > 0 && hy > 0;
         // The circle's radius comes first from the footprint, then from the given radius, then
         // from EraserRadius.
-        double r = ell ? Math.Max(hx * BoardAspect, hy) : radius > 0 ? radius : EraserRadius;
+        double r = footprint ? Math.Max(hx * BoardAspect, hy) : radius > 0 ? radius : EraserRadius;
         double asp = BoardAspect;
         // Segment test runs in unit-square coords: x must be scaled by the page aspect to be isotropic.
         double ax = (px ?? x) * asp, ay = py ?? y;               // start of swept segment
         double bx = x * asp, by = y;                             // end of swept segment
         double sx = bx - ax, sy = by - ay, sl2 = sx * sx + sy * sy;
         double Hxi = hx * asp, Hyi = hy;
-        double CornerDist(Pt p) // distance from p to segment ax–bx, in unit-square coords
+        double SegmentDist(Pt p) // distance from p to segment ax–bx, in unit-square coords
         {
             double px = p.X * asp - ax, py = p.Y - ay;
             double t = sl2 < 1e-12 ? 0 : Math.Clamp((px * sx + py * sy) / sl2, 0, 1);
@@ -754,7 +754,7 @@ public sealed class BoardController
         // Returns a point's smallest scaled distance to the footprint as it slides along the
         // sweep. The metric is the larger of |dx|/ex and |dy|/ey, so a value under 1 means the
         // point is inside the box.
-        Func<Pt, double> Elliptic(double grow)
+        Func<Pt, double> FootprintDistance(double grow)
         {
             double ex = Hxi + grow, ey = Hyi + grow;
             return q =>
@@ -774,7 +774,7 @@ public sealed class BoardController
             };
         }
         // The box swept by the eraser between the previous and this sample.
-        var sweep = ell
+        var sweep = footprint
             ? new Box(Math.Min(px ?? x, x) - hx, Math.Min(py ?? y, y) - hy,
                 Math.Abs((px ?? x) - x) + 2 * hx, Math.Abs((py ?? y) - y) + 2 * hy)
             : new Box(Math.Min(px ?? x, x) - r / asp, Math.Min(py ?? y, y) - r,
@@ -790,9 +790,9 @@ public sealed class BoardController
                 // Cut by distance to the swept segment, at the eraser's reach
                 // plus half the stroke's width.
                 double strokeW = Math.Max(0.0005, s.Width * 0.5 / 1080.0);
-                var parts = ell
-                    ? CutStroke(s, Elliptic(strokeW), 1, Math.Min(Hxi, Hyi) * 0.5)
-                    : CutStroke(s, CornerDist, r + strokeW);
+                var parts = footprint
+                    ? CutStroke(s, FootprintDistance(strokeW), 1, Math.Min(Hxi, Hyi) * 0.5)
+                    : CutStroke(s, SegmentDist, r + strokeW);
                 if (parts is null) { next.Add(o2); }
                 else { changed = true; next.AddRange(parts); }
             }
@@ -806,7 +806,7 @@ public sealed class BoardController
                 {
                     double frac = (double)i / steps;
                     var probe = new Pt((ax + sx * frac) / asp, ay + sy * frac);
-                    if (ell)
+                    if (footprint)
                     {
                         // Overlap, not containment: probe the footprint's centre, corners and edges.
                         var dir = new[]{(0.0,0.0),(-1.0,-1.0),(1.0,-1.0),(1.0,1.0),(-1.0,1.0),(0.0,-1.0),(1.0,0.0),(0.0,1.0),(-1.0,0.0)};
@@ -836,10 +836,10 @@ public sealed class BoardController
                 if (glyph is null || glyph.Count == 0) continue;
                 foreach (var g in glyph)
                 {
-                    var parts = ell
-                        ? CutStroke(g, Elliptic(Math.Max(0.0005, g.Width * 0.5 / 1080.0)), 1,
+                    var parts = footprint
+                        ? CutStroke(g, FootprintDistance(Math.Max(0.0005, g.Width * 0.5 / 1080.0)), 1,
                             Math.Min(Hxi, Hyi) * 0.5)
-                        : CutStroke(g, CornerDist, r + Math.Max(0.0005, g.Width * 0.5 / 1080.0));
+                        : CutStroke(g, SegmentDist, r + Math.Max(0.0005, g.Width * 0.5 / 1080.0));
                     if (parts is null) next.Add(g); else next.AddRange(parts);
                 }
             }
@@ -1023,8 +1023,8 @@ public sealed class BoardController
     private void Follow(Live lv, Pt p)
     {
         double a = BoardAspect;
-        // Only the x difference is scaled to unit-square; y terms are written out where D is used.
-        double D(Pt u, Pt v) => (u.X - v.X) * a;
+        // Only the x difference is scaled to unit-square; y terms are written out where Dx is used.
+        double Dx(Pt u, Pt v) => (u.X - v.X) * a;
         switch (lv.Kind)
         {
             case "line":
@@ -1034,7 +1034,7 @@ public sealed class BoardController
                 // The end point moves with the pointer's offset since the snap, not to the pointer
                 // itself.
                 var end = new Pt(end0.X + (p.X - lv.AtSnapPointer.X), end0.Y + (p.Y - lv.AtSnapPointer.Y));
-                double dx = D(end, lv.Start), dy = end.Y - lv.Start.Y;
+                double dx = Dx(end, lv.Start), dy = end.Y - lv.Start.Y;
                 double len = Math.Sqrt(dx * dx + dy * dy);
                 double ang = Math.Atan2(dy, dx) * 180 / Math.PI;
                 // An angle within 4° of a multiple of 45° is snapped onto it, keeping the length.
@@ -1047,13 +1047,13 @@ public sealed class BoardController
             {
                 // Radius from the drift at the point where it was locked:
                 //   r_old + d(p, centre) − d(pointer_snap, centre)
-                double c2 = Math.Sqrt(Math.Pow(D(lv.Outline[0], lv.Origin), 2) + Math.Pow(lv.Outline[0].Y - lv.Origin.Y, 2));
-                double c3 = Math.Sqrt(Math.Pow(D(lv.AtSnapPointer, lv.Origin), 2) + Math.Pow(lv.AtSnapPointer.Y - lv.Origin.Y, 2));
-                double r = Math.Sqrt(Math.Pow(D(p, lv.Origin), 2) + Math.Pow(p.Y - lv.Origin.Y, 2));
+                double rOld = Math.Sqrt(Math.Pow(Dx(lv.Outline[0], lv.Origin), 2) + Math.Pow(lv.Outline[0].Y - lv.Origin.Y, 2));
+                double rSnap = Math.Sqrt(Math.Pow(Dx(lv.AtSnapPointer, lv.Origin), 2) + Math.Pow(lv.AtSnapPointer.Y - lv.Origin.Y, 2));
+                double r = Math.Sqrt(Math.Pow(Dx(p, lv.Origin), 2) + Math.Pow(p.Y - lv.Origin.Y, 2));
                 // The radius follows the pointer's change in distance from the centre since the
                 // snap, and never drops below 0.01. For example, an original radius of 0.20,
                 // snapped at 0.22 and now at 0.30, gives 0.28.
-                r = Math.Max(0.01, c2 + r - c3);
+                r = Math.Max(0.01, rOld + r - rSnap);
                 // 73 points with the last equal to the first close the circle.
                 lv.Stroke.Points = Enumerable.Range(0, 73).Select(i =>
                 {   // Unit-space radii, drawn isotropically:
@@ -1214,12 +1214,12 @@ public sealed class BoardController
             {
                 // A stroke is hit within 0.018 plus half its width. A single-point stroke is
                 // tested as a zero-length segment.
-                double W = 0.018 + s.Width / 1080.0 / 2;
+                double reach = 0.018 + s.Width / 1080.0 / 2;
                 var pts = s.Points;
                 for (int k = 0; k < pts.Length; k++)
                 {
                     var a = pts[k]; var bk = k + 1 < pts.Length ? pts[k + 1] : a;
-                    if (DistToSegment(p, a, bk) < W) return o;
+                    if (DistToSegment(p, a, bk) < reach) return o;
                 }
             }
             else if (o.ContainsPoint(p)) return o;

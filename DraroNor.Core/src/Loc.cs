@@ -50,7 +50,7 @@ public static class Loc
         // The screen then shows the raw key instead of throwing, which makes a missing entry
         // visible without crashing the window. A null key would make TryGetValue throw, so callers
         // must pass a non-null key.
-        if (!D.TryGetValue(key, out var three)) return key;
+        if (!Table.TryGetValue(key, out var three)) return key;
         // This maps the language code to the column order used by L: English 0, Arabic 1, French
         // 2. Any code other than "ar" or "fr", including an unrecognised one, reads the English
         // column, so an unexpected value shown by Lang still gives readable text.
@@ -79,7 +79,7 @@ public static class Loc
     /// translation to match what the caller passes. Embedded \n sequences are real line breaks in
     /// the dialog text.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, string[]> D =
+    private static readonly System.Collections.Generic.Dictionary<string, string[]> Table =
         new()
         {
             ["app"] = L("Digital Panel", "Digital Panel", "Digital Panel"),

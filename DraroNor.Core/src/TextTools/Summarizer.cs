@@ -99,7 +99,7 @@ public static class OfflineSummarizer
         var df = new Dictionary<string, int>();
         foreach (var t in toks) foreach (var w in t.Distinct()) df[w] = df.GetValueOrDefault(w) + 1;
         // tf-idf vectors and norms (cosine similarity between sentences)
-        Dictionary<string, double> V(List<string> t)
+        Dictionary<string, double> TfIdf(List<string> t)
         {
             var tf = new Dictionary<string, double>();
             foreach (var w in t) tf[w] = tf.GetValueOrDefault(w) + 1;
@@ -109,7 +109,7 @@ public static class OfflineSummarizer
             foreach (var w in tf.Keys.ToList()) tf[w] = (tf[w] / t.Count) * Math.Log(1 + (double)n / df[w]);
             return tf;
         }
-        var vecs = toks.Select(V).ToList();
+        var vecs = toks.Select(TfIdf).ToList();
         var norms = vecs.Select(v => Math.Sqrt(v.Values.Sum(x => x * x))).ToArray();
         var sim = new double[n, n];
         for (int i = 0; i < n; i++) for (int j = i + 1; j < n; j++)

@@ -26,7 +26,7 @@ public static class TextPlace
     {
         // For right-to-left text the block's left edge is placed so its right edge meets the ink's
         // right edge; left-to-right keeps the ink's left edge.
-        double wAt(double size) => (rtl ? ink.X + ink.W - measure(size).W : ink.X); // rtl: ink offset at layout right edge
+        double leftAt(double size) => (rtl ? ink.X + ink.W - measure(size).W : ink.X); // rtl: ink offset at layout right edge
         double bcy = body.Y + body.H / 2d;
         // An anchor line must sit within half its height of the body's vertical centre, and unless
         // the size is fixed its size must be within 0.6 to 1.7 times the fallback size.
@@ -40,7 +40,7 @@ public static class TextPlace
         {
             double s = fixedSize ? size0 : near.t.Size;
             var size = measure(s);
-            double cx = wAt(s), cy = Math.Clamp(near.t.Y + (near.t.H - size.H) / 2d, 0, Math.Max(0, 1d - size.H));
+            double cx = leftAt(s), cy = Math.Clamp(near.t.Y + (near.t.H - size.H) / 2d, 0, Math.Max(0, 1d - size.H));
             if (cx < near.t.X + near.t.W && cx + size.W > near.t.X) // text onto its own line: step past it outside
             {
                 // The clearance is 0.3 of the font size on a 1080 reference, converted to a width
@@ -64,7 +64,7 @@ public static class TextPlace
         double s0 = fixedSize ? size0 : (best ?? size0);
         var size0s = measure(s0);
         // Fallback: centred vertically on the body, clamped into the frame.
-        return new Placed(Math.Clamp(wAt(s0), 0d, Math.Max(0, 1d - size0s.W)),
+        return new Placed(Math.Clamp(leftAt(s0), 0d, Math.Max(0, 1d - size0s.W)),
             Math.Clamp(body.Y + (body.H - size0s.H) / 2d, 0, Math.Max(0, 1d - size0s.H)), s0);
     }
 }

@@ -10,14 +10,14 @@ namespace DraroNor.Core.TextTools;
 /// </summary>
 public static class MinutesExtractor
 {
-    private const RegexOptions O = RegexOptions.IgnoreCase | RegexOptions.Compiled;
-    private static readonly Regex Attend = new(@"^\s*(attendees|attendance|present|participants|présents?|participants|الحضور|الحاضرون|الحاضرين)\s*[:：\-]\s*(.+)$", O);
-    private static readonly Regex Decision = new(@"^\s*(decision|decided|décision)\s*[:：\-]\s*|\b(decided|agreed|approved|we will|décidé|convenu|approuvé)\b|^\s*قرار\s*[:：\-]?|تقرر|تم الاتفاق|اتفقنا|وافق|الموافقة على", O);
-    private static readonly Regex ActionPrefix = new(@"^\s*(action( item)?|task|à faire|tâche|مهمه|مهمة|إجراء|اجراء|مطلوب)\s*[:：\-]\s*|^\s*(todo|to-do)\b\s*[:：\-]?\s*|^\s*(->|→|=>)\s*|^\s*\[\s?\]\s*", O);
+    private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Compiled;
+    private static readonly Regex Attend = new(@"^\s*(attendees|attendance|present|participants|présents?|participants|الحضور|الحاضرون|الحاضرين)\s*[:：\-]\s*(.+)$", Options);
+    private static readonly Regex Decision = new(@"^\s*(decision|decided|décision)\s*[:：\-]\s*|\b(decided|agreed|approved|we will|décidé|convenu|approuvé)\b|^\s*قرار\s*[:：\-]?|تقرر|تم الاتفاق|اتفقنا|وافق|الموافقة على", Options);
+    private static readonly Regex ActionPrefix = new(@"^\s*(action( item)?|task|à faire|tâche|مهمه|مهمة|إجراء|اجراء|مطلوب)\s*[:：\-]\s*|^\s*(todo|to-do)\b\s*[:：\-]?\s*|^\s*(->|→|=>)\s*|^\s*\[\s?\]\s*", Options);
     // owner marker (`owner:` / `@name` / ...) followed by a one- or two-word name
-    private static readonly Regex OwnerRx = new(@"(?:\b(?:owner|responsible|responsable|by whom)\s*[:：]\s*|@|المسؤول\s*[:：]?\s*)([\p{L}][\p{L}\-']{1,30}(?:\s[\p{L}][\p{L}\-']{1,30})?)", O);
-    private static readonly Regex DueRx = new(@"(?:\b(?:due|deadline|by|before|until|échéance|avant le|pour le)\s*[:：]?\s*|(?:الموعد|حتى|قبل|بحلول)\s*[:：]?\s*)((?:\d{1,4}[/.\-]\d{1,2}(?:[/.\-]\d{1,4})?)|(?:monday|tuesday|wednesday|thursday|friday|saturday|sunday|tomorrow|next week|lundi|mardi|mercredi|jeudi|vendredi|samedi|dimanche|demain|الأحد|الاثنين|الإثنين|الثلاثاء|الأربعاء|الخميس|الجمعة|السبت|غدا|غداً|الأسبوع القادم)(?:\s+\d{1,2})?|\d{1,2}\s+(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec|janv|févr|mars|avr|mai|juin|juil|août|sept|oct|nov|déc)[a-zé]*\.?(?:\s+\d{2,4})?)", O);
-    private static readonly Regex DateRx = new(@"\b(\d{4}-\d{2}-\d{2}|\d{1,2}[/.\-]\d{1,2}[/.\-]\d{2,4})\b", O);
+    private static readonly Regex OwnerRx = new(@"(?:\b(?:owner|responsible|responsable|by whom)\s*[:：]\s*|@|المسؤول\s*[:：]?\s*)([\p{L}][\p{L}\-']{1,30}(?:\s[\p{L}][\p{L}\-']{1,30})?)", Options);
+    private static readonly Regex DueRx = new(@"(?:\b(?:due|deadline|by|before|until|échéance|avant le|pour le)\s*[:：]?\s*|(?:الموعد|حتى|قبل|بحلول)\s*[:：]?\s*)((?:\d{1,4}[/.\-]\d{1,2}(?:[/.\-]\d{1,4})?)|(?:monday|tuesday|wednesday|thursday|friday|saturday|sunday|tomorrow|next week|lundi|mardi|mercredi|jeudi|vendredi|samedi|dimanche|demain|الأحد|الاثنين|الإثنين|الثلاثاء|الأربعاء|الخميس|الجمعة|السبت|غدا|غداً|الأسبوع القادم)(?:\s+\d{1,2})?|\d{1,2}\s+(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec|janv|févr|mars|avr|mai|juin|juil|août|sept|oct|nov|déc)[a-zé]*\.?(?:\s+\d{2,4})?)", Options);
+    private static readonly Regex DateRx = new(@"\b(\d{4}-\d{2}-\d{2}|\d{1,2}[/.\-]\d{1,2}[/.\-]\d{2,4})\b", Options);
     private static readonly Regex NameTo = new(@"^([\p{Lu}][\p{L}\-']{1,20})\s+(?:to|will|va|doit)\s+(.+)$", RegexOptions.Compiled);
 
     public static MeetingMinutes Extract(string text, string? lang, DateTime? today = null)
@@ -29,8 +29,8 @@ public static class MinutesExtractor
         {
             var l = raw.Trim();
             if (l.Length == 0) continue;
-            var ls = OfflineSummarizer.PageMarker(l);
-            if (ls != null) { page = ls; continue; }
+            var marker = OfflineSummarizer.PageMarker(l);
+            if (marker != null) { page = marker; continue; }
             lines.Add((l, page));
         }
         // With no content lines the date still falls back to today, formatted invariantly as

@@ -5,7 +5,6 @@ using System.Windows.Media.Imaging;
 using DraroNor.Core;
 using DraroNor.Core.Model;
 using UwpInk = Windows.UI.Input.Inking;
-using UwpRecognition = Windows.UI.Input.Inking;
 
 namespace DraroNor.App.Recognition;
 
@@ -28,14 +27,14 @@ public static class HandwritingService
 
     // One container per app: recognisers are expensive to enumerate and awaits
     // can interleave, which corrupts recognition results.
-    private static UwpRecognition.InkRecognizerContainer? _rc;
+    private static UwpInk.InkRecognizerContainer? _rc;
 
     /// <summary>
     /// Created lazily so Reset can drop a container whose engine hung and the next use gets a fresh
     /// one.
     /// </summary>
-    private static UwpRecognition.InkRecognizerContainer Rc =>
-        _rc ??= new UwpRecognition.InkRecognizerContainer();
+    private static UwpInk.InkRecognizerContainer Rc =>
+        _rc ??= new UwpInk.InkRecognizerContainer();
 
     private static SemaphoreSlim Gate = new(1, 1);
 
@@ -240,21 +239,21 @@ public static class HandwritingService
             }
             Rc.SetDefaultRecognizer(rec);
             // Left to right, because the candidate list is indexed per recognised word.
-            var lines = (await Rc.RecognizeAsync(container, UwpInk.InkRecognitionTarget.All).AsTask(ct))
+            var words = (await Rc.RecognizeAsync(container, UwpInk.InkRecognitionTarget.All).AsTask(ct))
                 .OrderBy(r => r.BoundingRect.X)
                 .Select(r => r.GetTextCandidates().ToList())
                 .Where(c => c.Count > 0)
                 .ToList();
-            if (lines.Count == 0) return Array.Empty<string>();
+            if (words.Count == 0) return Array.Empty<string>();
 
             // The first string takes each word's top candidate; every further string swaps exactly
             // one word for one of its next three candidates, so three words with four candidates
             // each give at most 1 + 3×3 = 10 readings before duplicates are removed.
-            var out_ = new List<string> { string.Concat(lines.Select(c => c[0])) };
-            for (int k = 0; k < lines.Count; k++)
-                foreach (var alt in lines[k].Skip(1).Take(3))
-                    out_.Add(string.Concat(lines.Select((c, j) => j == k ? alt : c[0])));
-            return out_.Distinct().ToList();
+            var readings = new List<string> { string.Concat(words.Select(c => c[0])) };
+            for (int k = 0; k < words.Count; k++)
+                foreach (var alt in words[k].Skip(1).Take(3))
+                    readings.Add(string.Concat(words.Select((c, j) => j == k ? alt : c[0])));
+            return readings.Distinct().ToList();
         }
         finally
         {

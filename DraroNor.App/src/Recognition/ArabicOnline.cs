@@ -13,7 +13,7 @@ namespace DraroNor.App.Recognition;
 public static class ArabicOnline
 {
     static readonly object Lock = new();
-    static InferenceSession? _s;
+    static InferenceSession? _session;
     static string[] _chars = Array.Empty<string>();
     /// <summary>Resample step used at training. It is read from the model's JSON sidecar when present
     /// (the ink in <c>Features</c> is in normalised units).</summary>
@@ -33,7 +33,7 @@ public static class ArabicOnline
     /// <summary>Release the recogniser.</summary>
     public static void Unload()
     {
-        lock (Lock) { _s?.Dispose(); _s = null; _lastTry = 0; }
+        lock (Lock) { _session?.Dispose(); _session = null; _lastTry = 0; }
     }
 
     // A failed load is retried at most every five seconds, not on every request.
@@ -42,7 +42,7 @@ public static class ArabicOnline
     {
         lock (Lock)
         {
-            if (_s != null) return true;
+            if (_session != null) return true;
             // TickCount64 is monotonic, so the five-second back-off is unaffected by clock
             // changes. Unload resets it to allow an immediate retry.
             if (!Available || Environment.TickCount64 - _lastTry < 5000) return false;
@@ -54,7 +54,7 @@ public static class ArabicOnline
                 // If the sidecar has no "step", the previous value stays, which is 0.04 on first
                 // load.
                 if (doc.RootElement.TryGetProperty("step", out var st)) _step = st.GetDouble();
-                _s = new InferenceSession(Path.Combine(Dir, "ar_online.onnx"), new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL, IntraOpNumThreads = 2 });
+                _session = new InferenceSession(Path.Combine(Dir, "ar_online.onnx"), new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL, IntraOpNumThreads = 2 });
                 return true;
             }
             catch (Exception ex) { Svc.Log("arabic online: " + ex.Message); return false; }
@@ -141,9 +141,9 @@ public static class ArabicOnline
             lock (Lock)
             {
                 if (!Load()) throw new InvalidOperationException("The Arabic stroke model is not installed.");
-                using var res = _s!.Run(new[] { NamedOnnxValue.CreateFromTensor("points", x) });
-                var t2 = res.First().AsTensor<float>();
-                C = t2.Dimensions[2]; flat = t2.ToArray();
+                using var res = _session!.Run(new[] { NamedOnnxValue.CreateFromTensor("points", x) });
+                var output = res.First().AsTensor<float>();
+                C = output.Dimensions[2]; flat = output.ToArray();
             }
             ct.ThrowIfCancellationRequested();
             // T is taken from the output length, so the model may emit a different number of steps

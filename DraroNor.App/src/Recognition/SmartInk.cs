@@ -163,8 +163,8 @@ public sealed class SmartInk
                 text = expr;  
             }  
             // Reject implausible text, and Windows OCR reads shorter than two characters.  
-            bool engine = r.Engine.StartsWith("Windows OCR");  
-            if (!MathText.Plausible(text, syms) || (engine && text.Replace(" ", "").Length < 2))  
+            bool ocr = r.Engine.StartsWith("Windows OCR");  
+            if (!MathText.Plausible(text, syms) || (ocr && text.Replace(" ", "").Length < 2))  
             { Svc.Toast?.Invoke(HandwritingService.PackMissing(recLang) ? Loc.T("smartneedpack") : Loc.T("smartnoread")); return; }  
             var originals = b.Page.Objects.Where(o => set.Contains(o.Id)).ToList();  
             // Low confidence: say what was read and let the user accept it or have the AI read it again.  

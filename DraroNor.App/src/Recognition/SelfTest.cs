@@ -40,22 +40,19 @@ public static class SelfTest
         {
             foreach (var (lang, text) in new[] { ("ar", "مرحبا بكم في الصف"), ("en", "Hello class") })
             {
-                var ft = new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
+                var outline = new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
                     text[0] > 'z' ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
                     new Typeface("Segoe UI"), 100, Brushes.Black, 1)
                     .BuildGeometry(new Point(0, 0)).GetFlattenedPathGeometry();
                 // Scaling by 0.8 over the text width maps the outline to 0.8 of the page width,
                 // starting at x 0.1 and y 0.3.
-                var b = ft.Bounds; var sc = 0.8 / b.Width;
+                var b = outline.Bounds; var sc = 0.8 / b.Width;
                 var page = new Page(); var objs = new List<PageObject>();
-                foreach (var f in ft.Figures)
+                foreach (var f in outline.Figures)
                 {
                     var pts = new List<Pt> { new((f.StartPoint.X - b.X) * sc + 0.1, (f.StartPoint.Y - b.Y) * sc + 0.3) };
-                    // all is the same list as pts, so segment points added through all are counted
-                    // by pts.Count below.
-                    List<Pt> all = pts;
                     foreach (var seg in f.Segments)
-                        if (seg is PolyLineSegment ls) all.AddRange(ls.Points.Select(q => new Pt((q.X - b.X) * sc + 0.1, (q.Y - b.Y) * sc + 0.3)));
+                        if (seg is PolyLineSegment ls) pts.AddRange(ls.Points.Select(q => new Pt((q.X - b.X) * sc + 0.1, (q.Y - b.Y) * sc + 0.3)));
                     // Figures with only a start point yield no line and are dropped.
                     if (pts.Count > 1) objs.Add(new StrokeObj { Color = "#FF000000", Width = 6, Points = pts.ToArray() });
                 }
@@ -77,11 +74,11 @@ public static class SelfTest
         {
             // P turns a flat x,y list into points; an odd trailing value is ignored.
             static Pt[] P(params double[] v) => Enumerable.Range(0, v.Length / 2).Select(i => new Pt(v[2 * i], v[2 * i + 1])).ToArray();
-            var de = P(0, 0, 0, .5, 0, 1);
-            var dd = P(0, .6, .08, .45, .25, .42, .38, .55, .4, 1.0);
-            var dt = P(.02, .72, .4, .72, .4, .58, .3, .45, .12, .43, 0, .58, 0, .88, .1, .99, .3, 1.0, .4, .92);
-            var dot = P(0, 0, 0, .5, 0, 1);
-            var dot2 = P(0, 0, 0, .5, 0, 1);
+            var hStem = P(0, 0, 0, .5, 0, 1);
+            var hArch = P(0, .6, .08, .45, .25, .42, .38, .55, .4, 1.0);
+            var e = P(.02, .72, .4, .72, .4, .58, .3, .45, .12, .43, 0, .58, 0, .88, .1, .99, .3, 1.0, .4, .92);
+            var l1 = P(0, 0, 0, .5, 0, 1);
+            var l2 = P(0, 0, 0, .5, 0, 1);
             var o = Enumerable.Range(0, 25).Select(i => new Pt(.2 + .2 * Math.Cos(2 * Math.PI * i / 24), .72 + .27 * Math.Sin(2 * Math.PI * i / 24))).ToArray();
             var objs = new List<PageObject>();
             void add(Pt[] pts, double ox)
@@ -91,7 +88,7 @@ public static class SelfTest
                 objs.Add(new StrokeObj { Color = "#FF000000", Width = 6,
                     Points = pts.Select(p => new Pt(.2 + (ox + p.X) * .05, .3 + p.Y * .12)).ToArray() });
             }
-            add(de, 0); add(dd, 0); add(dt, 1); add(dot, 1.8); add(dot2, 2.4); add(o, 3);
+            add(hStem, 0); add(hArch, 0); add(e, 1); add(l1, 1.8); add(l2, 2.4); add(o, 3);
             var pageH = new Page(); pageH.SetNoCheckpoint(objs);
             var rH = await HandwritingService.RecognizeAsync(pageH, null, "en", Engine.WindowsInk, 1);
             sb.AppendLine($"HELLO-STROKES -> '{rH.Text}' via {rH.Engine}");

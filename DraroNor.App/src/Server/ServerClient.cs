@@ -16,7 +16,7 @@ namespace DraroNor.App.Server;
 /// <summary>Talks to the self-hosted HTTPS server. Bases the URL on the mode and adapts it for phones.</summary>
 public static class ServerClient
 {
-    private static readonly HttpClient H;
+    private static readonly HttpClient Http;
 
     static ServerClient()
     {
@@ -26,7 +26,7 @@ public static class ServerClient
         };
         // One shared client for every call; the 90-second timeout covers large share uploads,
         // while PingAsync sets its own 2.5-second limit.
-        H = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(90) };
+        Http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(90) };
     }
 
     /// <summary>CA pinning: a certificate with policy errors is still accepted when its chain ends at the
@@ -86,10 +86,10 @@ public static class ServerClient
             // local mode with the default local URL: the address comes from the server's client.json
             if (Svc.Settings.ServerMode == ServerMode.Local)
             {
-                var lj = LocalClientJson();
+                var local = LocalClientJson();
                 // client.json overrides the address only while the local URL is still the default;
                 // a user-edited local URL is always kept.
-                if (lj != null && Svc.Settings.ServerLocalUrl == "http://localhost:5080") return lj.Value.url;
+                if (local != null && Svc.Settings.ServerLocalUrl == "http://localhost:5080") return local.Value.url;
             }
             return Svc.Settings.ActiveServerUrl;
         }
@@ -103,8 +103,7 @@ public static class ServerClient
                 // A remote server never falls back to client.json, so an empty configured key
                 // means the X-Api-Key header is sent empty.
                 if (Svc.Settings.ServerMode != ServerMode.Local) return "";
-                var lj2 = LocalClientJson();
-                return lj2?.key ?? "";
+                return LocalClientJson()?.key ?? "";
             }
             return Svc.Settings.ServerApiKey;
         }
@@ -126,7 +125,7 @@ public static class ServerClient
             // Only loopback or "localhost" links are rewritten; any other host is already
             // reachable from phones and is returned unchanged.
             if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (!u.IsLoopback && !u.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))) return url;
-            using var r = await H.SendAsync(Req(HttpMethod.Get, "/api/info"));
+            using var r = await Http.SendAsync(Req(HttpMethod.Get, "/api/info"));
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             // The first non-empty entry of the "lan" array wins; a missing array or only empty
             // entries leaves the link as given.
@@ -138,7 +137,7 @@ public static class ServerClient
 
     public static async Task<bool> PingAsync()
     {
-        try { using var cts = new CancellationTokenSource(2500); return (await H.GetAsync(BaseUrl.TrimEnd('/') + "/api/ping", cts.Token)).IsSuccessStatusCode; }
+        try { using var cts = new CancellationTokenSource(2500); return (await Http.GetAsync(BaseUrl.TrimEnd('/') + "/api/ping", cts.Token)).IsSuccessStatusCode; }
         catch { return false; }
     }
 
@@ -196,7 +195,7 @@ public static class ServerClient
         int http = 5080, https = 5443;
         // The HTTPS port is taken from baseUrl only when its scheme is https; otherwise the
         // default stays.
-        try { using var r = await H.SendAsync(Req(HttpMethod.Get, "/api/info")); using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync()); http = doc.RootElement.GetProperty("port").GetInt32(); if (Uri.TryCreate(doc.RootElement.GetProperty("baseUrl").GetString(), UriKind.Absolute, out var u) && u.Scheme == "https") https = u.Port; } catch { }
+        try { using var r = await Http.SendAsync(Req(HttpMethod.Get, "/api/info")); using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync()); http = doc.RootElement.GetProperty("port").GetInt32(); if (Uri.TryCreate(doc.RootElement.GetProperty("baseUrl").GetString(), UriKind.Absolute, out var u) && u.Scheme == "https") https = u.Port; } catch { }
         return await Task.Run(() =>
         {
             try
@@ -224,7 +223,7 @@ public static class ServerClient
         // Each page is sent as a repeated "p" part named p1.png, p2.png and so on, in list order.
         for (int i = 0; i < pngs.Count; i++) mp.Add(new ByteArrayContent(pngs[i]), "p", $"p{i + 1}.png");
         if (pdf != null) mp.Add(new ByteArrayContent(pdf), "pdf", "notes.pdf");
-        using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/share", mp));
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/share", mp));
         // A 401 gets a hint pointing to the API key setting; other statuses show only the number.
         if (!r.IsSuccessStatusCode) throw new InvalidOperationException($"Server: {(int)r.StatusCode} {(r.StatusCode == HttpStatusCode.Unauthorized ? "(wrong API key - see Settings → Server)" : "")}");
         var json = await r.Content.ReadAsStringAsync();
@@ -238,14 +237,13 @@ public static class ServerClient
     public static async Task<(string id, string url)> CreateVoteAsync(string question, bool multiple, string[] options, bool names = false)
     {
         var body = JsonSerializer.Serialize(new { question, multiple, options, pdfPath = "", names });
-        using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/vote", new StringContent(body, Encoding.UTF8, "application/json")));
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/vote", new StringContent(body, Encoding.UTF8, "application/json")));
         if (!r.IsSuccessStatusCode) throw new InvalidOperationException($"Server: {(int)r.StatusCode}");
         var json = await r.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(json);
         var id = doc.RootElement.GetProperty("id").GetString()!;
-        // The json variable is reused here to hold the phone-ready link.
-        json = await FixLinkAsync(doc.RootElement.GetProperty("url").GetString()!);
-        return (id, json);
+        var url = await FixLinkAsync(doc.RootElement.GetProperty("url").GetString()!);
+        return (id, url);
     }
 
     public static async Task<VoteResult?> ResultAsync(string id)
@@ -253,7 +251,7 @@ public static class ServerClient
         try
         {
             // Unlike the other calls this request carries no API key header.
-            using var r = await H.GetAsync(BaseUrl.TrimEnd('/') + "/api/vote/" + id + "/result");
+            using var r = await Http.GetAsync(BaseUrl.TrimEnd('/') + "/api/vote/" + id + "/result");
             if (!r.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             var e = doc.RootElement;
@@ -269,7 +267,7 @@ public static class ServerClient
 
     public static async Task<bool> UploadVoteBoardAsync(string id, byte[] png)
     {
-        try { using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/board", new ByteArrayContent(png))); return r.IsSuccessStatusCode; }
+        try { using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/board", new ByteArrayContent(png))); return r.IsSuccessStatusCode; }
         catch { return false; }
     }
 
@@ -277,7 +275,7 @@ public static class ServerClient
     {
         try
         {
-            using var r = await H.SendAsync(Req(HttpMethod.Get, "/api/vote/" + id + "/voters"));
+            using var r = await Http.SendAsync(Req(HttpMethod.Get, "/api/vote/" + id + "/voters"));
             if (!r.IsSuccessStatusCode) return new List<Voter>();
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             // A malformed entry makes the whole list empty rather than partial.
@@ -288,7 +286,7 @@ public static class ServerClient
 
     public static async Task RemoveVoteAsync(string id, string device)
     {
-        using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/remove", new StringContent(JsonSerializer.Serialize(new { device }), Encoding.UTF8, "application/json")));
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/remove", new StringContent(JsonSerializer.Serialize(new { device }), Encoding.UTF8, "application/json")));
         r.EnsureSuccessStatusCode();
     }
 
@@ -296,7 +294,7 @@ public static class ServerClient
     public static async Task<(string id, string url)> CreateAttendanceAsync(string title, string code, int step = 30)
     {
         var body = new { title, code, step };
-        using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/att", new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")));
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/att", new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")));
         r.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
         // Unlike shares and polls, this URL is returned without the LAN rewrite.
@@ -307,7 +305,7 @@ public static class ServerClient
     {
         try
         {
-            using var r = await H.SendAsync(Req(HttpMethod.Get, "/api/att/" + id + "/live"));
+            using var r = await Http.SendAsync(Req(HttpMethod.Get, "/api/att/" + id + "/live"));
             if (!r.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             var e = doc.RootElement;
@@ -323,7 +321,7 @@ public static class ServerClient
     {
         // The action name becomes the last path segment; a null body is sent as an empty JSON
         // object.
-        using var r = await H.SendAsync(Req(HttpMethod.Post, $"/api/att/{id}/{what}",
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, $"/api/att/{id}/{what}",
             new StringContent(JsonSerializer.Serialize(body ?? new { }), Encoding.UTF8, "application/json")));
         r.EnsureSuccessStatusCode();
     }
@@ -333,20 +331,20 @@ public static class ServerClient
     {
         // The extension selects the report format on the server and is inserted into the path
         // unchecked.
-        using var r = await H.SendAsync(Req(HttpMethod.Get, $"/api/att/{id}/report.{ext}"));
+        using var r = await Http.SendAsync(Req(HttpMethod.Get, $"/api/att/{id}/report.{ext}"));
         r.EnsureSuccessStatusCode();
         return await r.Content.ReadAsByteArrayAsync();
     }
 
     public static async Task EndVoteAsync(string id)
     {
-        using var r = await H.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/end"));
+        using var r = await Http.SendAsync(Req(HttpMethod.Post, "/api/vote/" + id + "/end"));
         r.EnsureSuccessStatusCode();
     }
 
     public static async Task<byte[]> ReportAsync(string id, string ext)
     {
-        using var r = await H.SendAsync(Req(HttpMethod.Get, "/api/vote/" + id + "/report." + ext));
+        using var r = await Http.SendAsync(Req(HttpMethod.Get, "/api/vote/" + id + "/report." + ext));
         r.EnsureSuccessStatusCode();
         return await r.Content.ReadAsByteArrayAsync();
     }

@@ -82,10 +82,10 @@ public sealed class AttendanceWidget : Border
         code.Margin = new Thickness(26, 2, 0, 0);
         code.HorizontalContentAlignment = HorizontalAlignment.Center;
         stack.Children.Add(code);
-        RoutedEventHandler none = (_, _) => code.IsEnabled = fix.IsChecked == true;
-        foreach (var r in rots) r.Checked += none;
-        fix.Checked += none;
-        none(null!, null!);
+        RoutedEventHandler enableCode = (_, _) => code.IsEnabled = fix.IsChecked == true;
+        foreach (var r in rots) r.Checked += enableCode;
+        fix.Checked += enableCode;
+        enableCode(null!, null!);
         var err = new TextBlock { Foreground = System.Windows.Media.Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         stack.Children.Add(err);
 

@@ -182,11 +182,11 @@ public static class VoteDialog
                 // of dividing by zero. In multiple choice one voter can count toward several
                 // options, so the percentages can add up to more than 100. For example, 3 voters
                 // with counts 3 and 2 give 100% and 67%.
-                int total_ = Math.Max(1, r.Voters);
+                int voters = Math.Max(1, r.Voters);
                 string[] cols = { "#2563EB", "#16A34A", "#F59E0B", "#DC2626", "#7C3AED", "#0891B2", "#DB2777", "#65A30D" };
                 for (int i = 0; i < r.Options.Length; i++)
                 {
-                    double pct = 100.0 * r.Counts[i] / total_;
+                    double pct = 100.0 * r.Counts[i] / voters;
                     var row = new Grid { Height = 46, Margin = new Thickness(0, 5, 0, 5) };
                     row.Children.Add(new Border { Background = Theme.Frozen(34, 0, 0, 0), CornerRadius = new CornerRadius(10) });
                     // Cuts the leading '#' and adds an opaque alpha, so "#2563EB" becomes

@@ -123,11 +123,10 @@ public sealed class InkWindow : Window
             s.Undo();
 
             w.PassThrough(true);
-            // -20 and 0x20 are the same style index and transparent bit that PassThrough uses.
-            bool clicks = (GetWindowLong(w._h, -20) & 0x20) != 0;   // WS_EX_TRANSPARENT
+            bool clicks = (GetWindowLong(w._h, GwlExStyle) & ExTransparent) != 0;
             w.PassThrough(false);
             // True only if the bit is set with pass-through on and cleared again with it off.
-            clicks &= (GetWindowLong(w._h, -20) & 0x20) == 0;
+            clicks &= (GetWindowLong(w._h, GwlExStyle) & ExTransparent) == 0;
 
             return $"LIVE window {wr.l},{wr.t} {wr.r - wr.l}x{wr.b - wr.t} of screen {r.Left},{r.Top} {r.Width}x{r.Height}; " +
                    $"lines {lines} marker {marker} rubbed {rubbed} undo {after1} clear {cleared} undo {s.Inks.Count}; " +

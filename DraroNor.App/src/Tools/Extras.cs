@@ -4,7 +4,7 @@ namespace DraroNor.App.Tools;
 /// <summary>Replay: the journaled session plays back full screen (press Escape to leave).</summary>
 public sealed class ReplayWindow : Window
 {
-    readonly JournalPlayer _p;
+    readonly JournalPlayer _player;
     readonly BoardView?[] _bv = new BoardView?[3];
     System.Threading.CancellationTokenSource? _cts;
     bool _paused;
@@ -16,10 +16,10 @@ public sealed class ReplayWindow : Window
 
     public ReplayWindow(Journal j)
     {
-        _p = new JournalPlayer(j);
+        _player = new JournalPlayer(j);
         WindowStyle = WindowStyle.None; WindowState = WindowState.Maximized; ShowInTaskbar = false; Topmost = true;
         FontFamily = Theme.Ui;
-        Background = new SolidColorBrush(PageRenderer.BackgroundColor(_p.Ctl.Note));
+        Background = new SolidColorBrush(PageRenderer.BackgroundColor(_player.Ctl.Note));
 
         Grid root = new();
         Grid page = new() { Margin = new Thickness(0, 0, 0, 100) };
@@ -27,13 +27,13 @@ public sealed class ReplayWindow : Window
         int count = j.Dual ? 2 : 1;
         for (int i = 1; i <= count; i++)
         {
-            _bv[i] = new BoardView(i, _p.Ctl) { ReadOnly = true };
+            _bv[i] = new BoardView(i, _player.Ctl) { ReadOnly = true };
             var host = new AspectHost { Ratio = j.Aspect, Child = _bv[i]! };
             if (count == 1) Grid.SetColumnSpan(host, 2); else Grid.SetColumn(host, i - 1);
             page.Children.Add(host);
         }
-        _p.Ctl.Changed += () => { for (int i = 1; i <= count; i++) _bv[i]!.Redraw(); };
-        _p.Ctl.LiveChanged += () => { for (int i = 1; i <= count; i++) _bv[i]!.RedrawLive(); };
+        _player.Ctl.Changed += () => { for (int i = 1; i <= count; i++) _bv[i]!.Redraw(); };
+        _player.Ctl.LiveChanged += () => { for (int i = 1; i <= count; i++) _bv[i]!.RedrawLive(); };
         root.Children.Add(page);
 
         // панель проигрывания
@@ -45,7 +45,7 @@ public sealed class ReplayWindow : Window
         var restart = new TileButton("\uE72C", Loc.T("replay"), 76, 80) { Click = Restart };
         DockPanel.SetDock(restart, Dock.Left); bar.Children.Add(restart);
         foreach (double s in new[] { 1.0, 2, 4 })
-        { double sp = s; var b = new TileButton("", $"{s:0}×", 64, 80) { Click = () => _speed = sp }; b.MakeSubtle(); DockPanel.SetDock(b, Dock.Right); bar.Children.Add(b); }
+        { var b = new TileButton("", $"{s:0}×", 64, 80) { Click = () => _speed = s }; b.MakeSubtle(); DockPanel.SetDock(b, Dock.Right); bar.Children.Add(b); }
         DockPanel.SetDock(_pos, Dock.Right); bar.Children.Add(_pos);
         _bar.Maximum = Math.Max(1, j.DurationMs);
         bar.Children.Add(_bar);
@@ -76,8 +76,8 @@ public sealed class ReplayWindow : Window
         var tok = _cts.Token;
         try
         {
-            await _p.PlayAsync(() => _speed,
-                () => { _bar.Value = _p.PositionMs; _pos.Text = TimeSpan.FromMilliseconds(_p.PositionMs).ToString(@"mm\:ss"); },
+            await _player.PlayAsync(() => _speed,
+                () => { _bar.Value = _player.PositionMs; _pos.Text = TimeSpan.FromMilliseconds(_player.PositionMs).ToString(@"mm\:ss"); },
                 tok, () => _paused);
         }
         catch (OperationCanceledException) { }

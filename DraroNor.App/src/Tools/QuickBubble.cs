@@ -164,9 +164,9 @@ public sealed class QuickBubble : Canvas
         _panel.Width = _sci ? 560 : 348; // the scientific mode needs a wider panel
         var col = new StackPanel();
         var head = new DockPanel { Margin = new Thickness(4, 0, 0, 6) };
-        var x = new TileButton("\uE711", width: 48) { Click = () => { Visibility = Visibility.Collapsed; Closed?.Invoke(); } };
-        DockPanel.SetDock(x, Dock.Right);
-        head.Children.Add(x);
+        var close = new TileButton("\uE711", width: 48) { Click = () => { Visibility = Visibility.Collapsed; Closed?.Invoke(); } };
+        DockPanel.SetDock(close, Dock.Right);
+        head.Children.Add(close);
         var mode = new Border
         {
             Height = 44,
@@ -214,7 +214,7 @@ public sealed class QuickBubble : Canvas
         };
         col.Children.Add(disp);
 
-        UniformGrid Grid(int cols, bool sci)
+        UniformGrid Grid(int cols)
         {
             var g = new UniformGrid { Columns = cols };
             g.FlowDirection = FlowDirection.LeftToRight; // calculator keypads are never RTL, even in Hebrew/Arabic
@@ -224,7 +224,7 @@ public sealed class QuickBubble : Canvas
         // scientific keys above the basic keypad, only in scientific mode
         if (_sci)
         {
-            var sci = Grid(5, true);
+            var sci = Grid(5);
             foreach (var k in new[] { "DEG", "MC", "MR", "M+", "M−", "sin", "cos", "tan", "ln", "log",
                                       "asin", "acos", "atan", "√", "x²", "π", "e", "xʸ", "n!", "1/x",
                                       "(", ")", "Ans" })
@@ -232,7 +232,7 @@ public sealed class QuickBubble : Canvas
             col.Children.Add(sci);
         }
 
-        var grid = Grid(4, false);
+        var grid = Grid(4);
         foreach (var k in new[] {
             "C", "±", "%", "÷",
             "7", "8", "9", "×",
@@ -250,9 +250,8 @@ public sealed class QuickBubble : Canvas
             tb.HorizontalAlignment = HorizontalAlignment.Left;
             col.Children.Add(tb);
             if (_showHist)
-                foreach (var item in _hist.AsEnumerable().Reverse().Take(6))
+                foreach (var h in _hist.AsEnumerable().Reverse().Take(6))
                 {
-                    var h = item;
                     var row = new Border { Background = Theme.Tile, CornerRadius = new CornerRadius(10), Margin = new Thickness(2, 2, 2, 0), Padding = new Thickness(10, 6, 10, 6), Cursor = Cursors.Hand };
                     row.Child = new TextBlock { Text = h, FontSize = 16, Foreground = Theme.Text, FlowDirection = FlowDirection.LeftToRight, TextTrimming = TextTrimming.CharacterEllipsis };
                     // The text after the last '=' is the stored result, so an entry "2+3 = 5"

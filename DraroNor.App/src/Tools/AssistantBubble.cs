@@ -263,9 +263,8 @@ public sealed class AssistantBubble : Canvas
             ? Shortcuts.Suggest(_input.Text, 5) is { Count: > 0 } s ? s : Shortcuts.Similar(_input.Text, 6)
             : new[] { "calculator", "ruler", "protractor", "timer", "picker", "spotlight", "new_page", "next_page", "smartpen_on", "summary" }
                 .Select(id => (id, Shortcuts.All.First(e => e.Id == id).Aliases[0]));
-        foreach (var (id, say) in rows)
+        foreach (var (id, said) in rows)
         {
-            var said = say;   // one tap sends the phrase, so the teacher sees it work
             var chip = new Border
             {
                 CornerRadius = new CornerRadius(18), Padding = new Thickness(14, 8, 14, 8),
@@ -277,6 +276,7 @@ public sealed class AssistantBubble : Canvas
                     Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center,
                 },
             };
+            // One tap sends the phrase, so the teacher sees it work.
             chip.MouseLeftButtonUp += (_, e) => { e.Handled = true; _ = SendAsync(said); };
             _hints.Children.Add(chip);
         }
@@ -392,7 +392,6 @@ public sealed class AssistantBubble : Canvas
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         foreach (var (id, said) in near)
         {
-            var spoken = said;
             var chip = new Border
             {
                 CornerRadius = new CornerRadius(18), Padding = new Thickness(14, 8, 14, 8),
@@ -400,7 +399,7 @@ public sealed class AssistantBubble : Canvas
                 Background = Theme.Accent,
                 Child = new TextBlock { Text = ShortcutName(id), FontSize = 16, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center },
             };
-            chip.MouseLeftButtonUp += (_, e) => { e.Handled = true; _ = SendAsync(spoken); };
+            chip.MouseLeftButtonUp += (_, e) => { e.Handled = true; _ = SendAsync(said); };
             row.Children.Add(chip);
         }
         var col = new StackPanel();
@@ -472,13 +471,13 @@ public sealed class AssistantBubble : Canvas
         {
             ct.ThrowIfCancellationRequested();
             var (text, _) = await PageText.ReadAsync(_c.Note, page, only, lang, Engine.Auto, aspect, ct);
-            byte[]? first = null;
+            byte[]? image = null;
             // A PNG only helps a vision model, and only when it is the only page.
             if (wantImage && targets.Count == 1 && _files.Count == 0)
-                first = only is not null
+                image = only is not null
                     ? HandwritingService.RenderInk(page.Objects.Where(o => only.Contains(o.Id)), aspect, 1600)
                     : PageRenderer.ToPng(PageRenderer.Render(_c.Note, page, (int)Math.Round(1000.0 * aspect), 1000));
-            list.Add(new(label, text, first));
+            list.Add(new(label, text, image));
         }
         foreach (var f in _files.ToList())
         {

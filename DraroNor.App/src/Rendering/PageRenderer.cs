@@ -33,8 +33,8 @@ public static class PageRenderer
 
     public static void DrawBackground(DrawingContext dc, Note n, Page p, Rect r)
     {
-        var base_ = BackgroundColor(n);
-        dc.DrawRectangle(new SolidColorBrush(base_), null, r);
+        var background = BackgroundColor(n);
+        dc.DrawRectangle(new SolidColorBrush(background), null, r);
         if (n.Background == BackgroundKind.Custom && n.CustomBackground != null)
         {
             // Reference comparison: the background is decoded again only when a different array
@@ -43,7 +43,7 @@ public static class PageRenderer
             if (_bgImg != null)
                 dc.DrawImage(_bgImg, FillRect(_bgImg, r));
         }
-        DrawTemplate(dc, p.Template, r, IsLight(base_));
+        DrawTemplate(dc, p.Template, r, IsLight(background));
     }
     private static Rect FillRect(BitmapSource img, Rect r)
     {
@@ -222,7 +222,7 @@ public static class PageRenderer
 
         double traceW = Math.Max(0.6, t.FontSize / 60.0);        // scanline spacing
         double glyphW = traceW * 1.6;                            // scanline stroke width
-        double dotR   = Math.Max(0.8, t.FontSize / 45.0);        // outline stroke width
+        double outlineW = Math.Max(0.8, t.FontSize / 45.0);      // outline stroke width
 
         // outlined glyph rings → each closed ring is one stroke
         foreach (var ring in rings)
@@ -231,7 +231,7 @@ public static class PageRenderer
             var pts = ring.Select(q => new Pt(q.X / PW, q.Y / PH)).ToList();
             // Repeating the first point closes the outline stroke.
             pts.Add(pts[0]);
-            res.Add(new StrokeObj { Color = t.Color, Width = dotR, Tool = ToolKind.Pen, Points = pts.ToArray() });
+            res.Add(new StrokeObj { Color = t.Color, Width = outlineW, Tool = ToolKind.Pen, Points = pts.ToArray() });
         }
 
         // scanline fill inside the glyphs

@@ -270,9 +270,9 @@ public static class PdfInkFile
         foreach (var v in back.Values) v.Overlay = overlay?.Invoke(v);
         Write(clean, dest + ".again.pdf", back);
         var again = Unwrap(dest + ".again.pdf", clean);
-        long built = new FileInfo(dest).Length, kept2 = new FileInfo(dest + ".again.pdf").Length;
+        long built = new FileInfo(dest).Length, rebuilt = new FileInfo(dest + ".again.pdf").Length;
         // "written 3" is the number of sample objects above. The read back counts should match it
         // both times.
-        return $"PDF kept before {kept.Count}; written 3, read back {back.GetValueOrDefault(0)?.Objects.Count ?? 0}, again {again.GetValueOrDefault(0)?.Objects.Count ?? 0}; sizes {built} {kept2}; clean {new FileInfo(clean).Length} of {new FileInfo(src).Length}";
+        return $"PDF kept before {kept.Count}; written 3, read back {back.GetValueOrDefault(0)?.Objects.Count ?? 0}, again {again.GetValueOrDefault(0)?.Objects.Count ?? 0}; sizes {built} {rebuilt}; clean {new FileInfo(clean).Length} of {new FileInfo(src).Length}";
     }
 }

@@ -130,10 +130,10 @@ public static class PdfInkFile
                     // The prepended q and the appended Q wrap all older content, so any matrix,
                     // colour or clip it leaves set cannot leak into the ink. The body after Q is
                     // drawn in the untouched default page space.
-                    var pre = (PdfDictionary)page.Contents.PrependContent(); //our q opens the older streams and our Q closes last
+                    var pre = page.Contents.PrependContent(); //our q opens the older streams and our Q closes last
                     pre.CreateStream(Encoding.ASCII.GetBytes("q\n"));
                     pre.Elements.SetBoolean(Mark, true);
-                    var post = (PdfDictionary)page.Contents.AppendContent();
+                    var post = page.Contents.AppendContent();
                     post.CreateStream(Encoding.ASCII.GetBytes("Q\n" + body));
                     post.Elements.SetBoolean(Mark, true);
                 }

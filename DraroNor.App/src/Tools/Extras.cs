@@ -129,8 +129,8 @@ public sealed class RegionSelector : Window
 {
     readonly BitmapSource _img;
     public byte[]? Result { get; private set; }
-    Point? _a;
-    Point _b;
+    Point? _from;
+    Point _to;
     readonly Rectangle _sel = new() { Stroke = Brushes.White, StrokeThickness = 2, StrokeDashArray = new DoubleCollection { 4, 3 }, Fill = Brushes.Transparent, Visibility = Visibility.Collapsed };
     readonly Canvas _canvas = new();
     readonly System.Windows.Controls.Image _view = new() { Stretch = Stretch.Fill };
@@ -171,14 +171,14 @@ public sealed class RegionSelector : Window
             // клик по кнопкам — не начинаем выделение
             if (e.OriginalSource is FrameworkElement fe && (fe is System.Windows.Controls.Button ||
                 fe.TemplatedParent is System.Windows.Controls.Button || fe.Parent is System.Windows.Controls.ContentPresenter)) return;
-            _a = e.GetPosition(_canvas); _b = _a.Value; CaptureMouse(); UpdateSel();
+            _from = e.GetPosition(_canvas); _to = _from.Value; CaptureMouse(); UpdateSel();
         };
-        MouseMove += (_, e) => { if (_a != null) { _b = e.GetPosition(_canvas); UpdateSel(); } };
+        MouseMove += (_, e) => { if (_from != null) { _to = e.GetPosition(_canvas); UpdateSel(); } };
         MouseLeftButtonUp += (_, e) =>
         {
-            if (_a == null) return;
-            _b = e.GetPosition(_canvas); ReleaseMouseCapture();
-            var r = new Rect(_a.Value, _b); _a = null;
+            if (_from == null) return;
+            _to = e.GetPosition(_canvas); ReleaseMouseCapture();
+            var r = new Rect(_from.Value, _to); _from = null;
             if (r.Width < 12 || r.Height < 12) { _sel.Visibility = Visibility.Collapsed; return; }
             double sx = _img.PixelWidth / _canvas.ActualWidth, sy = _img.PixelHeight / _canvas.ActualHeight;
             var crop = new Int32Rect((int)(r.X * sx), (int)(r.Y * sy), (int)(r.Width * sx), (int)(r.Height * sy));
@@ -191,8 +191,8 @@ public sealed class RegionSelector : Window
     }
     void UpdateSel()
     {
-        if (_a == null) return;
-        var r = new Rect(_a.Value, _b);
+        if (_from == null) return;
+        var r = new Rect(_from.Value, _to);
         Canvas.SetLeft(_sel, r.X); Canvas.SetTop(_sel, r.Y); _sel.Width = r.Width; _sel.Height = r.Height;
         _sel.Visibility = Visibility.Visible;
     }

@@ -132,12 +132,12 @@ public static class HandwritingService
         int cw = (int)Math.Ceiling(w * sc), ch = (int)Math.Ceiling(h * sc);
 
         var dv = new System.Windows.Media.DrawingVisual();
-        using (var cx = dv.RenderOpen())
+        using (var dc = dv.RenderOpen())
         {
-            cx.DrawRectangle(System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0, 0, cw, ch));
+            dc.DrawRectangle(System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0, 0, cw, ch));
             // Shifts the crop's top-left to the origin; the page rect below is drawn at full
             // scaled size so strokes keep their page coordinates.
-            cx.PushTransform(new System.Windows.Media.TranslateTransform(-b.X * W * sc, -b.Y * H * sc));
+            dc.PushTransform(new System.Windows.Media.TranslateTransform(-b.X * W * sc, -b.Y * H * sc));
             var page = new System.Windows.Rect(0, 0, W * sc, H * sc);
             foreach (var o in strokes)
             {
@@ -146,14 +146,14 @@ public static class HandwritingService
                     case StrokeObj s:
                         // Everything is drawn black on white with a minimum width of 3 so coloured
                         // or hairline ink still reads for OCR and the cloud.
-                        Rendering.PageRenderer.DrawStroke(cx, s with { Color = "#FF000000", Width = Math.Max(3, s.Width * 0.9) }, page);
+                        Rendering.PageRenderer.DrawStroke(dc, s with { Color = "#FF000000", Width = Math.Max(3, s.Width * 0.9) }, page);
                         break;
                     case TextObj t:
-                        Rendering.PageRenderer.DrawText(cx, t with { Color = "#FF000000", Sticky = false }, page);
+                        Rendering.PageRenderer.DrawText(dc, t with { Color = "#FF000000", Sticky = false }, page);
                         break;
                 }
             }
-            cx.Pop();
+            dc.Pop();
         }
         var rb = new System.Windows.Media.Imaging.RenderTargetBitmap(cw, ch, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         rb.Render(dv);

@@ -172,7 +172,7 @@ public sealed class Instrument : FrameworkElement
         var major = new Pen(Ink, 1.6);
         var minor = new Pen(Ink, 1.0);
         int lstep = LabelStep(cm);
-        bool verycm = cm >= 26, medcm = cm >= 10;        // Striche je nach sichtbarer Groesse
+        bool mmTicks = cm >= 26, halfTicks = cm >= 10;        // Striche je nach sichtbarer Groesse
         // Number of whole centimetres between the 24-DIP start margin and the 8-DIP end margin.
         // For example, at about 37.8 DIP/cm this gives (1200-32)/37.8 ≈ 30.
         int cms = (int)((Width - 24 - 8) / cm);
@@ -181,7 +181,7 @@ public sealed class Instrument : FrameworkElement
             bool isCm = t % 10 == 0, isHalf = t % 5 == 0;
             // Millimetre ticks are drawn only from 26 DIP/cm, and half-centimetre ticks from 10
             // DIP/cm. This stops the ticks from running together when zoomed out.
-            if (!isCm && !(isHalf && medcm) && !verycm) continue;
+            if (!isCm && !(isHalf && halfTicks) && !mmTicks) continue;
             double x = 24 + t * cm / 10.0;
             if (x > Width - 8) break;
             double h = isCm ? (t / 10 % lstep == 0 ? 30 : 22) : (isHalf ? 18 : 11);
@@ -234,7 +234,7 @@ public sealed class Instrument : FrameworkElement
         var minor = new Pen(Ink, 1.1);
         // Teilung an der linken Kathete
         int lstep = LabelStep(cm, 26);
-        bool verycm = cm >= 26, medcm = cm >= 10;
+        bool mmTicks = cm >= 26, halfTicks = cm >= 10;
         // The scale starts 20 DIP above the bottom and stops before reaching the 90-DIP top
         // margin, so it stays clear of the pointed tip of the triangle.
         for (int i = 0; i * cm / 10.0 < Height - 80; i++)
@@ -243,7 +243,7 @@ public sealed class Instrument : FrameworkElement
             double len = i % 10 == 0 ? 22 : i % 5 == 0 ? 15 : 9;
             if (y < 90) break;
             bool isCm = i % 10 == 0, isHalf = i % 5 == 0;
-            if (!isCm && !(isHalf && medcm) && !verycm) continue;
+            if (!isCm && !(isHalf && halfTicks) && !mmTicks) continue;
             dc.DrawLine(minor, new Point(0, y), new Point(len, y));
             if (isCm && i > 0 && i / 10 % lstep == 0)
                 Label(dc, (i / 10).ToString(), new Point(46, y), 16);

@@ -23,7 +23,7 @@ public sealed class InkWindow : Window
     /// </summary>
     private const int ExToolWindow = 0x80, ExNoActivate = 0x08000000, ExTransparent = 0x20;
     private const int GwlExStyle = -20;
-    private IntPtr _h;
+    private IntPtr _hwnd;
 
     /// <summary>The pen surface; the owner routes tools into it and takes its inks back.</summary>
     public InkSurface Surface { get; } = new();
@@ -49,10 +49,10 @@ public sealed class InkWindow : Window
         // The handle exists only from here on; PassThrough does nothing before this.
         SourceInitialized += (_, _) =>
         {
-            _h = new WindowInteropHelper(this).Handle;
+            _hwnd = new WindowInteropHelper(this).Handle;
             NoActivate(this);
             // Physical-pixel coordinates from the screen's own bounds, not DIPs.
-            SetWindowPos(_h, new IntPtr(-1), _screen.Left, _screen.Top, _screen.Width, _screen.Height,
+            SetWindowPos(_hwnd, new IntPtr(-1), _screen.Left, _screen.Top, _screen.Width, _screen.Height,
                          0x0010 /* SWP_NOACTIVATE */);
         };
     }
@@ -61,13 +61,13 @@ public sealed class InkWindow : Window
     public void PassThrough(bool on)
     {
         // Called before the handle exists, the request is dropped rather than applied later.
-        if (_h == IntPtr.Zero)
+        if (_hwnd == IntPtr.Zero)
         {
             return;
         }
-        int ex = GetWindowLong(_h, GwlExStyle);
+        int ex = GetWindowLong(_hwnd, GwlExStyle);
         // Only the transparent bit is changed, so no-activate and tool-window stay set.
-        SetWindowLong(_h, GwlExStyle, on ? ex | ExTransparent : ex & ~ExTransparent);
+        SetWindowLong(_hwnd, GwlExStyle, on ? ex | ExTransparent : ex & ~ExTransparent);
     }
 
     /// <summary>Keeps a window from taking focus and out of the task switcher.</summary>
@@ -93,7 +93,7 @@ public sealed class InkWindow : Window
         try
         {
             // The rectangle is read in pixels to compare with the screen bounds below.
-            GetWindowRect(w._h, out var wr);
+            GetWindowRect(w._hwnd, out var wr);
 
             // A pen line, then a marker line.
             var s = w.Surface;
@@ -123,10 +123,10 @@ public sealed class InkWindow : Window
             s.Undo();
 
             w.PassThrough(true);
-            bool clicks = (GetWindowLong(w._h, GwlExStyle) & ExTransparent) != 0;
+            bool clicks = (GetWindowLong(w._hwnd, GwlExStyle) & ExTransparent) != 0;
             w.PassThrough(false);
             // True only if the bit is set with pass-through on and cleared again with it off.
-            clicks &= (GetWindowLong(w._h, GwlExStyle) & ExTransparent) == 0;
+            clicks &= (GetWindowLong(w._hwnd, GwlExStyle) & ExTransparent) == 0;
 
             return $"LIVE window {wr.l},{wr.t} {wr.r - wr.l}x{wr.b - wr.t} of screen {r.Left},{r.Top} {r.Width}x{r.Height}; " +
                    $"lines {lines} marker {marker} rubbed {rubbed} undo {after1} clear {cleared} undo {s.Inks.Count}; " +

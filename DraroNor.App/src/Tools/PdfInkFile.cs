@@ -15,7 +15,7 @@ public static class PdfInkFile
     const string Mark = "/SolvInk";
     const string Data = "/SolvInkData", BoxKey = "/SolvInkBox", Xo = "/SolvInkXObjects", Gs = "/SolvInkGStates";
     static System.Globalization.CultureInfo Inv => System.Globalization.CultureInfo.InvariantCulture;
-    static PdfItem De(PdfItem i) => i is PdfReference r ? r.Value : i; //follows indirect references
+    static PdfItem Deref(PdfItem i) => i is PdfReference r ? r.Value : i; //follows indirect references
 
     /// removes everything the mark names. runs of content are whole or absent, resources are keyed by ours, and our keys are out of the source
     public static Dictionary<int, PdfPageInk> Unwrap(string src, string clean)
@@ -33,7 +33,7 @@ public static class PdfInkFile
             for (int p = 0; p < doc.PageCount; p++)
             {
                 var el = doc.Pages[p].Elements;
-                if (De(el[Data]) is PdfDictionary d && d.Stream != null)
+                if (Deref(el[Data]) is PdfDictionary d && d.Stream != null)
                 {
                     var tmp = Path.Combine(Path.GetTempPath(), "solvink-" + Guid.NewGuid().ToString("N") + ".sbnote");
                     try
@@ -44,7 +44,7 @@ public static class PdfInkFile
                         var n = NoteStore.Load(tmp); //images come back in Assets so they survive for editing
                         var ink = new PdfPageInk { Objects = n.Board1.FirstOrDefault()?.Objects.ToList() ?? new() };
                         foreach (var a in n.Assets) ink.Assets[a.Key] = a.Value;
-                        if (De(el[BoxKey]) is PdfArray bx && bx.Elements.Count == 4)
+                        if (Deref(el[BoxKey]) is PdfArray bx && bx.Elements.Count == 4)
                         {
                             var b = Enumerable.Range(0, 4).Select(i => bx.Elements.GetReal(i)).ToArray();
                             // A box without positive width and height is ignored, and the ink
@@ -56,18 +56,18 @@ public static class PdfInkFile
                     catch (Exception e) { Svc.Log("pdf unwrap page " + p + ": " + e.Message); }
                     finally { try { File.Delete(tmp); } catch { } }
                 }
-                if (De(el["/Contents"]) is PdfArray arr)
+                if (Deref(el["/Contents"]) is PdfArray arr)
                 {
                     // Going backwards keeps the indices still to visit valid after each removal.
                     for (int i = arr.Elements.Count - 1; i >= 0; i--)
-                        if (De(arr.Elements[i]) is PdfDictionary e && e.Elements.GetBoolean(Mark)) arr.Elements.RemoveAt(i);
+                        if (Deref(arr.Elements[i]) is PdfDictionary e && e.Elements.GetBoolean(Mark)) arr.Elements.RemoveAt(i);
                 }
-                else if (De(el["/Contents"]) is PdfDictionary s && s.Elements.GetBoolean(Mark)) el.Remove("/Contents");
-                var res = De(el["/Resources"]) as PdfDictionary;
+                else if (Deref(el["/Contents"]) is PdfDictionary s && s.Elements.GetBoolean(Mark)) el.Remove("/Contents");
+                var res = Deref(el["/Resources"]) as PdfDictionary;
                 foreach (var (key, cat) in new[] { (Xo, "/XObject"), (Gs, "/ExtGState") })
                 {
                     // Only names this code recorded are removed, so the page's own resources stay.
-                    if (De(el[key]) is PdfArray names && De(res?.Elements[cat]) is PdfDictionary sub)
+                    if (Deref(el[key]) is PdfArray names && Deref(res?.Elements[cat]) is PdfDictionary sub)
                         foreach (var n in names.Elements.OfType<PdfName>()) sub.Elements.Remove(n.Value);
                 }
                 foreach (var k in new[] { Data, BoxKey, Xo, Gs }) el.Remove(k);
@@ -96,8 +96,8 @@ public static class PdfInkFile
                     string? img = null;
                     if (ink.Overlay != null) //whole screen backdrop becomes one image, drawn under the strokes
                     {
-                        if (De(el["/Resources"]) is not PdfDictionary res) el["/Resources"] = res = new PdfDictionary(doc);
-                        if (De(res.Elements["/XObject"]) is not PdfDictionary xo) res.Elements["/XObject"] = xo = new PdfDictionary(doc);
+                        if (Deref(el["/Resources"]) is not PdfDictionary res) el["/Resources"] = res = new PdfDictionary(doc);
+                        if (Deref(res.Elements["/XObject"]) is not PdfDictionary xo) res.Elements["/XObject"] = xo = new PdfDictionary(doc);
                         // This picks the first /SolvImN name not already in the page's XObjects,
                         // so existing resources are never overwritten.
                         for (int i = 0; xo.Elements.ContainsKey(img = "/SolvIm" + i++);) { }
@@ -113,8 +113,8 @@ public static class PdfInkFile
                     string gs(int alpha)
                     {
                         if (byAlpha.TryGetValue(alpha, out var g)) return g;
-                        if (De(el["/Resources"]) is not PdfDictionary res) el["/Resources"] = res = new PdfDictionary(doc);
-                        if (De(res.Elements["/ExtGState"]) is not PdfDictionary extg) res.Elements["/ExtGState"] = extg = new PdfDictionary(doc);
+                        if (Deref(el["/Resources"]) is not PdfDictionary res) el["/Resources"] = res = new PdfDictionary(doc);
+                        if (Deref(res.Elements["/ExtGState"]) is not PdfDictionary extg) res.Elements["/ExtGState"] = extg = new PdfDictionary(doc);
                         // Each distinct alpha gets one state per page, and byAlpha reuses it for
                         // later strokes.
                         for (int i = 0; extg.Elements.ContainsKey(g = "/SolvGS" + i++);) { } //their dictionaries are not ours

@@ -64,7 +64,7 @@ public sealed class AssistantBubble : Canvas
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             },
         };
-        AutomationProperties(_head, Loc.T("assistant"));
+        SetAutomationName(_head, Loc.T("assistant"));
         // Capturing the mouse keeps move and up events coming when the pointer leaves the circle
         // during a drag.
         _head.MouseLeftButtonDown += (_, e) => { _pressed = true; _dragging = false; _down = e.GetPosition(this); _origin = new Point(GetLeft(_head), GetTop(_head)); _head.CaptureMouse(); e.Handled = true; };
@@ -140,7 +140,7 @@ public sealed class AssistantBubble : Canvas
         _c.Changed += () => { if (_panel.Visibility == Visibility.Visible) BuildChips(); };
     }
 
-    static void AutomationProperties(UIElement e, string name)
+    static void SetAutomationName(UIElement e, string name)
         => System.Windows.Automation.AutomationProperties.SetName(e, name);
 
     void Toggle()
@@ -195,8 +195,8 @@ public sealed class AssistantBubble : Canvas
         clearBtn.MakeSubtle();
         DockPanel.SetDock(clearBtn, Dock.Right);
         top.Children.Add(clearBtn);
-        AutomationProperties(clearBtn, Loc.T("clearchat"));
-        AutomationProperties(closeBtn, Loc.T("close"));
+        SetAutomationName(clearBtn, Loc.T("clearchat"));
+        SetAutomationName(closeBtn, Loc.T("close"));
         col.Children.Add(top);
 
         col.Children.Add(new ScrollViewer

@@ -1013,7 +1013,7 @@ public sealed class BoardController
     public void RevertSnap(Guid id, Pt[] original)
     {
         var page = ActivePage;
-        page.Set(page.Objects.Select(o => o.Id == id && o is StrokeObj s ? (PageObject)(s with { Points = original, Shape = null }) : o).ToList());
+        page.Set(page.Objects.Select(o => o.Id == id && o is StrokeObj s ? s with { Points = original, Shape = null } : o).ToList());
         Note.Dirty = true;
         Changed?.Invoke();
     }
@@ -1597,7 +1597,7 @@ public sealed class BoardController
         if (Tool == ToolKind.Select && HasSelection)
         {
             EditSelected(o => o is StrokeObj s ? s with { Color = argb } :
-                              o is TextObj t ? (t.Sticky ? (PageObject)(t with { Fill = argb }) : t with { Color = argb }) : o);
+                              o is TextObj t ? (t.Sticky ? t with { Fill = argb } : t with { Color = argb }) : o);
         }
         else
         {

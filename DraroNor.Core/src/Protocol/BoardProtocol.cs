@@ -37,7 +37,7 @@ public static class BoardProtocol
     public static byte[] EncodeTouch(int board, bool move, int v1, int v2, int v3 = 0, int v4 = 0)
     {
         var r = new byte[ReportLength];
-        r[0] = (byte)(board == 2 ? Report2 : Report1);
+        r[0] = board == 2 ? Report2 : Report1;
         r[1] = move ? ActionMove : ActionContact;
         r[2] = 1;
         (r[4], r[3]) = Split(v1);  (r[6], r[5]) = Split(v2);
@@ -49,7 +49,7 @@ public static class BoardProtocol
     public static byte[] EncodeButton(int board, int code)
     {
         var r = new byte[ReportLength];
-        r[0] = (byte)(board == 2 ? Report2 : Report1);
+        r[0] = board == 2 ? Report2 : Report1;
         r[1] = ActionButton;
         r[2] = 0x00;
         r[6] = (byte)code;

@@ -203,18 +203,18 @@ public static class Reports
         var people = db.BallotRows(v.Id);
         // Name and phone-address columns are filled only for a vote with names; an anonymous
         // vote's sheet keeps the choices and times alone.
-        var sp = wb.AddWorksheet(v.Names ? "Ballots" : "Ballots (anonymous)");
-        sp.Cell(1, 1).Value = "Voter #"; sp.Cell(1, 2).Value = "Choices"; sp.Cell(1, 3).Value = "Name";
-        sp.Cell(1, 4).Value = "Phone address"; sp.Cell(1, 5).Value = "Time";
+        var ballotSheet = wb.AddWorksheet(v.Names ? "Ballots" : "Ballots (anonymous)");
+        ballotSheet.Cell(1, 1).Value = "Voter #"; ballotSheet.Cell(1, 2).Value = "Choices"; ballotSheet.Cell(1, 3).Value = "Name";
+        ballotSheet.Cell(1, 4).Value = "Phone address"; ballotSheet.Cell(1, 5).Value = "Time";
         for (int i = 0; i < people.Count; i++)
         {
-            sp.Cell(2 + i, 1).Value = i + 1;
-            sp.Cell(2 + i, 2).Value = string.Join(", ", people[i].Choices.Select(x => x >= 0 && x < v.Options.Length ? v.Options[x] : "?"));
-            sp.Cell(2 + i, 3).Value = v.Names ? people[i].Name : "";
-            sp.Cell(2 + i, 4).Value = v.Names ? people[i].Ip : "";
-            sp.Cell(2 + i, 5).Value = DateTimeOffset.FromUnixTimeSeconds(people[i].Ts).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            ballotSheet.Cell(2 + i, 1).Value = i + 1;
+            ballotSheet.Cell(2 + i, 2).Value = string.Join(", ", people[i].Choices.Select(x => x >= 0 && x < v.Options.Length ? v.Options[x] : "?"));
+            ballotSheet.Cell(2 + i, 3).Value = v.Names ? people[i].Name : "";
+            ballotSheet.Cell(2 + i, 4).Value = v.Names ? people[i].Ip : "";
+            ballotSheet.Cell(2 + i, 5).Value = DateTimeOffset.FromUnixTimeSeconds(people[i].Ts).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
         }
-        sp.Row(1).Style.Font.Bold = true; sp.Columns().AdjustToContents();
+        ballotSheet.Row(1).Style.Font.Bold = true; ballotSheet.Columns().AdjustToContents();
         using var ms = new MemoryStream(); wb.SaveAs(ms); return ms.ToArray();
     }
 }

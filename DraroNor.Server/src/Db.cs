@@ -248,8 +248,7 @@ public sealed class Db
         var a = GetAttendance(id);
         if (a == null || a.Ended) return "ended";
         if (!Attend.Ok(a, code, now)) return "code";
-        var w = Who(id, device, ip, byAddress);
-        if (w is { } p)
+        if (Who(id, device, ip, byAddress) is { } p)
         {
             // A removed entry still matches, so the device is refused rather than treated as new
             // and inserted again.

@@ -115,7 +115,6 @@ internal sealed class Wizard : Form
             _cfg.Save();
             // Skipping Allow when a rule already exists avoids a UAC prompt on every rerun.
             bool firewall = !FirewallRule.Exists() && FirewallRule.Allow(_cfg);
-            var lan = ServerConfig.LanAddresses();
             _done.Text = "DraroNor Server is ready.\n\n"
                        + "On this PC: http://localhost:" + _cfg.Port + "/admin  (user: admin)\n"
                        + "For phones on the same Wi-Fi: " + _cfg.BaseUrl() + "\n\n"

@@ -10,7 +10,7 @@ namespace DraroNor.Server;
 public static class Attend
 {
     public const long Step  = 30;   // 주기(초)
-    public const long MinStay = 60; // 설문·투표·설명 단계 체류(초)
+    public const long MinStay = 60; // 체크인 뒤 체크아웃까지 최소 체류(초)
     // 유예(초) — 주기 경계 직후 이 시간(주기의 절반을 넘지 않게) 안에는 앞 주기 코드도 받는다.
     public const long Grace = 8;
 

@@ -334,26 +334,26 @@ public sealed class BoardController
                 break;
             case InkKind.Move:
                 // The Kind check skips a live entry that was not made by this tool.
-                if (_lives.TryGetValue(key, out var l) && l.Kind.Length > 0)
+                if (_lives.TryGetValue(key, out var lv) && lv.Kind.Length > 0)
                 {
-                    l.Stroke.Points = ShapeGallery.Outline(l.Kind, l.Start, p, BoardAspect).ToList();
+                    lv.Stroke.Points = ShapeGallery.Outline(lv.Kind, lv.Start, p, BoardAspect).ToList();
                     LiveChanged?.Invoke();
                 }
                 break;
             case InkKind.Up:
-                if (_lives.Remove(key, out var d) && d.Kind.Length > 0)
+                if (_lives.Remove(key, out var fin) && fin.Kind.Length > 0)
                 {
-                    var outline = ShapeGallery.Outline(d.Kind, d.Start, p, BoardAspect);
+                    var outline = ShapeGallery.Outline(fin.Kind, fin.Start, p, BoardAspect);
                     // The drag length is measured in aspect-corrected units so a tap of the same
                     // size counts the same in x and y.
-                    double dx = (p.X - d.Start.X) * BoardAspect, dy = p.Y - d.Start.Y;
+                    double dx = (p.X - fin.Start.X) * BoardAspect, dy = p.Y - fin.Start.Y;
                     // A drag shorter than 0.012 is treated as a tap: nothing is added, and only
                     // the preview is cleared.
                     if (Math.Sqrt(dx * dx + dy * dy) < 0.012) { LiveChanged?.Invoke(); break; }
                     CurrentPage(board).Add(new StrokeObj
                     {
-                        Color = d.Stroke.Color, Width = d.Stroke.Width, Tool = d.Stroke.Tool,
-                        Points = outline, Shape = d.Kind,
+                        Color = fin.Stroke.Color, Width = fin.Stroke.Width, Tool = fin.Stroke.Tool,
+                        Points = outline, Shape = fin.Kind,
                     });
                     Note.Dirty = true;
                     Changed?.Invoke();
@@ -680,19 +680,19 @@ public sealed class BoardController
     {
         reopened = null!;
         if (_edgeExit is null || BoardCount != 1 || !Settings.JoinedBoards || e.Pointer is not (11 or 12)) return false;
-        var x = _edgeExit.Value;
+        var exit = _edgeExit.Value;
         // A Down from the pen that just lifted starts fresh ink and does not carry the stroke
         // over.
-        if (e.Pointer == x.device) return false;                          // the same pen must lift first
+        if (e.Pointer == exit.device) return false;                          // the same pen must lift first
         if (!(OnLeft(e.Pointer) ? e.X > 0.96 : e.X < 0.04)) return false; // must land on the far edge
         // Carry-over requires a Down within 250 ms, within 0.07 in height, and no other pointer
         // drawing.
-        if ((DateTime.UtcNow - x.at).TotalMilliseconds > 250 || Math.Abs(y - x.y) > 0.07 || _lives.Count > 0) return false;
+        if ((DateTime.UtcNow - exit.at).TotalMilliseconds > 250 || Math.Abs(y - exit.y) > 0.07 || _lives.Count > 0) return false;
         var page = CurrentPage(board);
         // The carried stroke must still be the page's top object at the same undo depth, otherwise
         // some other edit came in between.
-        if (page.Objects.Count == 0 || page.Objects[^1] is not StrokeObj cur || cur.Id != x.stroke
-            || page.UndoDepth != x.depth) return false;                    // something else changed the page since
+        if (page.Objects.Count == 0 || page.Objects[^1] is not StrokeObj cur || cur.Id != exit.stroke
+            || page.UndoDepth != exit.depth) return false;                    // something else changed the page since
         // The stroke is taken back off the page by dropping its checkpoint, so the joined line is
         // one undo step.
         if (!page.DropLastCheckpoint()) return false;
@@ -954,7 +954,7 @@ public sealed class BoardController
     private void TryMeasureSplit(int board, Page page, StrokeObj line)
     {
         // Open figures have no area to split.
-        static bool GalleryOrLinear(string k) => ShapeGallery.IsLinear(k) || k is "arc" or "check" or "cross" or "axes" or "brace";
+        static bool IsOpenFigure(string k) => ShapeGallery.IsLinear(k) || k is "arc" or "check" or "cross" or "axes" or "brace";
         // Only a snapped line, or a freehand stroke straight enough, is measured; measuring needs
         // the page's size in cm and a listener.
         if (PageCm is null || Measured is null
@@ -968,7 +968,7 @@ public sealed class BoardController
         foreach (var f in Enumerable.Reverse(page.Strokes))
         {
             if (f.Id == line.Id || f.Shape is null
-                || GalleryOrLinear(f.Shape)
+                || IsOpenFigure(f.Shape)
                 || !ShapeMeasure.IsClosed(f.Points)) continue;
             // Extended ±15 % so the count lands on a crossing, never a touch.
             var ea = new Pt(a.X - (b.X - a.X) * 0.15, a.Y - (b.Y - a.Y) * 0.15);

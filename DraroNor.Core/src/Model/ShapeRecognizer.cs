@@ -325,8 +325,8 @@ public static class ShapeRecognizer
 
                 // Sides within 12% of each other are equalised, which produces a square.
                 if (Math.Abs(w - h) / Math.Max(w, h) < 0.12) w = h = (w + h) / 2;
-                var z = new Frame { Center = ctr, CosA = Math.Cos(ang), SinA = Math.Sin(ang) };
-                var rect = new List<Pt> { ToWorld(-w / 2, -h / 2, ref z), ToWorld(w / 2, -h / 2, ref z), ToWorld(w / 2, h / 2, ref z), ToWorld(-w / 2, h / 2, ref z) };
+                var frame = new Frame { Center = ctr, CosA = Math.Cos(ang), SinA = Math.Sin(ang) };
+                var rect = new List<Pt> { ToWorld(-w / 2, -h / 2, ref frame), ToWorld(w / 2, -h / 2, ref frame), ToWorld(w / 2, h / 2, ref frame), ToWorld(-w / 2, h / 2, ref frame) };
                 rect.Add(rect[0]);
                 // The plain "rectangle" label is used only when the angle snapped exactly to 0 or
                 // 90°.
@@ -728,7 +728,7 @@ public static class ShapeRecognizer
             if (shaft < 0.08 || shaft < 0.45 * len) continue;
             // Both ends of the longest segment are tried as the tip. The returned pair always
             // points from the shaft's far end to the tip.
-            foreach (var (tip, other) in new[] { (From: v[best + 1], To: v[best]), (From: v[best], To: v[best + 1]) })
+            foreach (var (tip, other) in new[] { (v[best + 1], v[best]), (v[best], v[best + 1]) })
             {
                 // Wing points are vertices away from both shaft ends. Exactly two are required.
                 var wings = v.Where(p => Dist(p, tip) > 0.12 * shaft && Dist(p, other) > 0.12 * shaft).ToList();

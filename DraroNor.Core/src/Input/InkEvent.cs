@@ -1,3 +1,5 @@
+using DraroNor.Core.Protocol;
+
 namespace DraroNor.Core.Input;
 
 /// 入力源が出す1イベント。
@@ -21,8 +23,8 @@ public sealed class BoardCalibration
     /// 生座標のレンジ（既定は Min=0, Max=32767）。
     public double RawMinX { get; set; }
     public double RawMinY { get; set; }
-    public double RawMaxX { get; set; } = 32767;
-    public double RawMaxY { get; set; } = 32767;
+    public double RawMaxX { get; set; } = BoardProtocol.RawMax;
+    public double RawMaxY { get; set; } = BoardProtocol.RawMax;
     /// 出力方向の反転
     public bool InvertX { get; set; }
     public bool InvertY { get; set; }

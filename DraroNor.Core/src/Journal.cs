@@ -74,13 +74,13 @@ public sealed class Journal
 /// </summary>
 public sealed class JournalPlayer
 {
-    private readonly Journal _j;
+    private readonly Journal _journal;
     public BoardController Ctl { get; }
     public int PositionMs { get; private set; }
 
     public JournalPlayer(Journal j)
     {
-        _j = j;
+        _journal = j;
         var s = new AppSettings { DualMode = j.Dual, JoinedBoards = false, AlwaysRecord = true, AspectW = j.Aspect, AspectH = 1 };
         // A background name that does not parse falls back to Greenboard rather than failing the
         // replay.
@@ -91,12 +91,12 @@ public sealed class JournalPlayer
         Ctl = new BoardController(s, new ButtonMap()) { BoardAspect = j.Aspect };
     }
 
-    /// <summary>Opens a new note and resets the current slots, ready to replay from the top.</summary>
+    /// <summary>Opens a new note and resets the current pages, ready to replay from the top.</summary>
     public void Reset()
     {
         PositionMs = 0;
         Ctl.NewNote();
-        // Both boards' current slots return to 0, so replay does not start on whichever slot was
+        // Both boards' current pages return to 0, so replay does not start on whichever page was
         // picked last.
         Ctl.Cur[1] = Ctl.Cur[2] = 0;
     }
@@ -109,7 +109,7 @@ public sealed class JournalPlayer
     {
         Reset();
         int prev = 0;
-        foreach (var e in _j.Events)
+        foreach (var e in _journal.Events)
         {
             ct.ThrowIfCancellationRequested();
             while (paused?.Invoke() == true) await Task.Delay(80, ct);

@@ -34,7 +34,6 @@ public static class OfflineSummarizer
     public static string Normalize(string token)
     {
         var sb = new StringBuilder(token.Length);
-        string t;
         var s = token.ToLowerInvariant();
         for (int i = 0; i < s.Length; i++)
         {
@@ -43,7 +42,7 @@ public static class OfflineSummarizer
             if (ch == 'ـ') continue;
             sb.Append(ch switch { 'آ' or 'أ' or 'إ' => 'ا', 'ة' => 'ه', 'ى' => 'ي', _ => ch });
         }
-        t = sb.ToString();
+        var t = sb.ToString();
         if (t.Length > 4 && (t.StartsWith("ال") || t.StartsWith("وال") || t.StartsWith("بال") || t.StartsWith("فال")))
             t = t[(t.IndexOf("ال", StringComparison.Ordinal) + 2)..];
         // A word ending in "ss" keeps its final letter, so "class" stays "class" while "graphs"

@@ -9,7 +9,7 @@ namespace DraroNor.Tests.Core;
 /// with <see cref="Status"/> (404 otherwise) and keeps the requests it received.</summary>
 internal sealed class LoopbackHttp : IDisposable
 {
-    private readonly HttpListener _l = new();
+    private readonly HttpListener _listener = new();
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
     public ConcurrentQueue<(string Method, string Path, NameValueCollection Headers, string Body)> Seen { get; } = new();
     public int Status { get; set; } = 200;
@@ -21,17 +21,17 @@ internal sealed class LoopbackHttp : IDisposable
         t.Start();
         Url = $"http://127.0.0.1:{((IPEndPoint)t.LocalEndpoint).Port}/";
         t.Stop();
-        _l.Prefixes.Add(Url);
-        _l.Start();
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
         _ = Task.Run(Loop);
     }
 
     private async Task Loop()
     {
-        while (_l.IsListening)
+        while (_listener.IsListening)
         {
             HttpListenerContext c;
-            try { c = await _l.GetContextAsync(); } catch { return; }
+            try { c = await _listener.GetContextAsync(); } catch { return; }
             using (var r = new StreamReader(c.Request.InputStream))
                 Seen.Enqueue((c.Request.HttpMethod, c.Request.Url!.AbsolutePath, c.Request.Headers, await r.ReadToEndAsync()));
             if (Files.TryGetValue(c.Request.Url!.AbsolutePath, out var body))
@@ -45,5 +45,5 @@ internal sealed class LoopbackHttp : IDisposable
         }
     }
 
-    public void Dispose() => _l.Close();
+    public void Dispose() => _listener.Close();
 }

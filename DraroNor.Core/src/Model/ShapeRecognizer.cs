@@ -140,10 +140,10 @@ public static class ShapeRecognizer
         double sxy = r.Average(p => (p.X - ctr.X) * (p.Y - ctr.Y));
         double theta = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
         double trace = sxx + syy, det = sxx * syy - sxy * sxy;
-        double com = Math.Sqrt(Math.Max(0, trace * trace / 4 - det));
+        double halfGap = Math.Sqrt(Math.Max(0, trace * trace / 4 - det));
         // These are the eigenvalues of the covariance matrix. The smaller one is floored at 1e-9
         // so that b is never zero and the division below stays finite.
-        double l1 = trace / 2 + com, l2 = Math.Max(1e-9, trace / 2 - com);
+        double l1 = trace / 2 + halfGap, l2 = Math.Max(1e-9, trace / 2 - halfGap);
         // For points spread evenly on an ellipse, the variance along an axis is half that
         // semi-axis squared, so the semi-axis is sqrt(2λ). Example: a unit circle gives sxx = syy
         // = 0.5, so λ = 0.5 and a = b = 1.

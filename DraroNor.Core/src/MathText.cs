@@ -51,11 +51,11 @@ public static class MathText
                 total += word.Length;
                 const string ok = "0123456789+-×÷=<>≤≥≠≈±→←↔⇒⇔()/^,²³ ";
                 char prev = i > 0 ? t[i - 1] : ' ', next = e < t.Length ? t[e] : ' ';
-                // cp2 and cn2 are the nearest non-space neighbours, so "3 x 4" still sees the
-                // digits around the x.
-                int p2 = i - 1; while (p2 >= 0 && t[p2] == ' ') p2--;
-                int n2 = e; while (n2 < t.Length && t[n2] == ' ') n2++;
-                char cp2 = p2 >= 0 ? t[p2] : ' ', cn2 = n2 < t.Length ? t[n2] : ' ';
+                // prevNonSpace and nextNonSpace are the nearest non-space neighbours, so "3 x 4" still
+                // sees the digits around the x.
+                int before = i - 1; while (before >= 0 && t[before] == ' ') before--;
+                int after = e; while (after < t.Length && t[after] == ' ') after++;
+                char prevNonSpace = before >= 0 ? t[before] : ' ', nextNonSpace = after < t.Length ? t[after] : ' ';
                 bool safe = (char.IsDigit(prev) || ok.Contains(prev))
                          && (char.IsDigit(next) || ok.Contains(next));
                 if (Words.Contains(low)) { sb.Append(low); symbols += word.Length; }
@@ -75,7 +75,7 @@ public static class MathText
                     bool lead = char.IsDigit(prev), trail = char.IsDigit(next);
                     // X/x between digits is the multiplication sign, not the unknown.
                     bool multiplication = (ch == 'X' || ch == 'x')
-                        && char.IsDigit(cp2) && char.IsDigit(cn2);
+                        && char.IsDigit(prevNonSpace) && char.IsDigit(nextNonSpace);
                     if (DigitLike.TryGetValue(ch, out char d) &&
                         ("OoDQlI|i!".Contains(ch) ? lead || trail : lead && trail))
                         sb.Append(d);
@@ -85,7 +85,7 @@ public static class MathText
                     else return null;
                     symbols++;
                 }
-                else if (word.All(l => DigitLike.ContainsKey(l)) && (char.IsDigit(cp2) || char.IsDigit(cn2)))
+                else if (word.All(l => DigitLike.ContainsKey(l)) && (char.IsDigit(prevNonSpace) || char.IsDigit(nextNonSpace)))
                 {
                     // A run made only of look-alikes next to a digit is read as digits, so "12Oo"
                     // becomes "1200".

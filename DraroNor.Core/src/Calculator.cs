@@ -186,15 +186,15 @@ public static class CalcEngine
                 if (name == "ans") return Ans;
                 // √ written straight before a number or π takes that operand; any other name must be
                 // a function call, since a bare unknown name has no value.
-                if (name == "sqrt" && Peek != '(') return Func(name, ParsePrimary());
+                if (name == "sqrt" && Peek != '(') return Apply(name, ParsePrimary());
                 if (Peek != '(') throw new CalcException("Invalid expression");
                 _i++; double arg = ParseExpression(); if (Peek != ')') throw new CalcException("Missing )"); _i++;
-                return Func(name, arg);
+                return Apply(name, arg);
             }
             throw new CalcException(c == '\0' ? "Incomplete expression" : "Invalid expression");
         }
 
-        private double Func(string f, double a)
+        private double Apply(string f, double a)
         {
             double Rad(double x) => _deg ? x * Math.PI / 180 : x;          // degrees → radians for the maths
             double Out(double x) => _deg ? x * 180 / Math.PI : x;          // and radians → degrees for the results

@@ -477,24 +477,24 @@ public sealed class BoardController
 
         // Only hand erasers have a Radius above 0; the eraser tool with no footprint starts at 0
         // and is handled in the switch below.
-        if (_lives.TryGetValue(key, out var lf) && lf.Erasing && lf.Radius > 0)
+        if (_lives.TryGetValue(key, out var hand) && hand.Erasing && hand.Radius > 0)
         {
             if (Recorder.Active) Recorder.Ink(ne, Slot.Color, Slot.Width, ToolKind.Eraser);
             if (e.Kind == InkKind.Move)
             {
                 // The footprint follows the hand as it moves.
-                if (lf.Hx > 0)
+                if (hand.Hx > 0)
                 {
                     var fp = Footprint(e, key, JoinedHalf(e));
-                    if (fp is { } f2) { lf.Hx = f2.w; lf.Hy = f2.h;
-                        lf.Radius = Math.Max(f2.w * BoardAspect, f2.h); }
+                    if (fp is { } f2) { hand.Hx = f2.w; hand.Hy = f2.h;
+                        hand.Radius = Math.Max(f2.w * BoardAspect, f2.h); }
                 }
                 // Erasing sweeps from the previous sample to this one, so a fast hand leaves no
                 // gaps.
-                Erase(lf.Board, lx, ly, lf.Radius, lf.LastX, lf.LastY, lf.Hx, lf.Hy);
-                lf.LastX = lx; lf.LastY = ly;
-                if (lf.Hx > 0) ShowFootprint(lf.Board, lx, ly, lf.Hx, lf.Hy);
-                else HandErasing?.Invoke(lf.Board, lx, ly, lf.Radius);
+                Erase(hand.Board, lx, ly, hand.Radius, hand.LastX, hand.LastY, hand.Hx, hand.Hy);
+                hand.LastX = lx; hand.LastY = ly;
+                if (hand.Hx > 0) ShowFootprint(hand.Board, lx, ly, hand.Hx, hand.Hy);
+                else HandErasing?.Invoke(hand.Board, lx, ly, hand.Radius);
             }
             else if (e.Kind == InkKind.Up)
             {
@@ -503,8 +503,8 @@ public sealed class BoardController
                 // old footprint.
                 _sizes.Remove(key);
                 // A radius or size of 0 tells listeners to hide the indicator.
-                HandErasing?.Invoke(lf.Board, lx, ly, 0);
-                ShowFootprint(lf.Board, lx, ly, 0, 0);
+                HandErasing?.Invoke(hand.Board, lx, ly, 0);
+                ShowFootprint(hand.Board, lx, ly, 0, 0);
             }
             Changed?.Invoke();
             return;

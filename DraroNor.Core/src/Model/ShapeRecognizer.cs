@@ -140,10 +140,10 @@ public static class ShapeRecognizer
         double sxy = r.Average(p => (p.X - ctr.X) * (p.Y - ctr.Y));
         double theta = 0.5 * Math.Atan2(2 * sxy, sxx - syy);
         double trace = sxx + syy, det = sxx * syy - sxy * sxy;
-        double com = Math.Sqrt(Math.Max(0, trace * trace / 4 - det));
+        double halfGap = Math.Sqrt(Math.Max(0, trace * trace / 4 - det));
         // These are the eigenvalues of the covariance matrix. The smaller one is floored at 1e-9
         // so that b is never zero and the division below stays finite.
-        double l1 = trace / 2 + com, l2 = Math.Max(1e-9, trace / 2 - com);
+        double l1 = trace / 2 + halfGap, l2 = Math.Max(1e-9, trace / 2 - halfGap);
         // For points spread evenly on an ellipse, the variance along an axis is half that
         // semi-axis squared, so the semi-axis is sqrt(2λ). Example: a unit circle gives sxx = syy
         // = 0.5, so λ = 0.5 and a = b = 1.
@@ -325,8 +325,8 @@ public static class ShapeRecognizer
 
                 // Sides within 12% of each other are equalised, which produces a square.
                 if (Math.Abs(w - h) / Math.Max(w, h) < 0.12) w = h = (w + h) / 2;
-                var z = new Frame { Center = ctr, CosA = Math.Cos(ang), SinA = Math.Sin(ang) };
-                var rect = new List<Pt> { ToWorld(-w / 2, -h / 2, ref z), ToWorld(w / 2, -h / 2, ref z), ToWorld(w / 2, h / 2, ref z), ToWorld(-w / 2, h / 2, ref z) };
+                var frame = new Frame { Center = ctr, CosA = Math.Cos(ang), SinA = Math.Sin(ang) };
+                var rect = new List<Pt> { ToWorld(-w / 2, -h / 2, ref frame), ToWorld(w / 2, -h / 2, ref frame), ToWorld(w / 2, h / 2, ref frame), ToWorld(-w / 2, h / 2, ref frame) };
                 rect.Add(rect[0]);
                 // The plain "rectangle" label is used only when the angle snapped exactly to 0 or
                 // 90°.
@@ -728,7 +728,7 @@ public static class ShapeRecognizer
             if (shaft < 0.08 || shaft < 0.45 * len) continue;
             // Both ends of the longest segment are tried as the tip. The returned pair always
             // points from the shaft's far end to the tip.
-            foreach (var (tip, other) in new[] { (From: v[best + 1], To: v[best]), (From: v[best], To: v[best + 1]) })
+            foreach (var (tip, other) in new[] { (v[best + 1], v[best]), (v[best], v[best + 1]) })
             {
                 // Wing points are vertices away from both shaft ends. Exactly two are required.
                 var wings = v.Where(p => Dist(p, tip) > 0.12 * shaft && Dist(p, other) > 0.12 * shaft).ToList();

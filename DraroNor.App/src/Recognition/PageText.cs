@@ -31,11 +31,11 @@ public static class PageText
             // of the picture sent for reading.
             var p = new Page(); p.SetNoCheckpoint(images);
             const int longEdge = 1400;
-            // The render height follows the page aspect, floored at half the long edge: aspect 1.4
-            // gives 1960 px, aspect 0.2 gives 700 px, so very wide pages aren't squashed to a
+            // The render width follows the page aspect, floored at half the long edge: aspect 1.4
+            // gives 1960 px, aspect 0.2 gives 700 px, so very narrow pages aren't squashed to a
             // sliver.
-            var h = (int)Math.Round(longEdge * Math.Max(0.5, aspect));
-            var png = PageRenderer.ToPng(PageRenderer.Render(note, p, h, longEdge));
+            var w = (int)Math.Round(longEdge * Math.Max(0.5, aspect));
+            var png = PageRenderer.ToPng(PageRenderer.Render(note, p, w, longEdge));
             var t = await AiTasks.TranscribeAsync(ai!, png, lang, ct);
             if (!string.IsNullOrWhiteSpace(t)) { parts.Add(t.Trim()); engine = $"Cloud AI ({ai!.Name})"; }
         }
@@ -43,9 +43,9 @@ public static class PageText
         {
             var p = new Page(); p.SetNoCheckpoint(images);
             const int longEdge = 1600;
-            var h = (int)Math.Round(longEdge * Math.Max(0.5, aspect));
+            var w = (int)Math.Round(longEdge * Math.Max(0.5, aspect));
             // Windows OCR helps only with printed text in raster images; handwriting comes back empty.
-            var t = await HandwritingService.OcrText(PageRenderer.ToPng(PageRenderer.Render(note, p, h, longEdge)), lang, ct)
+            var t = await HandwritingService.OcrText(PageRenderer.ToPng(PageRenderer.Render(note, p, w, longEdge)), lang, ct)
                           // a hung OCR engine on a weird image must not freeze the whole page read
                           .WaitAsync(TimeSpan.FromSeconds(60), ct);
             // Windows OCR is appended to a real handwriting engine name, but replaces an empty

@@ -180,7 +180,7 @@ public static class PdfInkFile
         // A negative /Rotate is brought into 0..359, so -90 becomes 270.
         int rot = ((ed.GetInteger("/Rotate") % 360) + 360) % 360;
         // The visible frame height: on a page rotated 90 or 270 this is the pdf width.
-        double wV = rot is 90 or 270 ? wP : hP; //the frame strokes were drawn in
+        double hV = rot is 90 or 270 ? wP : hP; //the frame strokes were drawn in
         (double, double) Pdf(double u, double v) => rot switch //visible to pdf space
         {
             90 => (x0P + v * wP, y0P + u * hP),
@@ -214,7 +214,7 @@ public static class PdfInkFile
             // example, width 6 with box height 1 on an 842 high frame gives 6/1080*842, about
             // 4.68. The width never drops below 0.3. The highlighter gets butt caps and the pen
             // gets round ones.
-            sb.Append(N(Math.Max(0.3, s.Width / (box[3] * 1080.0) * wV))).Append(" w ").Append(hl ? 0 : 1).Append(" J 1 j\n");
+            sb.Append(N(Math.Max(0.3, s.Width / (box[3] * 1080.0) * hV))).Append(" w ").Append(hl ? 0 : 1).Append(" J 1 j\n");
             int n = pts.Count;
             // A stroke counts as a dot when every point lies within 0.05 of the first.
             bool dot = n < 2 || pts.All(p => Math.Abs(p.Item1 - pts[0].Item1) < .05 && Math.Abs(p.Item2 - pts[0].Item2) < .05); //a zero length path may draw nothing, so a lone point gets a tiny round capped segment

@@ -209,7 +209,7 @@ public sealed class PdfWindow : Window
         var mAsp = Math.Clamp(paperAspect, 0.1, 10); // match the scene's shape so the strokes keep their size relative to a long page
         int TW = mAsp >= 1 ? 1600 : Math.Max(1, (int)Math.Round(1600 * mAsp));
         int TH = mAsp >= 1 ? Math.Max(1, (int)Math.Round(1600 / mAsp)) : 1600;
-        double sc = TW / k.Box[2], sr = TH / k.Box[3];
+        double sx = TW / k.Box[2], sy = TH / k.Box[3];
         var note = new Note();
         foreach (var (id, a) in k.Assets) note.Assets[id] = a;
         var page = new Page();
@@ -217,9 +217,9 @@ public sealed class PdfWindow : Window
         var asp = PageMath.Aspect;
         try
         {
-            PageMath.Aspect = sc / sr;
+            PageMath.Aspect = sx / sy;
             var v = new System.Windows.Media.DrawingVisual();
-            using (var dc = v.RenderOpen()) PageRenderer.DrawContent(dc, page, new Rect(-k.Box[0] * sc, -k.Box[1] * sr, sc, sr), note);
+            using (var dc = v.RenderOpen()) PageRenderer.DrawContent(dc, page, new Rect(-k.Box[0] * sx, -k.Box[1] * sy, sx, sy), note);
             var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(TW, TH, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             rtb.Render(v);
             rtb.Freeze();

@@ -250,7 +250,7 @@ public static class ServerClient
     {
         try
         {
-            // Unlike the other calls this request carries no API key header.
+            // Like the ping and unlike the other calls, this request carries no API key header.
             using var r = await Http.GetAsync(BaseUrl.TrimEnd('/') + "/api/vote/" + id + "/result");
             if (!r.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());

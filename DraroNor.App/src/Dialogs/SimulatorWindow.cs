@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DraroNor.Core;
+using DraroNor.Core.Protocol;
 
 namespace DraroNor.App.Dialogs;
 
@@ -30,11 +31,11 @@ public sealed class SimulatorWindow : Window
     /// </summary>
     static readonly (int code, string label)[] Keys =
     {
-        (52, "Preview"), (53, "Clear"),
-        (17, "White"), (42, "Yellow"), (44, "Red"),
-        (11, "Prev"), (10, "Next"), (14, "New"),
-        (54, "Vote"), (55, "Share"),
-        (112, "Desktop"), (113, "Home"),
+        (HardwareButtons.Preview, "Preview"), (HardwareButtons.Clear, "Clear"),
+        (HardwareButtons.White, "White"), (HardwareButtons.Yellow, "Yellow"), (HardwareButtons.Red, "Red"),
+        (HardwareButtons.Previous, "Prev"), (HardwareButtons.Next, "Next"), (HardwareButtons.New, "New"),
+        (HardwareButtons.Vote, "Vote"), (HardwareButtons.Share, "Share"),
+        (HardwareButtons.Desktop, "Desktop"), (HardwareButtons.Home, "Home"),
     };
 
     readonly TextBox _log;
@@ -67,7 +68,7 @@ public sealed class SimulatorWindow : Window
         var dock = new DockPanel { Margin = new Thickness(6) };
         var title = new TextBlock
         {
-            Text = $"{Loc.T((board == 1) != Svc.Settings.BoardsSwapped ? "left" : "right")} · {Loc.T("board")} {board}  (0x{(board == 1 ? 0xFA : 0xFB):X2})",
+            Text = $"{Loc.T((board == 1) != Svc.Settings.BoardsSwapped ? "left" : "right")} · {Loc.T("board")} {board}  (0x{(board == 1 ? BoardProtocol.Report1 : BoardProtocol.Report2):X2})",
             FontWeight = FontWeights.Bold, Margin = new Thickness(4)
         };
         DockPanel.SetDock(title, Dock.Top); dock.Children.Add(title);

@@ -544,7 +544,7 @@ public static class SettingsWindow
             live.Add((brd, tryIt));
             calib.Children.Add(tryIt);
         }
-        void RawTouch(int bd, int v1, int v2, bool a)
+        void RawTouch(int bd, int v1, int v2, bool down)
         {
             win.Dispatcher.BeginInvoke(() =>
             {

@@ -358,10 +358,9 @@ public sealed partial class MainWindow : Window
         // ---------------------------------------------------------------- top bar: numbers · name · pill · numbers
         _topBar = new Grid { Height = 58, VerticalAlignment = VerticalAlignment.Top,
             Background = Theme.Frozen(102, 0, 0, 0), FlowDirection = FlowDirection.LeftToRight };
-        var top = _topBar;
-        top.ColumnDefinitions.Add(new ColumnDefinition());
-        top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        top.ColumnDefinitions.Add(new ColumnDefinition());
+        _topBar.ColumnDefinitions.Add(new ColumnDefinition());
+        _topBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        _topBar.ColumnDefinitions.Add(new ColumnDefinition());
 
         _lblL = new TextBlock
         {
@@ -389,7 +388,7 @@ public sealed partial class MainWindow : Window
             }
         };
         Grid.SetColumn(leftCell, 0);
-        top.Children.Add(leftCell);
+        _topBar.Children.Add(leftCell);
 
         _indicator = new TextBlock { FontSize = 19, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
         _pill = new Border
@@ -408,7 +407,7 @@ public sealed partial class MainWindow : Window
             }
         };
         Grid.SetColumn(_pill, 1);
-        top.Children.Add(_pill);
+        _topBar.Children.Add(_pill);
 
         _lblR = new TextBlock
         {
@@ -417,7 +416,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(_lblR, 2);
-        top.Children.Add(_lblR);
+        _topBar.Children.Add(_lblR);
         _lblL.MouseLeftButtonUp += (_, _) =>
         {
             // In single view, tapping the number switches which half is shown.
@@ -426,7 +425,7 @@ public sealed partial class MainWindow : Window
             _c.ActHalf = _half;
             Refresh();
         };
-        _overlay.Children.Add(top);
+        _overlay.Children.Add(_topBar);
 
         // --------------------------------------------- bottom pen tools
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal };

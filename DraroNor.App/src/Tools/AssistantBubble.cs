@@ -747,7 +747,7 @@ public sealed class AssistantBubble : Canvas
         if (placed is null)
         {
             // No room: offer a new page or a smaller font.
-            var pick = Dlg.Ask(_main, Loc.T("toolong"), Loc.T("newpage"), Loc.T("smaller"), other: true);
+            var pick = Dlg.Ask(_main, Loc.T("toolong"), Loc.T("newpage"), Loc.T("smaller"), withCancel: true);
             if (pick == AskResult.Cancel) return false;
             // A new page is empty, so the block keeps its top-left place there.
             if (pick == AskResult.Yes) { _c.Execute(BoardAction.NewPage); placed = block; }

@@ -108,8 +108,7 @@ public static class HandwritingDialog
         ai.Children.Add(Tile("\uE8EF", Loc.T("solve"), () => Run(Loc.T("solve"), p => AiTasks.SolveAsync(p, Source(), lang))));
         ai.Children.Add(Tile("\uE8D3", Loc.T("mathlatex"), () => Run("LaTeX", async p =>
         {
-            var ink = page.Objects;
-            var png = HandwritingService.RenderInk(ink.Where(o => !OnlySel() || only!.Contains(o.Id)), aspect, 1600)
+            var png = HandwritingService.RenderInk(page.Objects.Where(o => !OnlySel() || only!.Contains(o.Id)), aspect, 1600)
                       ?? throw new InvalidOperationException("Nothing to read.");
             return await AiTasks.ToLatexAsync(p, png);
         })));

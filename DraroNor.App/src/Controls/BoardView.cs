@@ -311,7 +311,7 @@ public sealed class BoardView : FrameworkElement
 
     private Rect R => new(0, 0, ActualWidth, ActualHeight);
 
-    // ---- Zoom & pan (pro mode) ------------------------------------------------
+    // ---- Zoom & pan (nav mode) ------------------------------------------------
     // Zoom/pan is a view transform over the live page — the stroke model stays
     // untouched. _pan is the page fraction at the view's top-left (page pixels are
     // 0..1 in every object). Page mode (NavMode off) leaves all input unchanged.

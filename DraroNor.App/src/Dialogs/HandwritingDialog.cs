@@ -95,7 +95,7 @@ public static class HandwritingDialog
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
         root.Children.Add(buttons);
 
-        go.Click += async (a, b) => await Do();
+        go.Click += async (a, b) => await Recognize();
 
         // === tiles, with the same glyphs the app uses =============
         void Run(string label, Func<IAiProvider, System.Threading.Tasks.Task<string>> job, bool replaceBox = true)
@@ -210,7 +210,7 @@ public static class HandwritingDialog
             catch (Exception ex) { status.Text = ""; Dlg.Info(win, ex.Message); }
         }
 
-        async System.Threading.Tasks.Task Do()
+        async System.Threading.Tasks.Task Recognize()
         {
             go.IsEnabled = false;
             status.Text = Loc.T("working");

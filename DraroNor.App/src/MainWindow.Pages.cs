@@ -48,7 +48,7 @@ partial class MainWindow
                     var both = new Grid { IsHitTestVisible = false, Margin = new Thickness(1) };
                     both.ColumnDefinitions.Add(new ColumnDefinition());
                     both.ColumnDefinitions.Add(new ColumnDefinition());
-                    var hl = Theme.Frozen(64, 59, 130, 246);
+                    var hl = Theme.AccentSoft;
                     if (onLeft) { var m = new Border { Background = hl }; Grid.SetColumn(m, 0); both.Children.Add(m); }
                     if (onRight) { var m = new Border { Background = hl }; Grid.SetColumn(m, 1); both.Children.Add(m); }
                     g.Children.Add(both);

@@ -115,7 +115,7 @@ public sealed class BoardView : FrameworkElement
         y = Math.Clamp(y, 8, Math.Max(8, ActualHeight - ft.Height - 16));
         // dark fill so the white type reads on the board's light background too
         dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(230, 17, 24, 39)),
-            new Pen(new SolidColorBrush(Color.FromArgb(255, 59, 130, 246)), 2),
+            new Pen(Theme.Accent, 2),
             new Rect(x - 12, y - 6, ft.Width + 24, ft.Height + 12), 12, 12);
         dc.DrawText(ft, new Point(x, y));
     }
@@ -449,7 +449,7 @@ public sealed class BoardView : FrameworkElement
     private void DrawSelection(DrawingContext dc)
     {
         if (_c.SelBoard != Board) return;
-        var accent = new SolidColorBrush(Color.FromRgb(0x3B, 0x82, 0xF6));
+        var accent = Theme.Accent;
 
         // freehand selection shows the loop as it is drawn
         var loop = _c.LassoPoints;

@@ -95,7 +95,7 @@ public static class HandwritingDialog
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
         root.Children.Add(buttons);
 
-        go.Click += async (a, b) => await Do();
+        go.Click += async (a, b) => await Recognize();
 
         // === tiles, with the same glyphs the app uses =============
         void Run(string label, Func<IAiProvider, System.Threading.Tasks.Task<string>> job, bool replaceBox = true)
@@ -108,8 +108,7 @@ public static class HandwritingDialog
         ai.Children.Add(Tile("\uE8EF", Loc.T("solve"), () => Run(Loc.T("solve"), p => AiTasks.SolveAsync(p, Source(), lang))));
         ai.Children.Add(Tile("\uE8D3", Loc.T("mathlatex"), () => Run("LaTeX", async p =>
         {
-            var ink = page.Objects;
-            var png = HandwritingService.RenderInk(ink.Where(o => !OnlySel() || only!.Contains(o.Id)), aspect, 1600)
+            var png = HandwritingService.RenderInk(page.Objects.Where(o => !OnlySel() || only!.Contains(o.Id)), aspect, 1600)
                       ?? throw new InvalidOperationException("Nothing to read.");
             return await AiTasks.ToLatexAsync(p, png);
         })));
@@ -211,7 +210,7 @@ public static class HandwritingDialog
             catch (Exception ex) { status.Text = ""; Dlg.Info(win, ex.Message); }
         }
 
-        async System.Threading.Tasks.Task Do()
+        async System.Threading.Tasks.Task Recognize()
         {
             go.IsEnabled = false;
             status.Text = Loc.T("working");
